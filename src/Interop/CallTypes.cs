@@ -1,0 +1,19 @@
+namespace DallaNo.Interop
+{
+	enum eLoadModelStatus : byte
+	{
+		Success = 0,
+		Failed,
+		NotALargeFile,
+		OutOfWorkArea,
+		LargeModel,
+		PartialData,
+		AlreadyLoaded,
+	}
+
+	enum eSaveModelStatus : byte
+	{
+		Success = 0,
+		Failed,
+	}
+}

@@ -1,0 +1,33 @@
+namespace Microsoft.WindowsAPICodePack.Taskbar
+{
+    /// <summary>
+    /// Defines the state of the progress bar on a taskbar button
+    /// </summary>
+    enum TaskbarProgressBarStatus
+    {
+        /// <summary>
+        /// No progress is displayed. 
+        /// </summary>
+        NoProgress = 0,
+
+        /// <summary>
+        /// The progress is indeterminate (marquee). 
+        /// </summary>
+        Indeterminate = 0x1,
+
+        /// <summary>
+        /// Normal progress is displayed. 
+        /// </summary>
+        Normal = 0x2,
+
+        /// <summary>
+        /// An error occurred (displayed in red). 
+        /// </summary>
+        Error = 0x4,
+
+        /// <summary>
+        /// The operation is paused (displayed in yellow). 
+        /// </summary>
+        Paused = 0x8,
+    }
+}

@@ -1,0 +1,3 @@
+namespace DallaNo.Print.Commands
+{
+}

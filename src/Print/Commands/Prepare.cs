@@ -1,0 +1,5 @@
+using DallaNo.Print.Control;
+
+namespace DallaNo.Print.Commands
+{
+}

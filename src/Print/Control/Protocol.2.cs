@@ -1,0 +1,6 @@
+using DallaNo.Print.Commands;
+using xmlconf=DallaNo.XmlConfig;
+
+namespace DallaNo.Print.Control
+{
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using DallaNo.Interop;
+using RegMatch = System.Text.RegularExpressions.Match;
+
+namespace DallaNo.Print.Control
+{
+    /// <summary>
+    /// Wraps the controller's serial port; when Windows removes the device the port is closed and
+    /// dropped, and later sends fail unless m_reconnected is set.
+    /// </summary>
+    internal class SolusPort : iSolusPort, IDisposable, iPortDeviceEvents
+    {
+        public SolusPort( iPrintClient client, UsbComPort portDesc )
+        {
+            m_client = client;
+            portName = portDesc.portName;
+            m_port = api.openSerialPort( portName );
+            m_deviceListener = DeviceChange.subscribe( portName, this );
+        }
+
+        public void Dispose()
+        {
+            if( m_port != null )
+                m_port.Close();
+            m_port = null;
+
+            var deviceListener = m_deviceListener;
+            if( deviceListener != null )
+                deviceListener.Dispose();
+        }
+
+        /// <summary>
+        /// Formats with the invariant culture so numbers keep a '.' decimal separator whatever the
+        /// user's locale; the buffer is reused, so calls are not safe to interleave.
+        /// </summary>
+        public string sendLine( string fmt, params object[] args )
+        {
+            m_buff.Clear();
+            m_buff.AppendFormat( CultureInfo.InvariantCulture, fmt, args );
+            m_string = m_buff.ToString();
+
+            return sendCommand( m_string );
+        }
+
+        /// <summary>
+        /// Sends the last formatted line again; throws nothing itself but passes null to the port
+        /// if sendLine was never called.
+        /// </summary>
+        public string resend()
+        {
+            return sendCommand( m_string );
+        }
+
+        /// <summary>
+        /// Static, so it holds the last command sent by any instance.
+        /// </summary>
+        public static string lastCommand { get; private set; }
+
+        readonly object syncRoot = new object();
+        readonly string portName;
+        readonly iPrintClient m_client;
+        bool m_reconnected;
+        iSerialPort m_port;
+        readonly IDisposable m_deviceListener;
+        string m_string;
+        readonly System.Text.StringBuilder m_buff = new System.Text.StringBuilder(80);
+
+        string sendCommand( string cmd )
+        {
+            // The lock covers only the null check and reopen; the command itself runs outside it,
+            // racing with portRemoved.
+            lock( syncRoot )
+            {
+                if( m_port == null )
+                {
+                    // m_reconnected is never set in the shown code, so a removed port always
+                    // throws here.
+                    if( !m_reconnected )
+                        throw new ApplicationException( "The {0} port has been disconnected".formatWith(portName));
+
+                    m_port = api.openSerialPort( portName );
+                    Logger.Info("The {0} port has been reopenned",portName);
+                }
+            }
+            lastCommand=cmd;
+            return m_port.command( cmd );
+        }
+
+        void iPortDeviceEvents.portArrived()
+        {
+        }
+
+        /// <summary>
+        /// Called by the device-change listener when Windows reports the port gone; may arrive
+        /// twice, hence the null check.
+        /// </summary>
+        void iPortDeviceEvents.portRemoved()
+        {
+            lock( syncRoot )
+            {
+                if( m_port == null )
+                {
+                    Logger.Warning("The {0} port is already disconnected",portName);
+                    return;
+                }
+
+                m_port.Close();
+                m_port = null;
+                Logger.Warning("The {0} port has disappeared from Windows. Please check USB cables.",portName);
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Caliburn.Micro;
+using DallaNo.Print;
+using System.Windows;
+
+namespace DallaNo.ViewControllers
+{
+}

@@ -1,0 +1,30 @@
+using Caliburn.Micro;
+using DallaNo.Interop;
+
+namespace DallaNo.ViewModels {
+    /// <summary>
+    /// The log subscription lives only while the screen is active, so messages logged while
+    /// inactive are not appended.
+    /// </summary>
+    public class LogViewModel : Screen {
+        public LogViewModel(string displayName = "Diagnostic Log") {
+            DisplayName = displayName;
+        }
+
+        public LogVM log { get; private set; } = new LogVM();
+
+        protected override void OnActivate() {
+            base.OnActivate();
+            Logger.instance.evtMessage += log.append;
+        }
+
+        protected override void OnDeactivate(bool close) {
+            base.OnDeactivate(close);
+            Logger.instance.evtMessage -= log.append;
+        }
+
+        public void clear() {
+            log.entries.Clear();
+        }
+    }
+}

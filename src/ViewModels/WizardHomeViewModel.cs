@@ -1,0 +1,12 @@
+namespace DallaNo.ViewModels
+{
+    /// <summary>
+    /// Page shown before each homing attempt.
+    /// </summary>
+    public class WizardHomeViewModel : SimpleWizardPage
+    {
+        public WizardHomeViewModel()
+        {
+        }
+    }
+}

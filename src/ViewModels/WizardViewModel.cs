@@ -1,0 +1,163 @@
+using Caliburn.Micro;
+using DallaNo.Interop;
+using DallaNo.Print;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace DallaNo.ViewModels
+{
+    class WizardViewModel : Conductor<iWizardPage>, iPrintClient
+    {
+        Task<bool> impl_task;
+
+        /// <summary>
+        /// Slicing starts before the print context is created, so the two overlap; progress is
+        /// routed to whichever page can show it.
+        /// </summary>
+        public static async Task<WizardViewModel> start(Window ownerWindow)
+        {
+            LogEntrtyVM.ensureInitialized();
+
+            LongTask taskSlicing = new LongTask();
+            var vm = new WizardViewModel(taskSlicing);
+            var rv = IoC.Get<RenderView>();
+            rv.StartSlicing(IoC.Get<iModelConfig>().getResolution(false), Settings.instance.antiAliasing, taskSlicing);
+
+            taskSlicing.evtProgress += vm.setProgress;
+
+            var context = await PrintContext.create(vm);
+
+            vm.m_context = context;
+
+            // The page sequence starts only after m_context is set, because wizzardPages reads it.
+            vm.impl_task = vm.impl();
+            return vm;
+        }
+
+        readonly IPC m_ipc = new IPC();
+
+        /// <summary>
+        /// Parameterless constructor for the designer only; at run time start() uses the private
+        /// constructor.
+        /// </summary>
+        public WizardViewModel()
+        {
+            if (Execute.InDesignMode)
+            {
+                ActivateItem(new WizardBeginViewModel());
+                return;
+            }
+        }
+
+        private readonly LongTask taskSlicing = null;
+        PrintContext m_context;
+
+        /// <summary>
+        /// Closing the wizard cancels any slicing still running and disposes the context, which may
+        /// be null if start did not finish.
+        /// </summary>
+        protected override void OnDeactivate(bool close)
+        {
+            if (taskSlicing != null)
+            {
+                taskSlicing.cancel();
+            }
+
+            base.OnDeactivate(close);
+            m_context?.Dispose();
+        }
+
+        private WizardViewModel(LongTask longTask)
+        {
+            this.taskSlicing = longTask;
+        }
+        public Task Task
+        {
+            get { return this.impl_task; }
+        }
+
+        /// <summary>
+        /// Progress reports are dropped while the active page cannot show progress.
+        /// </summary>
+        private void setProgress(double f)
+        {
+            iWizzardPageWithProgress p = ActiveItem as iWizzardPageWithProgress;
+
+            if (p == null)
+            {
+                return;
+            }
+            Execute.BeginOnUIThread(() =>
+            {
+                p.setProgress((double)f);
+            });                         
+        }
+        #region implement iPrintContext
+        void iPrintClient.logMessage(eLogLevel level, string message)
+        {
+            Logger.instance.logMessage(level, eSourceComponent.Printer, eSourceFilter.Default, message);
+        }
+        void iPrintClient.progress(double complete)
+        {
+            setProgress(complete);
+        }
+        Task<System.Windows.MessageBoxResult> iPrintClient.confirm(string question, System.Windows.MessageBoxButton buttons)
+        {
+            return MiscUtils.OnGuiThread(() =>
+            {
+                return MiscUtils.showConfirmation(this, question, buttons, MessageBoxImage.Question);
+            });
+        }
+        iIpcForServer iPrintClient.ipc
+        {
+            get { return m_ipc; }
+        }
+        #endregion
+
+        /// <summary>
+        /// The home pages repeat until homing completes, so a failed homing run is offered again.
+        /// </summary>
+        IEnumerable<iWizardPage> wizzardPages()
+        {
+            while (!m_context.controller.homingCycleComplete)
+            {
+                yield return new WizardHomeViewModel();
+                yield return new WizardRunHomeViewModel(this.m_context);
+            }
+
+            yield return new WizardBeginViewModel();
+            yield return new WizardProjectorViewModel(this.m_context);
+            // The slicing page is skipped when slicing has already finished; after it, Result no
+            // longer blocks.
+            if (!taskSlicing.Task.IsCompleted)
+            {
+                yield return new WizardSlicingViewModel(taskSlicing.Task);
+            }
+            var layers = taskSlicing.Task.Result as iLayers;
+            var dims = new Layers(layers);
+            yield return new WizardPreviewViewModel(dims);
+            yield return new WizardPrintingViewModel(this.m_ipc, this.m_context, dims);
+        }
+
+        /// <summary>
+        /// Stops at the first page whose task returns false and reports false; returns true only if
+        /// every page completed.
+        /// </summary>
+        private async Task<bool> impl()
+        {
+            foreach (iWizardPage page in wizzardPages())
+            {
+                ActivateItem(page);
+                if (false == await page.PageTask)
+                {
+                    DeactivateItem(ActiveItem, true);
+                    return false;
+                }
+            }
+            DeactivateItem(ActiveItem, true);
+            return true;
+        }
+    }
+}

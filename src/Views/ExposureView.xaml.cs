@@ -1,0 +1,42 @@
+using DallaNo.ViewModels;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace DallaNo.Views;
+
+/// <summary>
+/// Interaction logic for ExposureView.xaml
+/// </summary>
+public partial class ExposureView : WindowBase
+{
+    public ExposureView ()
+        : base(false)
+    {
+        InitializeComponent();
+
+        this.setupChromeCommands();
+    }
+
+    private void dataGrid_PreviewKeyDown (object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Delete)
+            return;
+        
+        if (sender is not DataGrid dg)
+            return;
+
+        if (dg.DataContext is not ExposureViewModel vm)
+            return;
+
+        // Delete never removes the last remaining row, so the table always keeps at least one row.
+        if (vm.rows.Count <= 1)
+            return;
+
+        // Only the row holding the current cell is removed, not every selected row.
+        if (dg.CurrentItem is not ExposureViewModel.RowVM row)
+            return;
+
+        vm.rows.Remove(row);
+    }
+}
