@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DallaNo
+{
+	public partial class App: Application
+	{
+	}
+}
