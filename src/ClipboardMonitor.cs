@@ -329,7 +329,7 @@ namespace DallaNo
 				});
 			}
 
-			protected override void WndProc( ref Message m )
+			protected override void WndProc( ref System.Windows.Forms.Message m )
 			{
 				const int WM_DRAWCLIPBOARD		= 0x0308;
 				const int WM_CHANGECBCHAIN		= 0x030D;

@@ -31,7 +31,7 @@ namespace DallaNo
 					var deviceNameLen = (hdr.dbcc_size - Marshal.SizeOf<DEV_BROADCAST_HDR>()) / 2;
 					if (deviceNameLen <= 0)
 					{
-						Logger.logWarning("Received {0} device event for DBT_DEVTYP_PORT, but the port name is empty");
+						Logger.logWarning("Received {0} device event for DBT_DEVTYP_PORT, but the port name is empty", evt);
 						break;
 					}
 

@@ -19,13 +19,13 @@ namespace DallaNo
 		{
 			var msg = new ModelSelected(m);
 			IoC.Get<IEventAggregator>()
-				.BeginPublishOnUIThread(msg);
+				.PublishOnUIThreadAsync(msg);
 		}
 		public static void clear()
 		{
 			var msg = new ModelSelected(null);
 			IoC.Get<IEventAggregator>()
-				.PublishOnUIThread(msg);
+				.PublishOnCurrentThreadAsync(msg);
 		}
 
 		public override string ToString()
@@ -147,7 +147,7 @@ namespace DallaNo
 		public static void publish()
 		{
 			IoC.Get<IEventAggregator>()
-				.PublishOnUIThread(instance);
+				.PublishOnCurrentThreadAsync(instance);
 		}
 
 		public MainPanelLostFocus()
@@ -175,7 +175,7 @@ namespace DallaNo
 			if( !s_hsCursorKeys.Contains(e.Key) )
 				return false;
 			var msg = new RenderViewCursorKey(e);
-			IoC.Get<IEventAggregator>().PublishOnUIThread(msg);
+			IoC.Get<IEventAggregator>().PublishOnCurrentThreadAsync(msg);
 			// Marked handled only for arrow keys, so other keys keep normal routing.
 			e.Handled = true;
 			return true;
@@ -197,7 +197,71 @@ namespace DallaNo
 		{
 			var msg = new ProfileChangedMessage(path, profile);
 			IoC.Get<IEventAggregator>()
-				.BeginPublishOnUIThread(msg);
+				.PublishOnUIThreadAsync(msg);
+		}
+	}
+
+	/// <summary>
+	/// The supports changed: the slice preview recomputes its range.
+	/// </summary>
+	class RefreshSlicePreview
+	{
+		static readonly RefreshSlicePreview instance = new RefreshSlicePreview();
+		public static void publish()
+		{
+			IoC.Get<IEventAggregator>().PublishOnCurrentThreadAsync(instance);
+		}
+		public static void publishOnUIThread()
+		{
+			IoC.Get<IEventAggregator>().PublishOnUIThreadAsync(instance);
+		}
+	}
+
+	/// <summary>
+	/// A model was moved, rotated or scaled, and by what.
+	/// </summary>
+	class ModelManipulated
+	{
+		public readonly Model model;
+		public readonly eManipulationKind kind;
+		public readonly eManipulationMode mode;
+
+		private ModelManipulated(Model model, eManipulationKind kind, eManipulationMode mode)
+		{
+			this.model = model;
+			this.kind = kind;
+			this.mode = mode;
+		}
+
+		/// <summary>
+		/// A message to publish more than once, as on every move of a drag.
+		/// </summary>
+		public static ModelManipulated prepare(Model model, eManipulationKind kind, eManipulationMode mode)
+		{
+			return new ModelManipulated(model, kind, mode);
+		}
+
+		public static void publishOnGuiThread(Model model, eManipulationKind kind, eManipulationMode mode)
+		{
+			IoC.Get<IEventAggregator>().PublishOnUIThreadAsync(prepare(model, kind, mode));
+		}
+	}
+
+	/// <summary>
+	/// The supports tool was entered (true) or left.
+	/// </summary>
+	class SupportModeChanged
+	{
+		public readonly bool supportMode;
+
+		private SupportModeChanged(bool supportMode)
+		{
+			this.supportMode = supportMode;
+		}
+
+		public static void publish(bool supportMode)
+		{
+			IoC.Get<IEventAggregator>().PublishOnUIThreadAsync(new SupportModeChanged(supportMode));
 		}
 	}
 }

@@ -64,14 +64,13 @@ namespace DallaNo {
 
                 if(prms.Length >= 2 && !MiscUtils.notEqual(prms[0], "Click")) {
                     string method = prms.Last();
-                    Caliburn.Micro.Action.Invoke(
-                        mi.DataContext, method, mi, null, null, null);
+                    Message.Invoke(mi.DataContext, method);
                 }
             }
 
             string miName = mi.Name;
             if(!String.IsNullOrEmpty(miName)) {
-                Caliburn.Micro.Action.Invoke(mi.DataContext, miName, mi, null, null, null);
+                Message.Invoke(mi.DataContext, miName);
             }
         }
     }

@@ -24,7 +24,7 @@ namespace DallaNo
 					src.SetException(ex);
 				}
 			};
-			Execute.OnUIThreadAsync(a);
+			Execute.OnUIThreadAsync(() => { a(); return Task.CompletedTask; });
 			return src.Task;
 		}
 

@@ -20,8 +20,8 @@ namespace DallaNo
 			where tVM : tConductor
 			where tConductor : class
 		{
-			conductor.ActivateItem(vm);
-			return new OperationImpl<tVM>(vm, () => conductor.DeactivateItem(vm, true));
+			conductor.ActivateItemAsync(vm);
+			return new OperationImpl<tVM>(vm, () => conductor.DeactivateItemAsync(vm, true));
 		}
 	}
 }

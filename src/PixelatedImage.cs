@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-namespace DallaNo;
+namespace DallaNo.Views;
 
 public class PixelatedImage : Image
 {

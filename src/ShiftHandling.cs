@@ -29,7 +29,7 @@ namespace DallaNo
 		/// </summary>
 		private static bool s_down = isDown();
 
-		static bool isDown() { return Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift); }
+		internal static bool isDown() { return Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift); }
 		private static bool isShift( this Key k ) { return (k == Key.LeftShift) || (k == Key.RightShift); }
 
 		private static void actKey( object sender, KeyEventArgs e )
@@ -44,7 +44,7 @@ namespace DallaNo
 				return;
 
 			s_down = now;
-			IoC.Get<IEventAggregator>().BeginPublishOnUIThread(new ShiftChangedMessage(now));
+			IoC.Get<IEventAggregator>().PublishOnUIThreadAsync(new ShiftChangedMessage(now));
 		}
 	}
 }

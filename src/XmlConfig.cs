@@ -478,13 +478,13 @@ namespace DallaNo
 			private set;
 		}
 
-		static Stream readStream()
+		internal static Stream readStream()
 		{
 			// Resolved next to the executable, not the working directory, so launching from
 			// elsewhere still finds Data\config.xml.
 			string path = Path.Combine
 			(
-				Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName),
+				MiscUtils.getExeDir(),
 				"Data",
 				"config.xml"
 			);
@@ -574,5 +574,13 @@ namespace DallaNo
 			// Empty input, or a single unparsable part, yields the range 0..0.
 			return res;
 		}
+	}
+
+	/// <summary>
+	/// The configuration handed to the native application: the same config.xml.
+	/// </summary>
+	static class XmlViewConfig
+	{
+		public static Stream readStream() { return XmlConfig.readStream(); }
 	}
 }

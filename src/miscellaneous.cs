@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using DallaNo.Interop;
 using System;
@@ -140,7 +142,7 @@ namespace DallaNo {
             }
         }
 
-        void IHandle<eLicenseStatus>.Handle(eLicenseStatus message) {
+        async Task IHandle<eLicenseStatus>.HandleAsync(eLicenseStatus message, CancellationToken ct) {
             NotifyOfPropertyChange(() => this.visUpgradeLicense);
         }
     }

@@ -16,4 +16,16 @@ namespace DallaNo.Interop
 		Success = 0,
 		Failed,
 	}
+
+	enum eLoadSupportsResult : byte
+	{
+		Success = 0,
+		Failed,
+	}
+
+	enum eSaveSupportsResult : byte
+	{
+		Success = 0,
+		Failed,
+	}
 }

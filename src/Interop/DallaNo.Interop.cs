@@ -143,6 +143,12 @@ namespace DallaNo.Interop
         byte GetStencilValue();
 
         void GetInfo(out sModelInfo info);
+
+        void Preview();
+
+        void GenerateSupports();
+
+        void RemoveSupports();
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 using System.Xml;
 using System.Xml.Serialization;
 
-namespace DallaNo.Interop
+namespace DallaNo.Print
 {
     public class ProjectorExtraParam
     {

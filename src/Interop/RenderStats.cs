@@ -96,7 +96,7 @@ namespace DallaNo.Interop
 
 			// publish measure
 			var stats = new RenderStatValue(buff, nUsed);
-			IoC.Get<IEventAggregator>().BeginPublishOnUIThread(stats);
+			IoC.Get<IEventAggregator>().PublishOnUIThreadAsync(stats);
 		}
 	}
 }

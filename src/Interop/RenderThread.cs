@@ -134,8 +134,8 @@ namespace DallaNo.Interop
 		private void threadProcImpl()
 		{
 			// Created once and reused for every frame.
-			Action presentExistingBuffer = () => this.present(false);
-			Action presentNewBuffer = () => this.present(true);
+			Func<Task> presentExistingBuffer = () => { this.present(false); return Task.CompletedTask; };
+			Func<Task> presentNewBuffer = () => { this.present(true); return Task.CompletedTask; };
 			Task presentTask = null;
 			bool doRender = false;
 

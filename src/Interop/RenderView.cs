@@ -15,8 +15,6 @@ namespace DallaNo.Interop
 	using System.Xml.Schema;
 	using Microsoft.Xna.Framework;
 	using Caliburn.Micro;
-	using Microsoft.Xna.Framework.Input;
-	using DallaNo.Japi;
 	using DallaNo.Print;
 	using DallaNo.ViewModels;
 	using DallaNo.ViewControllers;
@@ -947,7 +945,7 @@ namespace DallaNo.Interop
 					};
 				}
 
-				await Execute.OnUIThreadAsync(execute);
+				await Execute.OnUIThreadAsync(() => { execute(); return Task.CompletedTask; });
 				// The support points come last in the stream, after all meshes. If loading them
 				// fails, the models are kept and a warning is reported in their place.
 				if(ss.hasSupports) {
@@ -960,7 +958,7 @@ namespace DallaNo.Interop
 				}
 			}
 
-			await Execute.OnUIThreadAsync(()=>{
+			await Execute.OnUIThreadAsync(async ()=>{
 				// After a failed support load, the partly built supports and any saved restore
 				// points are dropped so they do not describe a different scene.
 				if(supportsWarningMessage != null) {

@@ -1,6 +1,5 @@
 using Caliburn.Micro;
 using Microsoft.Xna.Framework;
-using DallaNo.Extensions.TempFileManagement;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -95,8 +94,8 @@ namespace DallaNo.Interop
 		}
 
 		private iRunnerBegin i;
-		public eLoadResult lastLoadModelResult;
-		public eSaveResult lastSaveModelResult;
+		public eLoadModelStatus lastLoadModelResult;
+		public eSaveModelStatus lastSaveModelResult;
 		public eLoadSupportsResult lastLoadSupportsResult;
 		public eSaveSupportsResult lastSaveSupportsResult;
 		public readonly RenderHub hub;
@@ -114,10 +113,10 @@ namespace DallaNo.Interop
 			this.m_messageReceiver = new MessageReceiver();
 			this.m_messageSender = new MessageSender();
 
-			Logger.info("Runner Instanciating...");
+			Logger.Info("Runner Instanciating...");
 			// The factory passes null through and wraps only a non-null container.
 			this.i = Runner.create((ISC iSC) => (iSC != null) ? new ServiceContainer(iSC) : (iServiceContainer)null);
-			Logger.info("Runner Instanciated.");
+			Logger.Info("Runner Instanciated.");
 			this.i.setCfg(hub.cfg.asInterface());
 			this.i.interactiveSetup();
 
@@ -259,7 +258,7 @@ namespace DallaNo.Interop
 			var prev = NativeExceptionRepack.CurrentNativeExceptionHandler;
 			SetExceptionExpectationCallback(ExceptionExpectedHandler);
 
-			Logger.Verbose("Installed exception filter (expectation callback), previous = {0}", prev);
+			Logger.Debug("Installed exception filter (expectation callback), previous = {0}", prev);
 
 			return prev;
 		}

@@ -1,10 +1,6 @@
 using Caliburn.Micro;
-using ContourUtils;
 using Microsoft.Xna.Framework;
-using Microsoft.WindowsAPICodePack.Integration;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.WindowsAPICodePack.Taskbar;
-using Microsoft.WindowsAPICodePack.Taskbar.Internal;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
@@ -100,6 +96,13 @@ namespace DallaNo.Interop
 	/// <summary>
 	/// Marker interfaces; the only member they require is Clone.
 	/// </summary>
+	interface iEventCallback { }
+
+	class JoinList
+	{
+		public readonly System.Collections.Generic.List<object> UserTasks = new System.Collections.Generic.List<object>();
+	}
+
 	interface minimumIncludeDataFromServer : ICloneable {}
 	interface minimumIncludeDataToServer : ICloneable {}
 	interface minimumIncludeDataBoth : ICloneable {}

@@ -65,7 +65,7 @@ namespace DallaNo.Print
             {
                 m_awake = new DisableSleep();
                 m_client = client;
-                m_port = new BeldelinPort(client, DeviceSelector.getPort(client));
+                m_port = new SolusPort(client, DeviceSelector.getPort(client));
                 m_controller = DeviceSelector.motorsController;
             }
             catch (Exception ex)

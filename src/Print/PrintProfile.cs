@@ -35,13 +35,13 @@ namespace DallaNo.Print
         ExposureItem m_cachedExposure;
 
         /// <summary>
-        /// When an extra-weak speed is absent from the profile, the matching weak speed is used
-        /// instead, so profiles without the extra-weak keys still load and print.
+        /// When a bottom-layer speed is absent from the profile, the matching regular speed is used
+        /// instead, so profiles without the bottom keys still load and print.
         /// </summary>
         static readonly Dictionary<eSpeedKey, eSpeedKey> speedFallback = new Dictionary<eSpeedKey, eSpeedKey>(2)
         {
-            { eSpeedKey.ShellExtraWeak, eSpeedKey.ShellWeak },
-            { eSpeedKey.YellowExtraWeak, eSpeedKey.YellowWeak }
+            { eSpeedKey.printUpZBottom, eSpeedKey.printUpZ },
+            { eSpeedKey.printDownXBottom, eSpeedKey.printDownX }
         };
 
         public Profile()

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 using Caliburn.Micro;
@@ -90,7 +91,8 @@ namespace DallaNo.Print
                 if (ts > TimeSpan.Zero)
                 {
                     double q = ts.TotalSeconds;
-                    sLayersRange[] lrs = supports.getSupportTipsLayers();
+                    supports.getSupportTipsLayers(out int nRanges, out IntPtr pRanges);
+                    sLayersRange[] lrs = Enumerable.Range(0, nRanges).Select(i => Marshal.PtrToStructure<sLayersRange>(pRanges + i * Marshal.SizeOf<sLayersRange>())).ToArray();
                     // Extra time is added only on layers with support tips.
                     foreach (sLayersRange lr in lrs)
                         sf.addSquare(lr, q);

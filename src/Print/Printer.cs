@@ -122,7 +122,7 @@ namespace DallaNo.Print
             int iLayer = 0;
             // Bottom layers use the bottom exposure and have no extra support exposure. All of
             // them are emitted even when the debug layer limit is lower.
-            for (; iLayer < context.profile.bottomLayers; ++iLayer)
+            for (; iLayer < context.profile.bottomLayers && iLayer < layersCount; ++iLayer)
             {
                 context.client.progress((double)iLayer * progressMultiply);
 

@@ -37,7 +37,7 @@ namespace DallaNo.ViewControllers
             // Fails if the host is not yet in a visual tree when constructed.
             transformToDevice = ps.CompositionTarget.TransformToDevice;
             if (Logger.mouse)
-                Logger.Info(eSourceFilter.Native, "transformToDevice : {0}", transformToDevice.ToString());
+                Logger.Info(eSourceFilter.MouseInput, "transformToDevice : {0}", transformToDevice.ToString());
             this.renderView = renderView;
             viewTransform = new ViewTransform(renderView);
             AppBootstrapper.current.registerInstance(viewTransform);
@@ -55,7 +55,7 @@ namespace DallaNo.ViewControllers
 
         private void elt_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            Logger.Info(eSourceFilter.Native, "MouseUp @ {0}: {1}", e.GetPosition(host), e.ChangedButton.ToString());
+            Logger.Info(eSourceFilter.MouseInput, "MouseUp @ {0}: {1}", e.GetPosition(host), e.ChangedButton.ToString());
             m_dragMode = eDragMode.None;
             Mouse.Capture(null);
             
@@ -91,7 +91,7 @@ namespace DallaNo.ViewControllers
 
         private void elt_MouseLeave (object sender, MouseEventArgs e)
         {
-            Logger.Info(eSourceFilter.Native, "MouseLeave");
+            Logger.Info(eSourceFilter.MouseInput, "MouseLeave");
             m_dragMode = eDragMode.None;
             m_prevPosition = null;
             IoC.Get<iRenderThread>().mousePickStop();
@@ -106,7 +106,7 @@ namespace DallaNo.ViewControllers
 
         private void elt_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Logger.Info(eSourceFilter.Native, "MouseDown @ {0}: {1}", e.GetPosition(host), e.ChangedButton.ToString());
+            Logger.Info(eSourceFilter.MouseInput, "MouseDown @ {0}: {1}", e.GetPosition(host), e.ChangedButton.ToString());
             host.Focus();
             // Mouse capture keeps move and up events coming when the pointer leaves the host
             // during a drag.
@@ -167,7 +167,7 @@ namespace DallaNo.ViewControllers
         private void elt_MouseMove(object sender, MouseEventArgs e)
         {
             var p = e.GetPosition(host);
-            Logger.Info(eSourceFilter.Native, "MouseMove @ {0}", p);
+            Logger.Info(eSourceFilter.MouseInput, "MouseMove @ {0}", p);
             var dev = transformToDevice.Transform(p);
 
             // While placing manual supports, the preview tracks the mouse only when nothing is
@@ -248,13 +248,13 @@ namespace DallaNo.ViewControllers
             if (model is null || rightClickedModel != renderView.GetModel(model))
                 rightClickedModel = null;
 
-            Logger.Info(eSourceFilter.Native, "Mouse pick result @ {0},{1}: {2}", pt.x, pt.y, res.ToString());
+            Logger.Info(eSourceFilter.MouseInput, "Mouse pick result @ {0},{1}: {2}", pt.x, pt.y, res.ToString());
             if (SupportPanelVM.doingManualSupports)
                 return;
 
             // Hover stays on the manipulated model while manipulation is active, even if the pick
             // finds another.
-            if (modelUnderMouse == model || manipulation.active)
+            if (modelUnderMouse == renderView.GetModel(model) || manipulation.active)
                 return;
 
             if (modelUnderMouse != null)

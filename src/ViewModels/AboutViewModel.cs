@@ -24,7 +24,7 @@ namespace DallaNo.ViewModels
 
         public void actOk()
         {
-            TryClose();
+            TryCloseAsync();
         }
     }
 }

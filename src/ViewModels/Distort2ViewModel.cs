@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using DallaNo.Interop;
 using static DallaNo.ViewControllers.SupportsRestoreController;
@@ -12,7 +14,7 @@ using System.Xml.Serialization;
 using Caliburn.Micro;
 using static DallaNo.MiscUtils;
 using Point = System.Windows.Point;
-using Logger = DallaNo.Interop.Logger;
+using Logger = DallaNo.Logger;
 
 namespace DallaNo.ViewModels
 {
@@ -62,26 +64,26 @@ namespace DallaNo.ViewModels
 		private readonly Node[] m_nodes;
 		private int m_selectedNodeIndex = -1;
 
-		protected override void OnActivate()
+		protected override async Task OnActivateAsync(CancellationToken ct)
 		{
-			base.OnActivate();
+			await base.OnActivateAsync(ct);
 			var pr = Projector.instance;
 			if (pr == null)
 				return;
 			// A red grid is projected while the editor is open, and black again when it closes.
-			IgnoreExceptions(pr.showRedGrid());
+			MiscUtils.IgnoreExceptions(pr.showRedGrid());
 		}
 
-		protected override void OnDeactivate(bool close)
+		protected override async Task OnDeactivateAsync(bool close, CancellationToken ct)
 		{
-			base.OnDeactivate(close);
+			await base.OnDeactivateAsync(close, ct);
 			var pr = Projector.instance;
 			if (pr == null)
 				return;
-			IgnoreExceptions(pr.showBlack());
+			MiscUtils.IgnoreExceptions(pr.showBlack());
 		}
 
-		public override void TryClose(bool? dialogResult = null)
+		public override async Task TryCloseAsync(bool? dialogResult = null)
 		{
 			// Only OK saves; cancel leaves the stored settings as they were.
 			if (dialogResult == true)
@@ -89,12 +91,12 @@ namespace DallaNo.ViewModels
 				saveValues(distParams);
 				IoC.Get<MainWindowViewModel>().updateWarning();
 			}
-			base.TryClose(dialogResult);
+			await base.TryCloseAsync(dialogResult);
 		}
 
-		public void btnOK() => TryClose(true);
+		public void btnOK() => TryCloseAsync(true);
 
-		public void btnCancel() => TryClose(false);
+		public void btnCancel() => TryCloseAsync(false);
 
 		private readonly float pxKeyboardStep;
 		private const float shiftSpeedMultiplier = 0.125f;
@@ -117,7 +119,7 @@ namespace DallaNo.ViewModels
 
 			// Nodes may sit up to 1/16 outside the image on each side; 1920 wide allows -120 to
 			// 2040.
-			var pmax = new Vector2(ProjectorResolution.size);
+			var pmax = new Vector2((float)sz.Width, (float)sz.Height);
 			const float outside = 1.0f / 16;
 			pointMin = pmax * -outside;
 			pointMax = pmax * (1.0f + outside);

@@ -1,4 +1,5 @@
 using Caliburn.Micro;
+using DallaNo.Interop;
 using DallaNo.Print;
 using DallaNo.Print.Project;
 using DallaNo.ViewControllers;
@@ -21,7 +22,7 @@ namespace DallaNo.ViewModels
 			else
 			{
 				idProjector = Settings.instance.projectorId;
-				if (isEmpty(idProjector))
+				if (MiscUtils.isEmpty(idProjector))
 					idProjector = ProjectorModels.defaultProjectorId;
 				xyRes = Settings.instance.printProfile.xyRes;
 				string projectorName = ProjectorModels.name(idProjector);

@@ -1,9 +1,10 @@
+using System.Threading;
 using Caliburn.Micro;
 using DallaNo.Print;
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using Logger = DallaNo.Interop.Logger;
+using Logger = DallaNo.Logger;
 using DallaNo.Interop;
 using DallaNo.ViewControllers;
 using DallaNo.Print.Commands;
@@ -38,7 +39,7 @@ namespace DallaNo.ViewModels
 		{
 			// The dialog closes first; the projector is then switched to black so no image stays
 			// lit.
-			TryClose();
+			TryCloseAsync();
 			if (Projector.instance != null)
 				await Projector.instance.showBlack();
 		}
@@ -65,12 +66,12 @@ namespace DallaNo.ViewModels
 		}
 		public eVisualState visualState { get; private set; }
 
-		protected override void OnDeactivate(bool close)
+		protected override async Task OnDeactivateAsync(bool close, CancellationToken ct)
 		{
 			// Releases the controller connection when the screen goes away.
 			m_context?.Dispose();
 			m_context = null;
-			base.OnDeactivate(close);
+			await base.OnDeactivateAsync(close, ct);
 		}
 
 		private async void connectController(bool conn)
@@ -103,7 +104,7 @@ namespace DallaNo.ViewModels
 			}
 		}
 
-		public void actHome() => IgnoreExceptions(
+		public void actHome() => MiscUtils.IgnoreExceptions(
 			doSomething(() => m_context.controlHome(m_context.client)));
 
 		private static string errorTitle(Exception ex)
@@ -164,14 +165,14 @@ namespace DallaNo.ViewModels
 		{
 			if (!ensureProjector())
 				return;
-			IgnoreExceptions(Projector.instance.showBlack());
+			MiscUtils.IgnoreExceptions(Projector.instance.showBlack());
 		}
 
 		public void actProjectWhite()
 		{
 			if (!ensureProjector())
 				return;
-			IgnoreExceptions(Projector.instance.showWhite());
+			MiscUtils.IgnoreExceptions(Projector.instance.showWhite());
 		}
 
 		public void actProjectGrid()
@@ -202,7 +203,7 @@ namespace DallaNo.ViewModels
 			return m_context?.hasSetup ?? false;
 		}
 
-		public Visibility visProjectorSetup => visible(hasSetup());
+		public Visibility visProjectorSetup => MiscUtils.visible(hasSetup());
 
 		public async void actProjectorSetup()
 		{
@@ -223,7 +224,7 @@ namespace DallaNo.ViewModels
 			try
 			{
 				double h = await m_context.queryLampHours();
-				var msg = formatWith("Lamp age: {0} hours", h);
+				var msg = MiscUtils.formatWith("Lamp age: {0} hours", h);
 				showMessageBox(this, msg, "printer setup", MessageBoxButton.OK, MessageBoxImage.Information);
 			}
 			catch (Exception ex)

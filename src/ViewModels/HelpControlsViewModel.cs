@@ -23,7 +23,7 @@ namespace DallaNo.ViewModels
 
         public void actOk()
         {
-            TryClose();
+            TryCloseAsync();
         }
     }
 }

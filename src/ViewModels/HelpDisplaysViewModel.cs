@@ -118,12 +118,12 @@ namespace DallaNo.ViewModels
             Settings.instance.displays = c;
             Settings.instance.save();
             showUpdatedInfoMessage();
-            TryClose();
+            TryCloseAsync();
         }
 
         public void actCancel()
         {
-            TryClose();
+            TryCloseAsync();
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace DallaNo.ViewModels
                 showUpdatedInfoMessage();
             }
 
-            TryClose();
+            TryCloseAsync();
         }
     }
 }

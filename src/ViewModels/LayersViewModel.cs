@@ -1,10 +1,10 @@
+using System.Threading;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Interop;
 using DallaNo.Interop;
 using Caliburn.Micro;
 using DallaNo.Views;
-using DallaNo.Properties;
 using DallaNo.Print;
 using DallaNo.Print.Project;
 using System.Windows;
@@ -86,7 +86,7 @@ namespace DallaNo.ViewModels
       }
 
       // Projects the layer the slider is on now, not the one present when the toggle was checked.
-      await proj.showSingleSlice(layers, sliceVm.intValue, m_bPreviewTips);
+      await proj.showSingleSlice(layers, (int)Math.Round(sliceVm.sliderValue), m_bPreviewTips);
     }
     private bool projectIfNeeded(int n)
     {
@@ -96,7 +96,7 @@ namespace DallaNo.ViewModels
       iProjector proj = Projector.instance;
       if (proj == null) return false;
 
-      proj.showSingleSlice(layers, sliceVm.intValue, m_bPreviewTips);
+      proj.showSingleSlice(layers, n, m_bPreviewTips);
       return true;
     }
     public bool projectEnable { get; private set; } = true;
@@ -140,7 +140,7 @@ namespace DallaNo.ViewModels
       // Autosave happens only in developer mode, yet the autosaved message is published either
       // way.
       if (CommandLine.developer) layers.autosave();
-      IoC.Get<IEventAggregator>().BeginPublishOnUIThread( new AutosavedMessage() );
+      IoC.Get<IEventAggregator>().PublishOnUIThreadAsync( new AutosavedMessage() );
       Execute.BeginOnUIThread(() =>
       {
         // Save becomes visible only after compression finishes.
@@ -175,11 +175,11 @@ namespace DallaNo.ViewModels
       layersView.SetFrontBufferAvailable(m_image.IsFrontBufferAvailable);
     }
 
-    protected override void OnDeactivate(bool close)
+    protected override async Task OnDeactivateAsync(bool close, CancellationToken ct)
     {
       // Leaving the screen blanks the projector so no layer stays exposed.
       Projector.instance?.showBlack();
-      base.OnDeactivate(close);
+      await base.OnDeactivateAsync(close, ct);
     }
 
     public SliderVM sliceVm { get; private set; }
@@ -192,7 +192,7 @@ namespace DallaNo.ViewModels
 
     public void actClose()
     {
-      TryClose();
+      TryCloseAsync();
     }
     public void actSave()
     {
@@ -205,7 +205,7 @@ namespace DallaNo.ViewModels
     }
     public void actPrint()
     {
-      IoC.Get<IEventAggregator>().PublishOnCurrentThread(new PrintMessage(layers, this));
+      IoC.Get<IEventAggregator>().PublishOnCurrentThreadAsync(new PrintMessage(layers, this));
     }
     #endregion
   }

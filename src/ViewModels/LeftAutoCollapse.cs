@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using DallaNo.Interop;
 using DallaNo.ViewControllers;
@@ -157,10 +159,10 @@ namespace DallaNo.ViewModels
             }
 
             eManipulationMode emm = nowSelected ? vm.mode ?? eManipulationMode.None : eManipulationMode.None;
-            IoC.Get<IEventAggregator>().PublishOnCurrentThread(emm);
+            IoC.Get<IEventAggregator>().PublishOnCurrentThreadAsync(emm);
         }
 
-        void IHandle<ModelSelected>.Handle(ModelSelected model)
+        async Task IHandle<ModelSelected>.HandleAsync(ModelSelected model, CancellationToken ct)
         {
             Debug.WriteLine("ModelSelected: {0}", model);
 
@@ -185,7 +187,7 @@ namespace DallaNo.ViewModels
         /// <summary>
         /// Cursor keys move the model only while the move slider is selected.
         /// </summary>
-        void IHandle<RenderViewCursorKey>.Handle(RenderViewCursorKey message)
+        async Task IHandle<RenderViewCursorKey>.HandleAsync(RenderViewCursorKey message, CancellationToken ct)
         {
             if (!move.selected)
                 return;
@@ -193,7 +195,7 @@ namespace DallaNo.ViewModels
             controller.cursorMove(message.key);
         }
 
-        void IHandle<MainPanelLostFocus>.Handle(MainPanelLostFocus message)
+        async Task IHandle<MainPanelLostFocus>.HandleAsync(MainPanelLostFocus message, CancellationToken ct)
         {
             foreach (var vm in sliders)
             {

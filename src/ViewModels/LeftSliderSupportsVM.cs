@@ -2,7 +2,6 @@ using Caliburn.Micro;
 using Microsoft.Xna.Framework;
 using DallaNo.Interop;
 using DallaNo.LeftPanel.ViewModels.Supports;
-using DallaNo.Properties;
 using DallaNo.ViewControllers;
 using DallaNo.Views;
 using System.Windows;
@@ -11,7 +10,7 @@ namespace DallaNo.ViewModels
 {
     public class LeftSliderSupportsVM : LeftSliderVM
     {
-        public LeftSliderSupportsVM(iLeftToolbar owner) : base(owner) { }
+        public LeftSliderSupportsVM(iLeftToolbar owner) : base(owner, null) { }
 
         private bool subscribed;
 

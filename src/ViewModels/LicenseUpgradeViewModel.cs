@@ -31,7 +31,7 @@ namespace DallaNo.ViewModels
       }
 
       eVerifyResult res = Registration.verifyAndWrite(user, license);
-      if (res == eVerifyResult.Failure)
+      if (res == eVerifyResult.Invalid)
       {
         MiscUtils.showError(this, "Invalid license", "operation failed", MessageBoxImage.Warning);
         return;
@@ -39,14 +39,14 @@ namespace DallaNo.ViewModels
       // Any result other than Failure or Success is treated as a failure to store the license.
       if (res == eVerifyResult.Success)
       {
-        TryClose(true);
+        TryCloseAsync(true);
         return;
       }
       MiscUtils.showError(this, "Unable to save your new license.\nPlease contact the developer, sending them DallaNo.log from %LOCALAPPDATA%\\DallaNo folder.", "operation failed", MessageBoxImage.Warning);
     }
     public void Cancel()
     {
-      TryClose(false);
+      TryCloseAsync(false);
     }
   }
 }

@@ -24,7 +24,7 @@ namespace DallaNo.ViewModels
       }
 
       eVerifyResult res = Registration.verifyAndWrite(user, license);
-      if (res == eVerifyResult.Failure)
+      if (res == eVerifyResult.Invalid)
       {
         MiscUtils.showError(this, "Invalid license", "operation failed", MessageBoxImage.Warning);
         return;
@@ -33,7 +33,7 @@ namespace DallaNo.ViewModels
       // other result falls through to the storage error below.
       if (res == eVerifyResult.Success)
       {
-        TryClose(true);
+        TryCloseAsync(true);
         return;
       }
         MiscUtils.showError(this, "Unable to save your new license.\nPlease contact the developer, sending them DallaNo.log from %LOCALAPPDATA%\\DallaNo folder.", "operation failed", MessageBoxImage.Warning);

@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using DallaNo.Interop;
 
@@ -13,13 +15,13 @@ namespace DallaNo.ViewModels {
 
         public LogVM log { get; private set; } = new LogVM();
 
-        protected override void OnActivate() {
-            base.OnActivate();
+        protected override async Task OnActivateAsync(CancellationToken ct) {
+            await base.OnActivateAsync(ct);
             Logger.instance.evtMessage += log.append;
         }
 
-        protected override void OnDeactivate(bool close) {
-            base.OnDeactivate(close);
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken ct) {
+            await base.OnDeactivateAsync(close, ct);
             Logger.instance.evtMessage -= log.append;
         }
 

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Linq;
 using System.Windows;
@@ -10,7 +11,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.IO;
 
-using RenderViewClipboardData = System.Collections.Generic.IEnumerable<Union2<DallaNo.Interop.Model, string>>;
+using RenderViewClipboardData = System.Collections.Generic.IEnumerable<DallaNo.Union2<DallaNo.Interop.Model, string>>;
 
 namespace DallaNo.ViewModels
 {
@@ -54,7 +55,7 @@ namespace DallaNo.ViewModels
       }
     }
 
-    void IHandle<ModelSelected>.Handle(ModelSelected model)
+    async Task IHandle<ModelSelected>.HandleAsync(ModelSelected model, CancellationToken ct)
     {
       bool bCanCopy = model.model != null;
       // Returns early when nothing changed, so property-change events fire only on an actual
@@ -209,7 +210,7 @@ namespace DallaNo.ViewModels
 
       Union2<Model, string>[] models = (await modelsInClipboard()).ToArray();
       // An undo step is pushed only when the paste reports a change.
-      if (await owner.Paste(models, forced: true))
+      if (await owner.Paste(models, updateView: true))
       {
         UndoStack.push();
       }

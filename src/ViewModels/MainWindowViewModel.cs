@@ -1,9 +1,6 @@
+using System.Threading;
 using Caliburn.Micro;
-using ComboDialog.Host;
-using LibNativeInterop;
-using MathUtils;
 using Microsoft.Win32;
-using MiscProcessingUtils;
 using DallaNo.Interop;
 using DallaNo.ViewControllers;
 using System;
@@ -19,7 +16,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using XnaGeometry;
 
 namespace DallaNo.ViewModels
 {
@@ -127,10 +123,10 @@ namespace DallaNo.ViewModels
 			}
 		private IDisposable withPopup(object vm)
 			{
-			ActivateItem(vm);
+			ActivateItemAsync(vm);
 			// Disposing the returned object closes the popup, so callers wrap the popup's lifetime
 			// in a using block.
-			return new ActionOnDispose(() => DeactivateItem(vm, true));
+			return new ActionOnDispose(() => DeactivateItemAsync(vm, true));
 			}
 		private async Task<iOperation<ProgressViewModel>> withProgress(string progressTitle, bool isIndeterminate = false)
 			{
@@ -374,7 +370,7 @@ namespace DallaNo.ViewModels
 				// If a scene, refresh the view
 				if (result is Layers layers)
 					{
-					newVm = new LayersViewModel(layers, wasRestored: true);
+					newVm = new LayersViewModel(layers, loaded: true);
 					}
 				else
 					{
@@ -395,7 +391,7 @@ namespace DallaNo.ViewModels
 				}
 			// The layers view is activated after the progress popup and freeze are disposed, so it
 			// does not open underneath them.
-			if (newVm != null) ActivateItem(newVm);
+			if (newVm != null) ActivateItemAsync(newVm);
 			}
 		#endregion
 		#region Menu File / Autosaved scene
@@ -408,7 +404,7 @@ namespace DallaNo.ViewModels
 				return File.Exists(AppSettings.autosave());
 				}
 			}
-		void IHandle<AutosavedMessage>.Handle(AutosavedMessage message)
+		async Task IHandle<AutosavedMessage>.HandleAsync(AutosavedMessage message, CancellationToken ct)
 			{
 			NotifyOfPropertyChange(() => menuLoadAutosaveEnabled);
 			}
@@ -644,7 +640,7 @@ namespace DallaNo.ViewModels
 		//
 		public void menuFileExit()
 			{
-			this.TryClose();
+			this.TryCloseAsync();
 			}
 
 		//
@@ -703,11 +699,11 @@ namespace DallaNo.ViewModels
 			}
 		public void menuHelpAbout()
 			{
-			ActivateItem(new AboutViewModel());
+			ActivateItemAsync(new AboutViewModel());
 			}
 		public void menuHelpControls()
 			{
-			ActivateItem(new HelpControlsViewModel());
+			ActivateItemAsync(new HelpControlsViewModel());
 			}
 		public void menuViewLog()
 			{
@@ -751,9 +747,9 @@ namespace DallaNo.ViewModels
 					{
 					// The progress popup stays open until slicing completes, and the layers view
 					// is activated only after it is closed.
-					newVm = new LayersViewModel(new Layers(await vm.Task));
+					newVm = new LayersViewModel(new Layers((iLayers)await vm.Task), false);
 					}
-				ActivateItem(newVm);
+				ActivateItemAsync(newVm);
 				}
 			catch (Exception ex)
 				{
@@ -769,18 +765,18 @@ namespace DallaNo.ViewModels
 		public void menuEditPrefs()
 			{
 			var pvm = new SettingsViewModel();
-			this.ActivateItem(pvm);
+			this.ActivateItemAsync(pvm);
 			}
 		public void menuHardwareTest()
 			{
 			var htvm = new HardwareTestViewModel();
-			this.ActivateItem(htvm);
+			this.ActivateItemAsync(htvm);
 			}
-		async void IHandle<PrintMessage>.Handle(PrintMessage message)
+		async Task IHandle<PrintMessage>.HandleAsync(PrintMessage message, CancellationToken ct)
 			{
 			// Close the slice operation
 			if (message.vmToDeactivate != null)
-				DeactivateItem(message.vmToDeactivate, close: true);
+				DeactivateItemAsync(message.vmToDeactivate, close: true);
 
 			PrintViewModel vm = new PrintViewModel(message.layers);
 			using (withPopup(vm))
@@ -792,12 +788,12 @@ namespace DallaNo.ViewModels
 		public void menuEditProfile()
 			{
 			ProfileViewModel vm = new ProfileViewModel();
-			this.ActivateItem(vm);
+			this.ActivateItemAsync(vm);
 			}
 		public void menuEditProfile2()
 			{
 			Profile3ViewModel vm = new Profile3ViewModel();
-			this.ActivateItem(vm);
+			this.ActivateItemAsync(vm);
 			}
 
 		//
@@ -880,7 +876,7 @@ namespace DallaNo.ViewModels
 						vm = await WizardViewModel.start(GetView() as Window);
 
 					Logger.Info("Print wizard initialized OK");
-					ActivateItem(vm);
+					ActivateItemAsync(vm);
 					await vm.Task;
 					}
 				}
@@ -894,7 +890,7 @@ namespace DallaNo.ViewModels
 				}
 
 			// The wizard is closed on success and on failure once it was created.
-			if (vm != null) DeactivateItem(vm, close: true);
+			if (vm != null) DeactivateItemAsync(vm, close: true);
 			}
 		//
 		// Menu Edit/Open profiles folder
@@ -903,7 +899,7 @@ namespace DallaNo.ViewModels
 			{
 			string path = AppSettings.dirUserProfiles();
 			if (!Directory.Exists(path)) Directory.CreateDirectory(path);
-			Process.Start(path);
+			Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 			}
 		public bool shouldClose()
 			{
@@ -967,12 +963,12 @@ namespace DallaNo.ViewModels
 			try
 				{
 				var vm = new HelpDisplaysViewModel();
-				ActivateItem(vm);
+				ActivateItemAsync(vm);
 				}
 			catch (Exception ex)
 				{
 				MiscUtils.showError(this, ex);
-				ActivateItem(null);
+				ActivateItemAsync(null);
 				}
 			}
 		//
@@ -1015,7 +1011,7 @@ namespace DallaNo.ViewModels
 				// Old supports are flushed first so detection runs on the bare models.
 				view.flushSupports();
 
-				iUnsupportedSet set = await view.FindUnsupportedAsync(op.operation.setProgress, addSupports: false);
+				iUnsupportedSet set = await view.FindUnsupportedAsync(op.operation.setProgress, raiseModels: false);
 				if (set == null) reportAllSupported(view);
 				}
 			catch (Exception ex)
@@ -1099,7 +1095,7 @@ namespace DallaNo.ViewModels
 				using (var op = await withProgress("Restoring supports…"))
 					{
 					// This is required, otherwise we will be effectively replacing support points.
-					await view.FindUnsupportedAsync(op.operation.setProgress, addSupports: false);
+					await view.FindUnsupportedAsync(op.operation.setProgress, raiseModels: false);
 
 					// Load points but do not filter: should have the same scene
 					using (var stream = buff.readStream())

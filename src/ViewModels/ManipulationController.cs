@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using System;
 using System.Diagnostics;
 using Caliburn.Micro;
@@ -33,7 +35,7 @@ namespace DallaNo.ViewModels {
         /// <summary>
         /// A mode change drops any drag in progress without pushing an undo step.
         /// </summary>
-        void IHandle<eManipulationMode>.Handle(eManipulationMode mode) {
+        async Task IHandle<eManipulationMode>.HandleAsync(eManipulationMode mode, CancellationToken ct) {
             m_mode = mode;
             m_target = null;
         }
@@ -203,7 +205,7 @@ namespace DallaNo.ViewModels {
                 default:
                     return;
             }
-            IoC.Get<IEventAggregator>().BeginPublishOnUIThread(manupulateMessage);
+            IoC.Get<IEventAggregator>().PublishOnUIThreadAsync(manupulateMessage);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace DallaNo.ViewModels
 			var em = IoC.Get<IEventAggregator>();
 			// Queued on the UI thread, so this can be called from any thread and returns before
 			// handlers run.
-			em.BeginPublishOnUIThread(me);
+			em.PublishOnUIThreadAsync(me);
 		}
 	}
 }

@@ -158,8 +158,8 @@ namespace DallaNo.ViewModels
             beforeExposureDelay.reset(selectedProfile, pf => pf.misc.beforeExposureDelay);
             // The profile stores lift distance in thousandths of a millimetre, so 5000 becomes 5.0
             // mm here and saveProfile multiplies back by 1000 and rounds.
-            liftDistance.reset(selectedProfile, pf => pf.rel[eRelKey.eRZAxis1] / 1000.0);
-            liftSpeed.reset(selectedProfile, pf => pf.speed[eSpeedKey.eLiftSpeed1]);
+            liftDistance.reset(selectedProfile, pf => pf.rel[eRelKey.printZ] / 1000.0);
+            liftSpeed.reset(selectedProfile, pf => pf.speed[eSpeedKey.printUpZ]);
 
             // m_exposure must be rebuilt before resetResolutions, which reads its keys, and before
             // raiseExposureChanged, whose getters look values up in it.
@@ -248,8 +248,8 @@ namespace DallaNo.ViewModels
             pf.misc.beforeExposureDelay = beforeExposureDelay.profileValue;
             // Millimetres are converted back to thousandths and rounded, e.g. 5.0004 mm is stored
             // as 5000.
-            pf.rel[eRelKey.eRZAxis1] = (int)Math.Round(liftDistance.profileValue * 1000.0);
-            pf.speed[eSpeedKey.eLiftSpeed1] = liftSpeed.profileValue;
+            pf.rel[eRelKey.printZ] = (int)Math.Round(liftDistance.profileValue * 1000.0);
+            pf.speed[eSpeedKey.printUpZ] = liftSpeed.profileValue;
             pf.exposure.items = m_exposure.Values.ToArray();
 
             if (visRgbSlider == Visibility.Visible)

@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using DallaNo.Print;
 using System;
@@ -225,7 +227,7 @@ namespace DallaNo.ViewModels
 			// Restores the work area to the saved resolution, since changes made while editing may
 			// have altered it for preview.
 			updateWorkAreaSize(Settings.instance.printProfile.xyRes);
-			TryClose(false);
+			TryCloseAsync(false);
 		}
 
 		public void OK()
@@ -233,7 +235,7 @@ namespace DallaNo.ViewModels
 			// save the selected profile path after all
 
 			Apply();
-			TryClose(true);
+			TryCloseAsync(true);
 		}
 
 		protected override void updateOkEnabled() { }
@@ -352,7 +354,7 @@ namespace DallaNo.ViewModels
 			IoC.Get<MainWindowViewModel>().menuEditProfile2();
 		}
 
-		void IHandle<ProfileChangedMessage>.Handle(ProfileChangedMessage message)
+		async Task IHandle<ProfileChangedMessage>.HandleAsync(ProfileChangedMessage message, CancellationToken ct)
 		{
 			updateUi(message.path, message.profile);
 			updatePrintTime();
@@ -384,12 +386,12 @@ namespace DallaNo.ViewModels
 
 		public string estimatedPrintTime { get; private set; }
 
-		void IHandle<ModelManipulated>.Handle(ModelManipulated message)
+		async Task IHandle<ModelManipulated>.HandleAsync(ModelManipulated message, CancellationToken ct)
 		{
 			updatePrintTime();
 		}
 
-		void IHandle<ModelsChanged>.Handle(ModelsChanged message)
+		async Task IHandle<ModelsChanged>.HandleAsync(ModelsChanged message, CancellationToken ct)
 		{
 			updatePrintTime();
 		}
@@ -500,12 +502,12 @@ namespace DallaNo.ViewModels
 
 			Settings.instance.printProfile.profile.save(Settings.instance.printProfile.path);
 
-			TryClose(true);
+			TryCloseAsync(true);
 		}
 
 		public void actCancel()
 		{
-			TryClose(false);
+			TryCloseAsync(false);
 		}
 	}
 
@@ -669,7 +671,7 @@ namespace DallaNo.ViewModels
 
 			Settings.instance.save();
 
-			TryClose(true);
+			TryCloseAsync(true);
 
 			if (showRestartWarning)
 				IoC.Get<MainWindowViewModel>().reportWarning("The new settings will be enacted next time you'll start DallaNo.");
@@ -680,7 +682,7 @@ namespace DallaNo.ViewModels
 
 		public void actCancel()
 		{
-			TryClose(false);
+			TryCloseAsync(false);
 		}
 	}
 
@@ -693,8 +695,8 @@ namespace DallaNo.ViewModels
 
 		private void pdf(string fileName)
 		{
-			Process.Start(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Data", fileName));
-			TryClose(true);
+			Process.Start(new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Data", fileName)) { UseShellExecute = true });
+			TryCloseAsync(true);
 		}
 
 		public void btnUS()
@@ -787,13 +789,13 @@ namespace DallaNo.ViewModels
 			m.projectorLightGradient = new Settings.ProjectorGradient(light);
 			Settings.instance.save();
 
-			TryClose(true);
+			TryCloseAsync(true);
 		}
 
-		protected override void OnDeactivate(bool close)
+		protected override async Task OnDeactivateAsync(bool close, CancellationToken ct)
 		{
 			Print.Project.Projector.instance?.resetGradient();
-			base.OnDeactivate(close);
+			await base.OnDeactivateAsync(close, ct);
 		}
 	}
 
@@ -826,12 +828,12 @@ namespace DallaNo.ViewModels
 		public void OK()
 		{
 			Apply();
-			TryClose(true);
+			TryCloseAsync(true);
 		}
 
 		public void Cancel()
 		{
-			TryClose(false);
+			TryCloseAsync(false);
 		}
 
 		public void Apply()

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Media;
 using Caliburn.Micro;
-using DallaNo.Misc;
 using DallaNo.Print;
 
 namespace DallaNo.ViewModels
@@ -62,12 +61,12 @@ namespace DallaNo.ViewModels
             // Checked again because OK can be invoked without the binding having disabled it.
             if (!isNameGood())
                 return;
-            TryClose (true);
+            TryCloseAsync (true);
         }
 
         public void Cancel()
         {
-            TryClose (false);
+            TryCloseAsync (false);
         }
     }
 
@@ -289,10 +288,10 @@ namespace DallaNo.ViewModels
 
             public RowVM()
             {
-                // Defaults for a new row: 2.8 s / 23 s bottom at x78um and 3.8 s / 28 s at x47um;
+                // Defaults for a new row: 2.8 s / 23 s bottom at r25 and 3.8 s / 28 s at r42;
                 // the thickness stays 0 until edited.
-                items = new[] { new ExposureItem (ePrinterResolution.x78um, 2.8, 23.0),
-                                new ExposureItem (ePrinterResolution.x47um, 3.8, 28.0) };
+                items = new[] { new ExposureItem (ePrinterResolution.r25, 2.8, 23.0),
+                                new ExposureItem (ePrinterResolution.r42, 3.8, 28.0) };
             }
 
             public RowVM (int thickness, IEnumerable<Profile.ExposureItem> items)
@@ -356,7 +355,7 @@ namespace DallaNo.ViewModels
 
         public void Cancel()
         {
-            TryClose (false);
+            TryCloseAsync (false);
         }
 
         private static string validateRange (double v, double i, double a, string what)
@@ -428,7 +427,7 @@ namespace DallaNo.ViewModels
                                       exposureSupportsMultiplier = item.exposureSupportsMultiplier,
                                   };
                 }
-            TryClose (true);
+            TryCloseAsync (true);
         }
 
         public void Add()

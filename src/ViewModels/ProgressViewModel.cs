@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using Microsoft.WindowsAPICodePack.Taskbar;
 
@@ -50,9 +52,9 @@ namespace DallaNo.ViewModels {
 
         public bool isIndeterminate { get; private set; }
 
-        protected override void OnDeactivate(bool close) {
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken ct) {
             m_deactivated = true;
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, ct);
             TaskbarManager.Instance.SetProgressState(TaskbarProgressBarState.NoProgress);
         }
 

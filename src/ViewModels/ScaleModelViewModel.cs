@@ -143,11 +143,11 @@ namespace DallaNo.ViewModels {
         }
 
         public void actOk() {
-            TryClose(true);
+            TryCloseAsync(true);
         }
 
         public void actDefault() {
-            TryClose(false);
+            TryCloseAsync(false);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
@@ -164,7 +165,7 @@ namespace DallaNo.ViewModels {
         /// <summary>
         /// Model moves only recompute bounds and keep the relative slider position.
         /// </summary>
-        void IHandle<ModelManipulated>.Handle(ModelManipulated message) {
+        async Task IHandle<ModelManipulated>.HandleAsync(ModelManipulated message, CancellationToken ct) {
             recalcBoundsImpl();
             if (message.kind == eManipulationKind.ScaleDialog) {
                 // after the scale dialog, move the slicer to the top
@@ -188,7 +189,7 @@ namespace DallaNo.ViewModels {
             sliderLargeChange = totalWidth * 10 / m_nTotalLayers;
         }
 
-        void IHandle<Settings>.Handle(Settings message) {
+        async Task IHandle<Settings>.HandleAsync(Settings message, CancellationToken ct) {
             recalcIntLayers(message);
             NotifyOfPropertyChange(() => intValue);
         }
@@ -208,14 +209,14 @@ namespace DallaNo.ViewModels {
             return sw.Elapsed;
         }
 
-        void IHandle<SupportModeChanged>.Handle(SupportModeChanged message) {
+        async Task IHandle<SupportModeChanged>.HandleAsync(SupportModeChanged message, CancellationToken ct) {
             if (clipNegative == message.supportMode)
                 return;
             clipNegative = message.supportMode;
             NotifyOfPropertyChange(() => clipNegative);
         }
 
-        void IHandle<RefreshSlicePreview>.Handle(RefreshSlicePreview message) {
+        async Task IHandle<RefreshSlicePreview>.HandleAsync(RefreshSlicePreview message, CancellationToken ct) {
             recalcBoundsImpl();
             startSliderProc();
         }

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
@@ -20,7 +21,7 @@ namespace DallaNo.ViewModels {
         public SliceProgressViewModel() : base("slicing, please wait…") {
             if (Caliburn.Micro.Execute.InDesignMode) {
                 entries.Add(new LogEntrtyVM(eLogLevel.Error, "Error"));
-                entries.Add(new LogEntrtyVM(eLogLevel.Warn, "Warn"));
+                entries.Add(new LogEntrtyVM(eLogLevel.Warning, "Warn"));
                 entries.Add(new LogEntrtyVM(eLogLevel.Info, "Info"));
                 entries.Add(new LogEntrtyVM(eLogLevel.Debug, "Debug"));
             }
@@ -58,8 +59,8 @@ namespace DallaNo.ViewModels {
             get { return task.Task; }
         }
 
-        protected override void OnDeactivate(bool close) {
-            base.OnDeactivate(close);
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken ct) {
+            await base.OnDeactivateAsync(close, ct);
             Logger.instance.evtMessage -= logger_message;
         }
 

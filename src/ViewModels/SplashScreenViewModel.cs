@@ -29,10 +29,10 @@ namespace DallaNo.ViewModels
         public string errorMessage { get; private set; }
         
         /// <summary>
-        /// async void: exceptions are caught here, and on failure the screen stays open showing the
+        /// Exceptions are caught here, and on failure the screen stays open showing the
         /// error until actOK.
         /// </summary>
-        protected async override void OnActivate()
+        protected override async Task OnActivateAsync(CancellationToken ct)
         {
             var swElapsed = Stopwatch.StartNew();
 
@@ -57,12 +57,12 @@ namespace DallaNo.ViewModels
             var elapsed = swElapsed.Elapsed;
             // The completion callback runs only after a successful start.
             m_complete();
-            TryClose(true);
+            TryCloseAsync(true);
         }
 
         public void actOK()
         {
-            TryClose(false);
+            TryCloseAsync(false);
         }
 
         private static void readConfig()
@@ -79,7 +79,7 @@ namespace DallaNo.ViewModels
             initProjectors(config.projectors);
         }
 
-        private static void initHardware(XmlConfig.Hawrdware config)
+        private static void initHardware(XmlConfig.Hardware config)
         {
             if (null != config)
             {

@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Caliburn.Micro;
 using DallaNo.Interop;
 using DallaNo.LeftPanel.ViewModels;
@@ -234,7 +236,7 @@ namespace DallaNo.ViewModels
         public SupportPanelTabVM tabAuto { get; private set; }
         public SupportPanelTabVM tabManual { get; private set; }
 
-        void IHandle<ProfileChangedMessage>.Handle(ProfileChangedMessage message)
+        async Task IHandle<ProfileChangedMessage>.HandleAsync(ProfileChangedMessage message, CancellationToken ct)
         {
             SupportInterop.rebuildEntries();
 
@@ -251,7 +253,7 @@ namespace DallaNo.ViewModels
         /// Holding Shift on the manual tab temporarily swaps Add and Remove; other actions are left
         /// alone.
         /// </summary>
-        void IHandle<ShiftChangedMessage>.Handle(ShiftChangedMessage message)
+        async Task IHandle<ShiftChangedMessage>.HandleAsync(ShiftChangedMessage message, CancellationToken ct)
         {
             if (m_selectedTabItem != 1)
                 return;

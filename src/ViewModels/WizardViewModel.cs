@@ -1,3 +1,4 @@
+using System.Threading;
 using Caliburn.Micro;
 using DallaNo.Interop;
 using DallaNo.Print;
@@ -23,7 +24,7 @@ namespace DallaNo.ViewModels
             LongTask taskSlicing = new LongTask();
             var vm = new WizardViewModel(taskSlicing);
             var rv = IoC.Get<RenderView>();
-            rv.StartSlicing(IoC.Get<iModelConfig>().getResolution(false), Settings.instance.antiAliasing, taskSlicing);
+            rv.StartSlicing(IoC.Get<iModelConfig>().getResolution(false), (byte)Settings.instance.antiAliasing, taskSlicing);
 
             taskSlicing.evtProgress += vm.setProgress;
 
@@ -46,7 +47,7 @@ namespace DallaNo.ViewModels
         {
             if (Execute.InDesignMode)
             {
-                ActivateItem(new WizardBeginViewModel());
+                ActivateItemAsync(new WizardBeginViewModel());
                 return;
             }
         }
@@ -58,14 +59,14 @@ namespace DallaNo.ViewModels
         /// Closing the wizard cancels any slicing still running and disposes the context, which may
         /// be null if start did not finish.
         /// </summary>
-        protected override void OnDeactivate(bool close)
+        protected override async Task OnDeactivateAsync(bool close, CancellationToken ct)
         {
             if (taskSlicing != null)
             {
                 taskSlicing.cancel();
             }
 
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, ct);
             m_context?.Dispose();
         }
 
@@ -149,14 +150,14 @@ namespace DallaNo.ViewModels
         {
             foreach (iWizardPage page in wizzardPages())
             {
-                ActivateItem(page);
+                ActivateItemAsync(page);
                 if (false == await page.PageTask)
                 {
-                    DeactivateItem(ActiveItem, true);
+                    DeactivateItemAsync(ActiveItem, true);
                     return false;
                 }
             }
-            DeactivateItem(ActiveItem, true);
+            DeactivateItemAsync(ActiveItem, true);
             return true;
         }
     }

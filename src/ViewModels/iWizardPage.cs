@@ -11,13 +11,6 @@ namespace DallaNo.ViewModels
         stateNormal, stateCollapsed
     }
 
-    public interface iLeftToolbar
-    {
-        void selected(LeftSliderVM vm, bool nowSelected);
-
-        LeftPanelController controller { get; }
-    }
-
     public interface iWizardPage : INotifyPropertyChanged
     {
         /// <summary>

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Media;
 using Microsoft.Xna.Framework;
-using DallaNo.Calibration;
 using DallaNo.Print.Distort;
 using DallaNo.ViewModels;
 

@@ -33,6 +33,16 @@ namespace DallaNo.Views
             SupportsRestoreController.instance.canRestoreChanged += supportRestoreChanged;
         }
 
+        /// <summary>
+        /// The conventions bind only a view's own names, so these buttons call their method as
+        /// the conventions would.
+        /// </summary>
+        private void button_Click(object sender, RoutedEventArgs e)
+        {
+            var b = (FrameworkElement)sender;
+            Message.Invoke(b.DataContext, b.Name);
+        }
+
         private void supportRestoreChanged(bool canRestore)
         {
             if (tbSupports == null)

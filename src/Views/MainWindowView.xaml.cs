@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using Caliburn.Micro;
-using DallaNo.Windows;
 using Application = System.Windows.Application;
 using Control = System.Windows.Controls.Control;
 using MessageBox = System.Windows.MessageBox;
@@ -192,7 +191,7 @@ namespace DallaNo.Views
 			if(choice != MessageBoxResult.Yes)
 				return;
 			// Opens the update address with the shell's default handler.
-			System.Diagnostics.Process.Start(nv.updateUrl);
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(nv.updateUrl) { UseShellExecute = true });
 		}
 
 		private void menuUpdate_Click(object sender, RoutedEventArgs e)

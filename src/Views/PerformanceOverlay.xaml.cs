@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using System;
 using System.Text;
 using System.Windows;
@@ -29,7 +31,7 @@ namespace DallaNo.Views
         }
 
         //message handler
-        void IHandle<RenderStatValue>.Handle(RenderStatValue message)
+        async Task IHandle<RenderStatValue>.HandleAsync(RenderStatValue message, CancellationToken ct)
         {
             var sb = new StringBuilder(64);
             // With 16.666 and 40, this gives "Rendering: 16.7 ms average, 40.0 ms worst". The

@@ -9,7 +9,7 @@ namespace DallaNo.Views;
 public partial class PrintView : UserControl
 {
     /// <summary>
-    /// textBlock and pBar bind by name to view-model properties through Caliburn.Micro.
+    /// message, progress and the act… buttons bind by name to the view model through Caliburn.Micro.
     /// </summary>
     public PrintView ()
     {

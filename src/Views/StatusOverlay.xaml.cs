@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -21,7 +23,7 @@ namespace DallaNo.Views
         }
 
         //message handler
-        void IHandle<StatusValue>.Handle(StatusValue up)
+        async Task IHandle<StatusValue>.HandleAsync(StatusValue up, CancellationToken ct)
         {
             // Messages that arrive while the overlay is hidden are dropped entirely, so their
             // values are missing once it is shown.

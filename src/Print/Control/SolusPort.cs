@@ -10,7 +10,7 @@ namespace DallaNo.Print.Control
     /// Wraps the controller's serial port; when Windows removes the device the port is closed and
     /// dropped, and later sends fail unless m_reconnected is set.
     /// </summary>
-    internal class SolusPort : iSolusPort, IDisposable, iPortDeviceEvents
+    internal class SolusPort : iBeldelinPort, IDisposable, iPortDeviceEvents
     {
         public SolusPort( iPrintClient client, UsbComPort portDesc )
         {
@@ -85,7 +85,8 @@ namespace DallaNo.Print.Control
                 }
             }
             lastCommand=cmd;
-            return m_port.command( cmd );
+            m_port.Command( cmd, out string reply );
+            return reply;
         }
 
         void iPortDeviceEvents.portArrived()

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using DallaNo.Interop;
 
 namespace DallaNo.Print.Distort
 {

@@ -20,6 +20,9 @@ namespace DallaNo.Print.Project {
 
 		public ColorEffect() {
 			// The name must match the embedded compiled shader resource's full namespace path.
+			// ColorEffect.cso is built by "fxc /T ps_2_0 /E main /Fo ColorEffect.cso" from:
+			// sampler2D Input : register(s0); float4 FillColor : register(c0); float4 main(float2 uv : TEXCOORD) : COLOR { return tex2D(Input, uv) * FillColor; }
+			// It leaves the gradient and pixel-size registers unused.
 			var s = typeof(ColorEffect).Assembly.GetManifestResourceStream( "DallaNo.Print.Project.ColorEffect.cso" );
 			PixelShader = new PixelShader();
 			PixelShader.SetStreamSource( s );

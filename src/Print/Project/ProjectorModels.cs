@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DallaNo.Utils;
+using DallaNo.Interop;
 using DallaNo.ViewModels;
 
 namespace DallaNo.Print.Project {
@@ -33,7 +34,7 @@ namespace DallaNo.Print.Project {
 			if ( MiscUtils.isEmpty( defaultProjector.distortions ) ) {
 				defaultProjector.distortions = new Distortion[1];
 				defaultProjector.distortions[0] = new Distortion( DistortionParams.defaultParams,
-					ePrinterResolution.Gob25, null );
+					ePrinterResolution.r25, null );
 			}
 		}
 

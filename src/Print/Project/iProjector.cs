@@ -1,4 +1,3 @@
-using DallaNo.Configuration;
 using DallaNo.Interop;
 using DallaNo.Print.Distort;
 using System;

@@ -1,7 +1,5 @@
 using System;
-using Solus;
 using DallaNo.Interop;
-using Solus.Interop;
 
 namespace DallaNo.LeftPanel.ViewModels.Supports
 {

@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using DallaNo.Configuration;
 using DallaNo.Interop;
 using DallaNo.LeftPanel.ViewModels.Supports;
 using DallaNo.Print;

@@ -1,5 +1,4 @@
 using Caliburn.Micro;
-using DallaNo.Properties;
 using System;
 
 namespace DallaNo.LeftPanel.ViewModels.Supports

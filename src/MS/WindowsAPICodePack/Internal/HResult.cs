@@ -1,5 +1,3 @@
-using Microsoft.WindowsAPICodePack.Internal;
-
 namespace MS.WindowsAPICodePack.Internal
 {
     /// <summary>

@@ -2,7 +2,6 @@ namespace Microsoft.WindowsAPICodePack.Taskbar
 {
     using System;
     using System.Runtime.InteropServices;
-    using Microsoft.WindowsAPICodePack.Taskbar.Internal;
     using MS.WindowsAPICodePack.Internal;
     using ComTypes = System.Runtime.InteropServices.ComTypes;
 

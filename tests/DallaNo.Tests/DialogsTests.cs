@@ -1,0 +1,187 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Caliburn.Micro;
+using DallaNo.Interop;
+using DallaNo.Print;
+using DallaNo.Print.Commands;
+using DallaNo.Print.Control;
+using DallaNo.Print.Project;
+using DallaNo.ViewModels;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace DallaNo.Tests
+{
+	/// <summary>
+	/// These read and set Settings.instance and IoC, which other classes' tests set too: they run alone, after those.
+	/// </summary>
+	[CollectionDefinition("Dialogs", DisableParallelization = true)]
+	public class DialogsCollection { }
+
+	/// <summary>
+	/// The dialogs' view models hold WPF types (Visibility, brushes, DispatcherTimer, MessageBox), which can't load
+	/// here: each test goes through the non-WPF part that its dialog's job rests on.
+	/// </summary>
+	[Collection("Dialogs")]
+	public class DialogsTests
+	{
+		// BaseCommand's confirm returns WPF's MessageBoxResult: PrintTests makes it loadable.
+		static DialogsTests() => RuntimeHelpers.RunClassConstructor(typeof(PrintTests).TypeHandle);
+
+		// Profile saves go through AppSettings.write, whose GetTempFileName is kernel32's (none on Linux): written
+		// here with the same serializer.
+		static void write(Profile p, string path)
+		{
+			using (var stm = File.Create(path))
+				new XmlSerializerEx(typeof(Profile)).Serialize(stm, p);
+		}
+
+		static Profile builtin() => ProfileExt.load(Path.Combine(ProfileExt.dirBuiltin(), "B9R-1-Cherry.xml"));
+
+		[Fact]
+		public void newProfileCreatedEditedAppliedAndDeleted()
+		{
+			Settings.loadProfile();
+			var profiles = new ObservableCollection<ProfileItemVM>(ProfilesIO.all());
+			var original = profiles.findDefaultBuiltin();
+
+			// New: the name must be one not in the list, case aside.
+			var popup = new ProfileNewPopupViewModel(profiles);
+			popup.profileName = original.displayName.ToUpperInvariant();
+			Assert.False(popup.CanOK);
+			popup.profileName = "Mine: 6.5 mm";
+			Assert.True(popup.CanOK);
+
+			// Created from the default built-in, edited (the editor's lift distance and speed) and applied.
+			original.ensureLoaded();
+			var p = new Profile(original.profile);
+			p.rel[eRelKey.printZ] = 6500;
+			p.speed[eSpeedKey.printUpZ] = 90;
+			var path = Path.Combine(AppSettings.dirUserProfiles(), SafeFileNames.file(popup.profileName) + ".xml");
+			// Applying a built-in writes a copy under its name in the user folder.
+			var modified = Path.Combine(AppSettings.dirUserProfiles(), SafeFileNames.file(original.displayName) + ".xml");
+			write(p, path);
+			write(new Profile(original.profile), modified);
+			try
+			{
+				var all = ProfilesIO.all().ToArray();
+				var mine = all.Single(i => i.path == path);
+				Assert.Equal((eProfileKind.User, "Mine: 6.5 mm"), (mine.kind, mine.displayName));
+				mine.ensureLoaded();
+				Assert.Equal((6500, 90), (mine.profile.rel[eRelKey.printZ], mine.profile.speed[eSpeedKey.printUpZ]));
+
+				var pair = all.Single(i => i.displayName == original.displayName);
+				Assert.Equal((eProfileKind.BuiltinModified, modified, original.path), (pair.kind, pair.path, pair.original.path));
+				Assert.Same(pair.original, all.findDefaultBuiltin());
+			}
+			finally
+			{
+				File.Delete(path);
+				File.Delete(modified);
+			}
+			Assert.Equal(new[] { original.path }, ProfilesIO.all().Where(i => i.kind != eProfileKind.Unknown).Select(i => i.path));
+		}
+
+		[Fact]
+		public void exposureRowAddedAndLookedUp()
+		{
+			// As the editor keeps the profile's exposure table, and looks it up by thickness and XY resolution.
+			var dict = builtin().exposure.items.Select(i => new Profile.ExposureItem(i)).ToDictionary(i => i.getKey());
+			var vm = new ExposureViewModel(dict);
+			Assert.Equal(new[] { 25, 50 }, vm.rows.Select(r => r.layerThickness));
+
+			vm.Add();
+			vm.rows.Last().layerThickness = 100;
+			vm.OK();
+
+			Assert.Equal(6, dict.Count);
+			var r25 = dict[Tuple.Create(100, ePrinterResolution.r25)];
+			var r42 = dict[Tuple.Create(100, ePrinterResolution.r42)];
+			Assert.Equal((2.8, 23.0, 3.8, 28.0), (r25.exposure.TotalSeconds, r25.exposureBottom.TotalSeconds, r42.exposure.TotalSeconds, r42.exposureBottom.TotalSeconds));
+			Assert.Equal(TimeSpan.FromSeconds(3.5), dict[Tuple.Create(50, ePrinterResolution.r25)].exposure);
+		}
+
+		[Fact]
+		public void distortionExportedAndImported()
+		{
+			var dp = DistortionParams.disabledParams;
+			dp.p4 = new Vector2(0.52f, 0.47f);
+			var d = new Utils.Distortion(dp, ePrinterResolution.r25, "optoma");
+
+			// As Distort2ViewModel.btnExport and btnImport, less the file dialogs.
+			var path = Path.GetTempFileName();
+			try
+			{
+				using (var s = File.Create(path))
+					new XmlSerializerEx(d.GetType()).Serialize(s, d);
+				using (var s = File.OpenRead(path))
+					Assert.Equal(dp, ((Utils.Distortion)new XmlSerializerEx(typeof(Utils.Distortion)).Deserialize(s)).toParams());
+			}
+			finally { File.Delete(path); }
+		}
+
+		/// <summary>
+		/// What the hardware test's connection holds, with the board's port handed in: PrintContext.create finds it
+		/// through SetupAPI and opens the projector window, which need Windows.
+		/// </summary>
+		sealed class Context : iPrintContext
+		{
+			public Context(string port, iProfile profile)
+			{
+				this.profile = profile;
+				this.port = new SolusPort(client, new UsbComPort(port, port, null));
+			}
+			public iPrintClient client { get; } = DispatchProxy.Create<iPrintClient, PrintTests.PrintClient>();
+			public iProfile profile { get; }
+			public iBeldelinPort port { get; }
+			public MotorsController controller { get; } = new MotorsController();
+			public iProjectWindow projector => null;
+			public void Dispose() => port.Dispose();
+		}
+
+		[Fact]
+		public async Task hardwareTestHomesAndJogsTheBoard()
+		{
+			var log = Path.GetTempFileName();
+			var psi = new ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
+			foreach (var a in new[] { Path.Combine(repo(), "stubs", "devices", "motorboard.py"), "--log", log, "--homing", "0" })
+				psi.ArgumentList.Add(a);
+			using var board = Process.Start(psi);
+			var profile = builtin();
+			profile.speed[eSpeedKey.homeLift] = profile.speed[eSpeedKey.manualUpZ] = 6000;
+			using (var ctx = new Context(board.StandardOutput.ReadLine(), profile))
+			{
+				// actHome runs Controller.home; each jog button is a relative move of its mm at the manual speed.
+				foreach (var cmd in Controller.home(profile))
+					Assert.True(await cmd.exec(ctx));
+				Assert.True(await new MoveRelCommand(eMoveAxis.X, 10 * 1000, eSpeedKey.manualUpZ, eCommandConfirmation.AskAndRetry).exec(ctx));
+				Assert.True(await new MoveRelCommand(eMoveAxis.Z, -1 * 1000, eSpeedKey.manualUpZ, eCommandConfirmation.AskAndRetry).exec(ctx));
+			}
+			board.StandardInput.Close();
+			board.WaitForExit();
+			Assert.Equal(new[] { "$h", "G21", "G90", "G1 Z5 F6000", "G91", "G1 X10 F6000", "G1 Z-1 F6000" }, File.ReadAllLines(log));
+			File.Delete(log);
+		}
+
+		static string repo([CallerFilePath] string src = null) => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(src), "..", ".."));
+
+		[Fact]
+		public void profileButtonShowsTheProfile()
+		{
+			IoC.GetInstance = (t, key) => t == typeof(IEventAggregator) ? new EventAggregator() : RuntimeHelpers.GetUninitializedObject(t);
+			var pp = Settings.instance.printProfile;
+			pp.path = Path.Combine(ProfileExt.dirBuiltin(), "B9R-1-Cherry.xml");
+			pp.profile = builtin();
+			pp.xyRes = ePrinterResolution.r25;
+
+			var vm = new ProfileButtonViewModel();
+			Assert.Equal(("B9R-1-Cherry", "25XY-50Z"), (vm.profile, vm.resolution));
+		}
+	}
+}

@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading.Tasks;
+using DallaNo.Interop;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace DallaNo.Tests
+{
+	/// <summary>
+	/// The engine boundary with the stand-in engine behind it. RenderView.AddModel keys models by
+	/// Marshal.GetIUnknownForObject, and loadScene starts with iRenderThread, whose interface holds WPF's
+	/// Point: neither runs on Linux, so the tests stop short of them.
+	/// </summary>
+	[Collection("Dialogs")]
+	public class EngineTests
+	{
+		// Settings' types name WPF ones: PrintTests makes those loadable.
+		static EngineTests() => RuntimeHelpers.RunClassConstructor(typeof(PrintTests).TypeHandle);
+
+		static iWELLEVIOApp app()
+		{
+			var xml = "<config><model-config workArea=\"80 45 80\" slicing=\"1920 1080\" supports=\"960 540\"/></config>";
+			return api.createApplication(new StreamForRead(new MemoryStream(Encoding.UTF8.GetBytes(xml))));
+		}
+
+		/// <summary>
+		/// An ASCII STL of a tetrahedron spanning (0, 0, z0) to (10, 20, z1).
+		/// </summary>
+		static string writeStl(float z0, float z1)
+		{
+			var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "part.stl");
+			var v = new[] { $"0 0 {z0}", $"10 0 {z0}", $"0 20 {z0}", $"0 0 {z1}" };
+			var sb = new StringBuilder("solid part\n");
+			foreach(var f in new[] { (0, 2, 1), (0, 1, 3), (1, 2, 3), (0, 3, 2) })
+				sb.Append($"facet normal 0 0 0\nouter loop\nvertex {v[f.Item1]}\nvertex {v[f.Item2]}\nvertex {v[f.Item3]}\nendloop\nendfacet\n");
+			File.WriteAllText(path, sb.Append("endsolid part\n").ToString());
+			return path;
+		}
+
+		[Fact]
+		public void stlIsLoadedAndItsBoundsReadBack()
+		{
+			var path = writeStl(2, 7);
+			var model = new Model(api.loadModel(app(), path, _ => { }));
+			Assert.Equal(path, model.fullPath);
+			Assert.Equal(new BoundingBox(new Vector3(0, 0, 2), new Vector3(10, 20, 7)), model.RawBounds);
+		}
+
+		[Fact]
+		public void sceneIsSavedAndOpenedBack()
+		{
+			var a = app();
+			var view = a.createRenderView(IntPtr.Zero);
+			var rv = new RenderView(view);
+			var native = api.loadModel(a, writeStl(2, 7), _ => { });
+			view.AddModel(native);
+			var model = new Model(native);
+			// Linux has no GetIUnknownForObject for RenderView.AddModel: the model goes in its table here.
+			((Dictionary<IntPtr, Model>)typeof(RenderView).GetField("m_dict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rv)).Add(1, model);
+			var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "scene.solus");
+			rv.saveScene(file, _ => { });
+
+			// Read as loadScene reads it, short of its render thread and AddModel.
+			using var gz = new GZipStream(File.OpenRead(file), CompressionMode.Decompress);
+			var ss = typeof(RenderView).GetMethod("loadSceneState", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { gz });
+			var paths = (string[])ss.GetType().GetField("paths").GetValue(ss);
+			Assert.Equal(new[] { model.fullPath }, paths);
+			var back = new Model(api.loadRawModel(a, gz, paths[0], _ => { }));
+			Assert.Equal(model.RawBounds, back.RawBounds);
+			Assert.Equal(-1, gz.ReadByte());
+		}
+
+		/// <summary>
+		/// The tetrahedron stands on the build plate, at -40 mm, and is 11.5 mm tall.
+		/// </summary>
+		static async Task<(RenderView, Layers)> slice()
+		{
+			// As the start does.
+			Settings.loadProfile();
+			DallaNo.Print.Project.ProjectorModels.init(XmlConfig.instance.projectors.projectors);
+			var a = app();
+			var view = a.createRenderView(IntPtr.Zero);
+			view.AddModel(api.loadModel(a, writeStl(-40, -28.5f), _ => { }));
+			a.getModelConfig(out ModelConfig cfg);
+			var rv = new RenderView(view);
+			var task = new LongTask();
+			rv.StartSlicing(cfg.asInterface().getResolution(false), 1, task);
+			return (rv, new Layers((iLayers)await task.Task));
+		}
+
+		[Fact]
+		public async Task slicingGivesTheLayerCountItsHeightImplies()
+		{
+			var (_, layers) = await slice();
+			var um = Settings.instance.layerMicrons;
+			Assert.Equal(um, layers.umLayerThickness);
+			Assert.Equal((int)Math.Ceiling(11500.0 / um), layers.getLayersCount());
+		}
+
+		[Fact]
+		public async Task slicedJobIsSavedAndOpenedBack()
+		{
+			var (rv, layers) = await slice();
+			var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "job.solus");
+			layers.save(file);
+			var back = (Layers)await rv.loadSolusFile(file, _ => { });
+			Assert.Equal(layers.getLayersCount(), back.getLayersCount());
+			Assert.Equal(layers.umLayerThickness, back.umLayerThickness);
+		}
+
+		[Fact]
+		public async Task failingHresultComesBackAsAnException()
+		{
+			var dir = Directory.CreateTempSubdirectory().FullName;
+			Assert.Throws<FileNotFoundException>(() => api.loadModel(app(), Path.Combine(dir, "missing.stl"), _ => { }));
+
+			// A zip that holds no job: the engine's loadLayers fails, and RenderView throws.
+			var file = Path.Combine(dir, "empty.solus");
+			using(var zip = ZipFile.Open(file, ZipArchiveMode.Create))
+				zip.CreateEntry("readme.txt");
+			var rv = new RenderView(app().createRenderView(IntPtr.Zero));
+			var ex = await Assert.ThrowsAnyAsync<Exception>(() => rv.loadSolusFile(file, _ => { }));
+			Assert.Equal(new InvalidDataException().HResult, ex.HResult);
+		}
+	}
+}
