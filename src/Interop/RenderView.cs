@@ -274,7 +274,7 @@ namespace DallaNo.Interop
 			// The previous set is released before the new search so two native sets are not held
 			// at once.
 			if(lastUnsupportedSet != null) {
-				Marshal.FinalReleaseComObject(lastUnsupportedSet);
+				Utils.finalRelease(lastUnsupportedSet);
 				lastUnsupportedSet = null;
 			}
 			var t = new LongTask();
@@ -325,11 +325,11 @@ namespace DallaNo.Interop
 			i.FlushSupports();
 			SupportPanelVM.instance.setSupportsVisible(false);
 			if(lastUnsupportedSet != null) {
-				Marshal.FinalReleaseComObject(lastUnsupportedSet);
+				Utils.finalRelease(lastUnsupportedSet);
 				lastUnsupportedSet = null;
 			}
 			if(supports != null) {
-				Marshal.FinalReleaseComObject(supports);
+				Utils.finalRelease(supports);
 				supports = null;
 			}
 			RefreshSlicePreview.publish();
@@ -603,7 +603,7 @@ namespace DallaNo.Interop
 			// The native object is released on the render thread so it is not freed while a frame
 			// in progress may still use it.
 			thread.post(() => {
-				Marshal.FinalReleaseComObject(jm);
+				Utils.finalRelease(jm);
 				return true;
 			});
 			ModelsChanged.publishOnGuiThread();
@@ -640,7 +640,7 @@ namespace DallaNo.Interop
 
 			thread.post(() => {
 				foreach(iModel jm in nativeObjects)
-					Marshal.FinalReleaseComObject(jm);
+					Utils.finalRelease(jm);
 
 				return true;
 			});
@@ -659,7 +659,7 @@ namespace DallaNo.Interop
 			MouseController.instance.removingAllModels();
 			thread.post(() => {
 				foreach(var m in all)
-					Marshal.FinalReleaseComObject(m);
+					Utils.finalRelease(m);
 
 				return true;
 			});

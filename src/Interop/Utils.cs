@@ -38,6 +38,14 @@ namespace DallaNo.Interop
 		public static IntPtr getUnknownPointer(iModel obj) { return getUnknownPointerImpl(obj); }
 		public static IntPtr getUnknownPointer(object obj) { return getUnknownPointerImpl(obj); }
 
+		/// <summary>
+		/// A managed engine's objects are no COM objects, and have no reference to release.
+		/// </summary>
+		public static void finalRelease(object obj)
+		{
+			if (Marshal.IsComObject(obj)) Marshal.FinalReleaseComObject(obj);
+		}
+
 		public static IntPtr intPtrFromINT64(long val)
 		{
 			return new IntPtr(val);

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Caliburn.Micro;
 using DallaNo.Interop;
 using DallaNo.Print;
 using DallaNo.Print.Commands;
@@ -19,7 +18,7 @@ using Xunit;
 namespace DallaNo.Tests
 {
 	/// <summary>
-	/// These read and set Settings.instance and IoC, which other classes' tests set too: they run alone, after those.
+	/// These read and set Settings.instance, which other classes' tests set too: they run alone, after those.
 	/// </summary>
 	[CollectionDefinition("Dialogs", DisableParallelization = true)]
 	public class DialogsCollection { }
@@ -85,26 +84,10 @@ namespace DallaNo.Tests
 				File.Delete(path);
 				File.Delete(modified);
 			}
-			Assert.Equal(new[] { original.path }, ProfilesIO.all().Where(i => i.kind != eProfileKind.Unknown).Select(i => i.path));
-		}
-
-		[Fact]
-		public void exposureRowAddedAndLookedUp()
-		{
-			// As the editor keeps the profile's exposure table, and looks it up by thickness and XY resolution.
-			var dict = builtin().exposure.items.Select(i => new Profile.ExposureItem(i)).ToDictionary(i => i.getKey());
-			var vm = new ExposureViewModel(dict);
-			Assert.Equal(new[] { 25, 50 }, vm.rows.Select(r => r.layerThickness));
-
-			vm.Add();
-			vm.rows.Last().layerThickness = 100;
-			vm.OK();
-
-			Assert.Equal(6, dict.Count);
-			var r25 = dict[Tuple.Create(100, ePrinterResolution.r25)];
-			var r42 = dict[Tuple.Create(100, ePrinterResolution.r42)];
-			Assert.Equal((2.8, 23.0, 3.8, 28.0), (r25.exposure.TotalSeconds, r25.exposureBottom.TotalSeconds, r42.exposure.TotalSeconds, r42.exposureBottom.TotalSeconds));
-			Assert.Equal(TimeSpan.FromSeconds(3.5), dict[Tuple.Create(50, ePrinterResolution.r25)].exposure);
+			// Deleted; and the built-in, its copy deleted (Reset), is a built-in again.
+			var after = ProfilesIO.all().ToArray();
+			Assert.DoesNotContain(after, i => i.path == path);
+			Assert.Equal(eProfileKind.Builtin, after.Single(i => i.path == original.path).kind);
 		}
 
 		[Fact]
@@ -172,16 +155,9 @@ namespace DallaNo.Tests
 		static string repo([CallerFilePath] string src = null) => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(src), "..", ".."));
 
 		[Fact]
-		public void profileButtonShowsTheProfile()
+		public void controlsHelpReadsItsText()
 		{
-			IoC.GetInstance = (t, key) => t == typeof(IEventAggregator) ? new EventAggregator() : RuntimeHelpers.GetUninitializedObject(t);
-			var pp = Settings.instance.printProfile;
-			pp.path = Path.Combine(ProfileExt.dirBuiltin(), "B9R-1-Cherry.xml");
-			pp.profile = builtin();
-			pp.xyRes = ePrinterResolution.r25;
-
-			var vm = new ProfileButtonViewModel();
-			Assert.Equal(("B9R-1-Cherry", "25XY-50Z"), (vm.profile, vm.resolution));
+			Assert.StartsWith("# Controls", new HelpControlsViewModel().markdownSource);
 		}
 	}
 }

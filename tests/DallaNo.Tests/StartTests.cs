@@ -1,6 +1,8 @@
-using System.IO;
 using Caliburn.Micro;
 using DallaNo.Interop;
+using DallaNo.Print.Commands;
+using DallaNo.Print.Control;
+using DallaNo.Print.Project;
 using Xunit;
 
 namespace DallaNo.Tests
@@ -21,25 +23,19 @@ namespace DallaNo.Tests
 			Assert.Same(later, IoC.Get<IEventAggregator>());
 		}
 
-		[Fact]
-		public async System.Threading.Tasks.Task probeSplash()
-		{
-			new AppBootstrapper();
-			bool done = false;
-			var splash = new DallaNo.ViewModels.SplashScreenViewModel(() => done = true);
-			await ((IActivate)splash).ActivateAsync();
-			Assert.Fail(splash.errorMessage);
-			Assert.True(done);
-		}
-
 		/// <summary>
-		/// SplashScreenViewModel.initializeStuff's steps that touch no WPF type, in its order. Its
-		/// other steps (the overlays, the camera, the printer's window, the model config) can't load here.
+		/// SplashScreenViewModel.initializeStuff's steps that touch no WPF type, in its order. The others
+		/// (the overlays, the camera, the printer's window, the model config's Vector3D) can't load here, so
+		/// neither can initializeStuff itself.
 		/// </summary>
 		[Fact]
 		public void splashStepsLoadTheEngineFromTheConfiguration()
 		{
 			new AppBootstrapper();
+			var config = XmlConfig.instance;
+			MotorsController.setConfig(config.hardware);
+			ProjectorModels.init(config.projectors.projectors);
+			ProjectCommand.setPostExposureDelay(config.projectors.msPostExposureDelay);
 			Settings.loadProfile();
 			Assert.NotNull(Settings.instance.printProfile.profile);
 			iWELLEVIOApp app;
