@@ -53,8 +53,8 @@ namespace DallaNo
 				return;
 			}
 			var main = IoC.Get<MainWindowViewModel>();
+			Application.Current.MainWindow = (Window)ViewLocator.viewFor(main);
 			wm.ShowWindow(main);
-			Application.Current.MainWindow = (Window)main.GetView();
 			Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
 		}
 	}

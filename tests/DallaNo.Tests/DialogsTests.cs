@@ -18,16 +18,9 @@ using Xunit;
 namespace DallaNo.Tests
 {
 	/// <summary>
-	/// These read and set Settings.instance, which other classes' tests set too: they run alone, after those.
-	/// </summary>
-	[CollectionDefinition("Dialogs", DisableParallelization = true)]
-	public class DialogsCollection { }
-
-	/// <summary>
 	/// The dialogs' view models hold WPF types (Visibility, brushes, DispatcherTimer, MessageBox), which can't load
 	/// here: each test goes through the non-WPF part that its dialog's job rests on.
 	/// </summary>
-	[Collection("Dialogs")]
 	public class DialogsTests
 	{
 		// BaseCommand's confirm returns WPF's MessageBoxResult: PrintTests makes it loadable.
