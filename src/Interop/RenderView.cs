@@ -366,7 +366,7 @@ namespace DallaNo.Interop
 			else {
 				// A failure during preview is expected while the mouse moves over unsuitable
 				// spots, so only confirmed actions are logged.
-				if(eManualSupportAction.Preview != mouseAction) {
+				if(!mouseAction.HasFlag(eManualSupportAction.Preview)) {
 					var err = api.exceptionFromHr(hr);
 					Logger.logDebug(err, "Manual support failed");
 					if(XmlConfig.instance.supports.misc.dbgMessageWhenManualAddFailed) {

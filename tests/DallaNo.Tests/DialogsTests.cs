@@ -84,6 +84,25 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
+		public void exposureRowAddedAndLookedUp()
+		{
+			// The editor's table over the profile's exposures, as Profile3EditorViewModel.EditExposure opens it.
+			var profile = builtin();
+			var exposure = profile.exposure.items.ToDictionary(i => i.getKey());
+			var editor = new ExposureViewModel(exposure);
+			editor.Add();
+			editor.rows.Last().layerThickness = 35;
+			editor.OK();
+			profile.exposure.items = exposure.Values.ToArray();
+
+			// The new row's defaults, looked up for its thickness at the selected resolution.
+			profile.misc.layerMicrons = 35;
+			Settings.instance.printProfile.xyRes = ePrinterResolution.r42;
+			iProfile p = profile;
+			Assert.Equal((TimeSpan.FromSeconds(3.8), TimeSpan.FromSeconds(28)), (p.exposure, p.exposureBottom));
+		}
+
+		[Fact]
 		public void distortionExportedAndImported()
 		{
 			var dp = DistortionParams.disabledParams;

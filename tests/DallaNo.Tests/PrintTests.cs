@@ -89,8 +89,8 @@ namespace DallaNo.Tests
 		static PrintTests()
 		{
 			var types = new Dictionary<string, string[]> {
-				["PresentationFramework"] = new[] { "MessageBoxResult", "MessageBoxButton" },
-				["WindowsBase"] = new[] { "DependencyObject" } };
+				["PresentationFramework"] = new[] { "MessageBoxResult", "MessageBoxButton", "MessageBoxImage" },
+				["WindowsBase"] = new[] { "DependencyObject", "Size" } };
 			AssemblyLoadContext.Default.Resolving += (ctx, name) =>
 			{
 				lock (wpf)
@@ -102,6 +102,20 @@ namespace DallaNo.Tests
 					foreach (var n in names)
 						if (n.StartsWith("MessageBox"))
 							mb.DefineEnum("System.Windows." + n, TypeAttributes.Public, typeof(int)).CreateType();
+						else if (n == "Size")
+						{
+							// Rez reads the projector's Width and Height.
+							var tb = mb.DefineType("System.Windows.Size", TypeAttributes.Public | TypeAttributes.Sealed, typeof(ValueType));
+							foreach (var prop in new[] { "Width", "Height" })
+							{
+								var get = tb.DefineMethod("get_" + prop, MethodAttributes.Public | MethodAttributes.SpecialName, typeof(double), Type.EmptyTypes);
+								var il = get.GetILGenerator();
+								il.Emit(OpCodes.Ldc_R8, 0.0);
+								il.Emit(OpCodes.Ret);
+								tb.DefineProperty(prop, PropertyAttributes.None, typeof(double), null).SetGetMethod(get);
+							}
+							tb.CreateType();
+						}
 						else
 							mb.DefineType("System.Windows." + n, TypeAttributes.Public).CreateType();
 					var ms = new MemoryStream();
