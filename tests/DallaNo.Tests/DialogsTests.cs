@@ -121,50 +121,27 @@ namespace DallaNo.Tests
 			finally { File.Delete(path); }
 		}
 
-		/// <summary>
-		/// What the hardware test's connection holds, with the board's port handed in: PrintContext.create finds it
-		/// through SetupAPI and opens the projector window, which need Windows.
-		/// </summary>
-		sealed class Context : iPrintContext
-		{
-			public Context(string port, iProfile profile)
-			{
-				this.profile = profile;
-				this.port = new SolusPort(client, new UsbComPort(port, port, null));
-			}
-			public iPrintClient client { get; } = DispatchProxy.Create<iPrintClient, PrintTests.PrintClient>();
-			public iProfile profile { get; }
-			public iBeldelinPort port { get; }
-			public MotorsController controller { get; } = new MotorsController();
-			public iProjectWindow projector => null;
-			public void Dispose() => port.Dispose();
-		}
-
 		[Fact]
 		public async Task hardwareTestHomesAndJogsTheBoard()
 		{
-			var log = Path.GetTempFileName();
-			var psi = new ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
-			foreach (var a in new[] { Path.Combine(repo(), "stubs", "devices", "motorboard.py"), "--log", log, "--homing", "0" })
-				psi.ArgumentList.Add(a);
-			using var board = Process.Start(psi);
-			var profile = builtin();
-			profile.speed[eSpeedKey.homeLift] = profile.speed[eSpeedKey.manualUpZ] = 6000;
-			using (var ctx = new Context(board.StandardOutput.ReadLine(), profile))
-			{
-				// actHome runs Controller.home; each jog button is a relative move of its mm at the manual speed.
-				foreach (var cmd in Controller.home(profile))
-					Assert.True(await cmd.exec(ctx));
-				Assert.True(await new MoveRelCommand(eMoveAxis.X, 10 * 1000, eSpeedKey.manualUpZ, eCommandConfirmation.AskAndRetry).exec(ctx));
-				Assert.True(await new MoveRelCommand(eMoveAxis.Z, -1 * 1000, eSpeedKey.manualUpZ, eCommandConfirmation.AskAndRetry).exec(ctx));
-			}
-			board.StandardInput.Close();
-			board.WaitForExit();
-			Assert.Equal(new[] { "$h", "G21", "G90", "G1 Z5 F6000", "G91", "G1 X10 F6000", "G1 Z-1 F6000" }, File.ReadAllLines(log));
-			File.Delete(log);
-		}
+			using var board = new PrintTests.Device("motorboard.py", "--homing", "0");
+			var profile = PrintTests.loadProfile();
+			Settings.instance.printProfile.profile = profile;
+			// Connecting finds the board through SetupAPI and opens the projector window, which need Windows: the
+			// screen (whose log needs WPF brushes, left out) is handed the connection PrintContext.create makes.
+			var vm = (HardwareTestViewModel)RuntimeHelpers.GetUninitializedObject(typeof(HardwareTestViewModel));
+			typeof(HardwareTestViewModel).GetField("m_context", BindingFlags.NonPublic | BindingFlags.Instance)
+				.SetValue(vm, PrintTests.context(board.port, profile));
 
-		static string repo([CallerFilePath] string src = null) => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(src), "..", ".."));
+			foreach (var act in new Action[] { vm.actHome, new HardwareTestViewModel.ManualAxisVM(vm, eMoveAxis.X).plus10,
+				new HardwareTestViewModel.ManualAxisVM(vm, eMoveAxis.Z).minus1 })
+			{
+				act();
+				for (int i = 0; i < 500 && vm.visualState == HardwareTestViewModel.eVisualState.Busy; i++)
+					await Task.Delay(10);
+			}
+			Assert.Equal(new[] { "$h", "G21", "G90", "G1 Z5 F30000", "G91", "G1 X10 F30000", "G1 Z-1 F30000" }, board.lines);
+		}
 
 		[Fact]
 		public void controlsHelpReadsItsText()

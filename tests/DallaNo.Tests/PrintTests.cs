@@ -28,7 +28,7 @@ namespace DallaNo.Tests
 		/// <summary>
 		/// A device stand-in from stubs/devices on a pseudo-terminal; port is the path to open.
 		/// </summary>
-		sealed class Device : IDisposable
+		internal sealed class Device : IDisposable
 		{
 			readonly Process process;
 			readonly string log = Path.GetTempFileName();
@@ -73,7 +73,7 @@ namespace DallaNo.Tests
 		/// A PrintContext as its constructor makes it, but with the board's port handed in rather than
 		/// found through SetupAPI, and without the projector and the sleep blocker.
 		/// </summary>
-		static PrintContext context(string port, iProfile profile)
+		internal static PrintContext context(string port, iProfile profile)
 		{
 			var ctx = (PrintContext)RuntimeHelpers.GetUninitializedObject(typeof(PrintContext));
 			var client = DispatchProxy.Create<iPrintClient, PrintClient>();
@@ -89,7 +89,7 @@ namespace DallaNo.Tests
 		static PrintTests()
 		{
 			var types = new Dictionary<string, string[]> {
-				["PresentationFramework"] = new[] { "MessageBoxResult", "MessageBoxButton", "MessageBoxImage" },
+				["PresentationFramework"] = new[] { "MessageBoxResult", "MessageBoxButton", "MessageBoxImage", "Window", "MessageBox" },
 				["WindowsBase"] = new[] { "DependencyObject", "Size" } };
 			AssemblyLoadContext.Default.Resolving += (ctx, name) =>
 			{
@@ -99,9 +99,21 @@ namespace DallaNo.Tests
 						return made;
 					var ab = new PersistedAssemblyBuilder(new AssemblyName(name.Name), typeof(object).Assembly);
 					var mb = ab.DefineDynamicModule(name.Name);
+					var defined = new Dictionary<string, Type>();
 					foreach (var n in names)
-						if (n.StartsWith("MessageBox"))
-							mb.DefineEnum("System.Windows." + n, TypeAttributes.Public, typeof(int)).CreateType();
+						if (n == "MessageBox")
+						{
+							// The hardware test's error box: MessageBox.Show(owner, text, title, button, image).
+							var tb = mb.DefineType("System.Windows.MessageBox", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+							var show = tb.DefineMethod("Show", MethodAttributes.Public | MethodAttributes.Static, defined["MessageBoxResult"],
+								new[] { defined["Window"], typeof(string), typeof(string), defined["MessageBoxButton"], defined["MessageBoxImage"] });
+							var il = show.GetILGenerator();
+							il.Emit(OpCodes.Ldc_I4_0);
+							il.Emit(OpCodes.Ret);
+							tb.CreateType();
+						}
+						else if (n.StartsWith("MessageBox"))
+							defined[n] = mb.DefineEnum("System.Windows." + n, TypeAttributes.Public, typeof(int)).CreateType();
 						else if (n == "Size")
 						{
 							// Rez reads the projector's Width and Height.
@@ -117,7 +129,7 @@ namespace DallaNo.Tests
 							tb.CreateType();
 						}
 						else
-							mb.DefineType("System.Windows." + n, TypeAttributes.Public).CreateType();
+							defined[n] = mb.DefineType("System.Windows." + n, TypeAttributes.Public).CreateType();
 					var ms = new MemoryStream();
 					ab.Save(ms);
 					ms.Position = 0;
@@ -147,7 +159,7 @@ namespace DallaNo.Tests
 		/// <summary>
 		/// The profile as the program loads it from a file.
 		/// </summary>
-		static Profile loadProfile()
+		internal static Profile loadProfile()
 		{
 			var path = Path.GetTempFileName();
 			File.WriteAllText(path, profileXml);
@@ -191,6 +203,18 @@ namespace DallaNo.Tests
 			var expected = new[] { "G1 X10 F60000", "G1 Z0.2 F30000", "G91" }.Concat(bottom).Concat(bottom).Concat(regular)
 				.Concat(new[] { "G90", "G1 Z60 F30000" });
 			Assert.Equal(expected, board.lines.Skip(4));
+		}
+
+		[Fact]
+		public void shortJobProjectsOnlyItsLayers()
+		{
+			// What the print run runs for a job of one layer under a profile of two bottom layers: the
+			// header, that one layer, and the footer.
+			using var board = new Device("motorboard.py");
+			using var ctx = context(board.port, loadProfile());
+			var commands = (IEnumerable<iPrintCommand>)typeof(Printer).GetMethod("printCommands", BindingFlags.NonPublic | BindingFlags.Static)
+				.Invoke(null, new object[] { ctx, 1, 50 });
+			Assert.Equal(3, commands.Count());
 		}
 
 		[Fact]
