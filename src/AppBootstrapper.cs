@@ -52,10 +52,8 @@ namespace DallaNo
 				Application.Current.Shutdown();
 				return;
 			}
-			var main = IoC.Get<MainWindowViewModel>();
-			Application.Current.MainWindow = (Window)ViewLocator.viewFor(main);
-			wm.ShowWindow(main);
-			Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
+			// Its view makes itself the main window, whose closing ends the program.
+			wm.ShowWindow(IoC.Get<MainWindowViewModel>());
 		}
 	}
 }

@@ -5,9 +5,10 @@ using DallaNo.Interop;
 namespace DallaNo
 {
 	/// <summary>
-	/// Keeps the messages at or above the level that config.xml's logging section names, writes them
-	/// to its file (relative to the profile directory) and raises evtMessage. Until the config is
-	/// read it keeps everything and writes no file.
+	/// Keeps the messages at or above the level that config.xml's logging section names, and those
+	/// of the mouse and printing sources only where it turns them on; writes them to its file
+	/// (relative to the profile directory) and raises evtMessage. Until the config is read it keeps
+	/// everything but those sources, and writes no file.
 	/// </summary>
 	class DefaultLogger
 	{
@@ -39,7 +40,7 @@ namespace DallaNo
 
 		public void logMessage(eLogLevel lvl, eSourceComponent source, eSourceFilter filter, string message)
 		{
-			if (lvl > level)
+			if (lvl > level || !hasFilter(filter))
 				return;
 			var path = config?.filePath;
 			if (path.notEmpty())
@@ -47,7 +48,7 @@ namespace DallaNo
 				{
 					if (m_file == null)
 					{
-						path = Path.Combine(CommandLine.profileDirectory, path);
+						path = AppSettings.appDataFile(path);
 						Directory.CreateDirectory(Path.GetDirectoryName(path));
 						// Shared, so that a second instance of the program can log too.
 						m_file = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };

@@ -101,9 +101,6 @@ namespace DallaNo.Interop
 		public static bool IsJoinPresent(JoinList list) { return list == null || list.UserTasks.Count == 0; }
 	}
 
-	/// <summary>
-	/// Marker interfaces; the only member they require is Clone.
-	/// </summary>
 	interface iEventCallback { }
 
 	class JoinList
@@ -111,6 +108,9 @@ namespace DallaNo.Interop
 		public readonly System.Collections.Generic.List<object> UserTasks = new System.Collections.Generic.List<object>();
 	}
 
+	/// <summary>
+	/// Marker interfaces; the only member they require is Clone.
+	/// </summary>
 	interface minimumIncludeDataFromServer : ICloneable {}
 	interface minimumIncludeDataToServer : ICloneable {}
 	interface minimumIncludeDataBoth : ICloneable {}

@@ -71,12 +71,7 @@ namespace DallaNo
     {
         public static void setDefaulTransform(Model model)
         {
-            var bb = model.RawBounds;
-            Vector3 offset = (bb.Max + bb.Min) * -0.5f;
-            offset.Z = -bb.Min.Z;
-            var workZ = IoC.Get<iModelConfig>().workAreaSizeAsFloat.Z;
-            model.SetDefaultTransform(Matrix.CreateTranslation(offset) * Matrix.CreateScale((float)model.units.mult)
-                * Matrix.CreateRotationZ180() * Matrix.CreateTranslation(0, 0, -workZ / 2));
+            model.SetDefaultTransform(ViewModels.ScaleModelViewModel.defaultTransform(model.RawBounds, model.units.mult, IoC.Get<iModelConfig>().getConfig().workAreaSize));
         }
     }
 }

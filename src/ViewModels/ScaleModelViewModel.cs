@@ -121,21 +121,23 @@ namespace DallaNo.ViewModels {
         /// and drops it to the bottom of the work area (-height/2).
         /// </summary>
         private void setTransform() {
+            model.SetDefaultTransform(defaultTransform(m_bbox, m_selectedUnit.mult * m_scale, workAreaSize));
+            IoC.Get<iRenderThread>().requestRender();
+        }
+
+        internal static Matrix defaultTransform(BoundingBox m_bbox, double scale, Vector3D workAreaSize) {
             Vector3 offset = (m_bbox.Max + m_bbox.Min) * -0.5f;
             offset.Z = -m_bbox.Min.Z;
             Matrix Offset = Matrix.CreateTranslation(offset);
             
             var workSize = workAreaSize.asFloat();
 
-            var Scale = Matrix.CreateScale((float)(m_selectedUnit.mult * m_scale));
+            var Scale = Matrix.CreateScale((float)scale);
 
             var Position = Matrix.CreateTranslation(
                 new Vector3(0, 0, -workSize.Z/2));
             var Rotate = Matrix.CreateRotationZ180();
-            var matrix = Offset * Scale * Rotate * Position;
-
-            model.SetDefaultTransform(matrix);
-            IoC.Get<iRenderThread>().requestRender();
+            return Offset * Scale * Rotate * Position;
         }
 
         public Brush summaryForeground {

@@ -1,6 +1,7 @@
 using DallaNo.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 
 namespace DallaNo.Views;
@@ -16,6 +17,22 @@ public partial class ExposureView : WindowBase
         InitializeComponent();
 
         this.setupChromeCommands();
+    }
+
+    /// <summary>
+    /// The layer thickness, then the exposure and bottom exposure of each resolution in
+    /// Rez.all order, headed by the view model's titles.
+    /// </summary>
+    private void dataGrid_Loaded (object sender, RoutedEventArgs e)
+    {
+        var dg = (DataGrid)sender;
+        var titles = ((ExposureViewModel)dg.DataContext).titles;
+        dg.Columns.Add(new DataGridTextColumn { Header = "Layer thickness, μm", Binding = new Binding("layerThickness") });
+        for (int i = 0; i < titles.Length; i++)
+        {
+            dg.Columns.Add(new DataGridTextColumn { Header = titles[i] + " exposure, s", Binding = new Binding($"items[{i}].exposure") });
+            dg.Columns.Add(new DataGridTextColumn { Header = titles[i] + " bottom exposure, s", Binding = new Binding($"items[{i}].exposureBottom") });
+        }
     }
 
     private void dataGrid_PreviewKeyDown (object sender, KeyEventArgs e)

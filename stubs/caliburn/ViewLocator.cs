@@ -1,6 +1,7 @@
 // Stands in for the view location, the x:Name conventions and the actions of Caliburn.Micro's WPF
 // platform package, which is not served (only Caliburn.Micro.Core is).
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -38,7 +39,8 @@ namespace Caliburn.Micro
 		/// </summary>
 		static void bindNames(FrameworkElement view)
 		{
-			foreach (var kv in NameScope.GetNameScope(view) as NameScope ?? new NameScope())
+			// The XAML loader keeps a root's names in a name scope of its own type, a dictionary.
+			foreach (var kv in NameScope.GetNameScope(view) as IEnumerable<KeyValuePair<string, object>> ?? new NameScope())
 			{
 				if (!(kv.Value is FrameworkElement el) || el.DataContext == null)
 					continue;

@@ -10,21 +10,21 @@ namespace Microsoft.WindowsAPICodePack.Taskbar
 	{
 		public static TaskbarManager Instance { get; } = new TaskbarManager();
 
-		static TaskbarItemInfo info
-		{
-			get
-			{
-				var w = Application.Current.MainWindow;
-				return w.TaskbarItemInfo ?? (w.TaskbarItemInfo = new TaskbarItemInfo());
-			}
-		}
+		/// <summary>
+		/// Callable from any thread, as the Code Pack's is (the engine reports progress from its
+		/// own): the change is queued to the UI thread, in order.
+		/// </summary>
+		static void update(Action<TaskbarItemInfo> change) => Application.Current.Dispatcher.InvokeAsync(() => {
+			var w = Application.Current.MainWindow;
+			change(w.TaskbarItemInfo ?? (w.TaskbarItemInfo = new TaskbarItemInfo()));
+		});
 
 		public void SetProgressState(TaskbarProgressBarState state) =>
-			info.ProgressState = state == TaskbarProgressBarState.NoProgress ? TaskbarItemProgressState.None : Enum.Parse<TaskbarItemProgressState>(state.ToString());
+			update(i => i.ProgressState = state == TaskbarProgressBarState.NoProgress ? TaskbarItemProgressState.None : Enum.Parse<TaskbarItemProgressState>(state.ToString()));
 
 		/// <summary>
 		/// value is 0..1.
 		/// </summary>
-		public void SetProgressValue(double value) => info.ProgressValue = value;
+		public void SetProgressValue(double value) => update(i => i.ProgressValue = value);
 	}
 }

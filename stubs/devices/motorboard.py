@@ -4,7 +4,8 @@ pseudo-terminal. Prints the pty's slave path on its first line: open it as the s
 Replies, each ending in CR LF: `ok` to each line it carries out, to `$h` only after the homing
 delay; `error: ...` to a move beyond its travel or to a line it doesn't know.
 Each line received is appended to --log. Exits when its stdin closes."""
-import argparse, os, pty, re, select, sys, time, tty
+import argparse, re, time
+from ptydevice import serve
 
 ap = argparse.ArgumentParser()
 ap.add_argument('--log', required=True)
@@ -12,10 +13,6 @@ ap.add_argument('--homing', type=float, default=2.0, help='homing time, seconds'
 ap.add_argument('--travel-x', type=float, default=200.0, help='mm')
 ap.add_argument('--travel-z', type=float, default=94.0, help='mm')
 a = ap.parse_args()
-
-master, slave = pty.openpty()
-tty.setraw(slave)	# no echo; the slave stays open so the pty lives while the port closes and reopens
-print(os.ttyname(slave), flush=True)
 
 travel = {'X': a.travel_x, 'Z': a.travel_z}
 pos = {'X': 0.0, 'Z': 0.0}
@@ -43,14 +40,4 @@ def answer(line):
 	pos[axis] = to
 	return 'ok'
 
-buf = b''
-with open(a.log, 'a') as log:
-	while True:
-		r = select.select([master, sys.stdin], [], [])[0]
-		if sys.stdin in r and not os.read(sys.stdin.fileno(), 1024):
-			break
-		if master in r:
-			*lines, buf = re.split(rb'[\r\n]', buf + os.read(master, 1024))
-			for l in filter(None, (l.decode().strip() for l in lines)):
-				print(l, file=log, flush=True)
-				os.write(master, (answer(l) + '\r\n').encode())
+serve(a.log, answer, '\r\n')

@@ -5,16 +5,13 @@ Lines end with CR: `~XX00 1` / `~XX00 0` power on / off (answered `P`), `~XX108 
 (answered `Ok<hours>`), any other `~` command `P`, anything else `F`. The lamp hours start at
 --lamp-hours and grow by the time the lamp is on.
 Each line received is appended to --log. Exits when its stdin closes."""
-import argparse, os, pty, re, select, sys, time, tty
+import argparse, re, time
+from ptydevice import serve
 
 ap = argparse.ArgumentParser()
 ap.add_argument('--log', required=True)
 ap.add_argument('--lamp-hours', type=float, default=1234)
 a = ap.parse_args()
-
-master, slave = pty.openpty()
-tty.setraw(slave)
-print(os.ttyname(slave), flush=True)
 
 hours, onSince = a.lamp_hours, None
 
@@ -33,14 +30,4 @@ def answer(line):
 		return 'Ok%d' % (hours + (0 if onSince is None else (time.time() - onSince) / 3600))
 	return 'P'
 
-buf = b''
-with open(a.log, 'a') as log:
-	while True:
-		r = select.select([master, sys.stdin], [], [])[0]
-		if sys.stdin in r and not os.read(sys.stdin.fileno(), 1024):
-			break
-		if master in r:
-			*lines, buf = (buf + os.read(master, 1024)).split(b'\r')
-			for l in filter(None, (l.decode().strip() for l in lines)):
-				print(l, file=log, flush=True)
-				os.write(master, (answer(l) + '\r').encode())
+serve(a.log, answer, '\r')

@@ -226,7 +226,7 @@ namespace DallaNo.Interop.Engine
 		/// <summary>
 		/// Triangles facing down, within 45° of straight down, need support unless they lie on the
 		/// build plate. They get points about mmSupportedRadius apart, one at most in each cube of
-		/// side mmSupportMinDistance.
+		/// side mmSupportMinDistance. No set when nothing needs support.
 		/// </summary>
 		void iRenderView.FindUnsupportedAsync(ref sSupportParams parameters, string dbgDumpFolder, ProgressDelegate progress, IAwaiter awaiter, out ITask ppNewTask)
 		{
@@ -256,7 +256,7 @@ namespace DallaNo.Interop.Engine
 					}
 					progress?.Invoke((i + 1.0) / all.Length);
 				}
-				return new EngineUnsupported(pts);
+				return pts.Count > 0 ? new EngineUnsupported(pts) : null;
 			});
 		}
 
