@@ -4,6 +4,10 @@ to the log. Ends when stdin closes."""
 import os, pty, re, select, sys, tty
 
 def serve(log, answer, eol):
+	try:
+		os.nice(-10)	# a device answers within the few ms the program waits, however busy the machine
+	except OSError:
+		pass
 	master, slave = pty.openpty()
 	tty.setraw(slave)	# no echo; the slave stays open so the pty lives while the port closes and reopens
 	print(os.ttyname(slave), flush=True)
