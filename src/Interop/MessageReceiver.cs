@@ -59,6 +59,7 @@ namespace DallaNo.Interop
 				return true;
 			}
 
+			data = copyData.read(data.GetType());
 			fn(data);
 			return true;
 		}

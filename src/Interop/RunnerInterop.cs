@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Xml;
+using System.Xml.Serialization;
 
 namespace DallaNo.Interop
 {
@@ -86,6 +89,19 @@ namespace DallaNo.Interop
 		public int cbData;
 		IntPtr lpData;
 		public UInt16 dwData { get { return (UInt16)data; } }
+
+		/// <summary>
+		/// The message object in the payload: cbData bytes of UTF-8 XML at lpData, written as an
+		/// XDataFromServer (whose XmlInclude list names each message class) or as the class itself.
+		/// </summary>
+		public XDataFromServer read(Type type)
+		{
+			var bytes = new byte[cbData];
+			Marshal.Copy(lpData, bytes, 0, cbData);
+			using (var xml = XmlReader.Create(new StringReader(Encoding.UTF8.GetString(bytes).TrimEnd('\0'))))
+				return (XDataFromServer)(fromServer.CanDeserialize(xml) ? fromServer : new XmlSerializer(type)).Deserialize(xml);
+		}
+		static readonly XmlSerializer fromServer = new XmlSerializer(typeof(XDataFromServer));
 	}
 
 	class MessageSender { }

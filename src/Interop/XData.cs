@@ -5,40 +5,40 @@ using System.Linq;
 namespace DallaNo.Interop
 {
 	/// <summary>The common root of the messages to and from the server.</summary>
-	abstract class XData { }
-	partial class XDataFromServer : XData { }
+	public abstract class XData { }
+	public partial class XDataFromServer : XData { }
 	partial class XDataToServer : XData { }
 
-	class XDataJobAction : XData { }
-	class XDataReplyReportFailed : XData { }
-	class XDataExitConfirmation : XData { }
+	public class XDataJobAction : XData { }
+	public class XDataReplyReportFailed : XData { }
+	public class XDataExitConfirmation : XData { }
 
-	class XDataJobState : XDataFromServer
+	public class XDataJobState : XDataFromServer
 	{
 		public static readonly UInt16 ID = 5;
 		public Guid id;
 		public double progress;
 		public string message;
 	}
-	class XDataJobList : XDataFromServer
+	public class XDataJobList : XDataFromServer
 	{
 		public static readonly UInt16 ID = 8;
 		public Guid[] jobs;
 	}
-	class XDataWhatsNew : XDataFromServer { }
-	class XDataReport : XDataFromServer { }
-	class XDataLicenseData : XDataFromServer { }
-	class XDataLicenseStatus : XDataFromServer { }
-	class XDataLoginData : XDataFromServer { }
-	class XDataLoginStatus : XDataFromServer { }
-	class XDataExitState : XDataFromServer { }
-	class XDataQueryState : XDataFromServer { }
-	class XDataGotDataFromProjector : XDataFromServer { }
-	class XDataHwAddressTriplets : XDataFromServer { }
-	class XDataRequestProjectorData : XDataFromServer { }
-	class XDataAnnouncementList : XDataFromServer { }
-	class XDataServerConnectionDetails : XDataFromServer { }
-	class XDataServerConnection : XDataFromServer { }
+	public class XDataWhatsNew : XDataFromServer { }
+	public class XDataReport : XDataFromServer { }
+	public class XDataLicenseData : XDataFromServer { }
+	public class XDataLicenseStatus : XDataFromServer { }
+	public class XDataLoginData : XDataFromServer { }
+	public class XDataLoginStatus : XDataFromServer { }
+	public class XDataExitState : XDataFromServer { }
+	public class XDataQueryState : XDataFromServer { }
+	public class XDataGotDataFromProjector : XDataFromServer { }
+	public class XDataHwAddressTriplets : XDataFromServer { }
+	public class XDataRequestProjectorData : XDataFromServer { }
+	public class XDataAnnouncementList : XDataFromServer { }
+	public class XDataServerConnectionDetails : XDataFromServer { }
+	public class XDataServerConnection : XDataFromServer { }
 
 	class XDataSendReport : XDataToServer { }
 	class XDataReplyReport : XDataToServer { }
