@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace DallaNo {
     static class UpdateCheck {
-        const string source = "http://www.downloads.example/contour/";
+        static string source => XmlConfig.instance.update.source;
         const string valIndex = "update";
         const string valChecked = "updateLastChecked";
         

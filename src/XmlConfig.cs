@@ -237,6 +237,14 @@ namespace DallaNo
 		[XmlElement]
 		public XmlConfig.Projectors projectors;
 
+		public class Update
+		{
+			[XmlAttribute]
+			public string source = "http://www.downloads.example/contour/";
+		}
+		[XmlElement]
+		public Update update = new Update();
+
 		public class SliderRange
 		{
 			[XmlAttribute]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
@@ -100,6 +101,20 @@ namespace DallaNo.Tests
 			Settings.instance.printProfile.xyRes = ePrinterResolution.r42;
 			iProfile p = profile;
 			Assert.Equal((TimeSpan.FromSeconds(3.8), TimeSpan.FromSeconds(28)), (p.exposure, p.exposureBottom));
+		}
+
+		[Fact]
+		public void machineProfileEditorOpensOnTheBuiltin()
+		{
+			// Edit ▸ Machine profile…: ProfileViewModel's entries, less their WPF view and the file save (AppSettings.write).
+			var profile = builtin();
+			var entries = (List<ProfileEntryVM>)typeof(ProfileViewModel).GetMethod("constructAllSettings", BindingFlags.NonPublic | BindingFlags.Static)
+				.Invoke(null, new object[] { profile });
+			var footer = entries.Single(e => e.group == "Absolute moves, mm" && e.label == "Z move at the end of the printing");
+			Assert.Equal(90, footer.value);
+			footer.value = 80.5;
+			entries.ForEach(e => e.save());
+			Assert.Equal(80500, profile.abs[eAbsKey.footerZ]);
 		}
 
 		[Fact]

@@ -14,7 +14,7 @@ namespace DallaNo.Tests
 			XmlConfig.read();
 			var cfg = XmlConfig.instance;
 			Assert.Equal(eLogLevel.Info, cfg.logging.eLevel);
-			Assert.Equal("generic", cfg.projectors.projectors.Single().id);
+			Assert.Equal(new[] { "optoma", "infocus", "vivitek" }, cfg.projectors.projectors.Select(p => p.id));
 			Assert.Equal(new float[] { 0, 2, 4, 6, 8, 10 }, cfg.supports.controls.liftHeight.valuesArray());
 			Assert.Equal(75.0f, cfg.supports.builder.degMaxStemAngle);	// absent from the file: the default
 		}

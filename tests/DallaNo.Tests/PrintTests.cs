@@ -245,9 +245,7 @@ namespace DallaNo.Tests
 		public async Task projectorPowerSetupAndLampHours()
 		{
 			using var projector = new Device("projector.py", "--lamp-hours", "321");
-			ProjectorModels.init(new[] { new XmlConfig.Projector {
-				id = "optoma", name = "Optoma", on = @"~0000 1\r", off = "7E3030303020300D",
-				setup = new XmlConfig.ProjectorSetup { commands = "~0060 1  # brightness\n\n# comment\n~0021 2\n" } } });
+			ProjectorModels.init(XmlConfig.instance.projectors.projectors);	// the shipped config.xml, read as at start
 			Settings.instance.projectorId = "optoma";
 
 			using (var pc = new ProjectorController(new UsbComPort(projector.port, projector.port, null)))
@@ -258,7 +256,7 @@ namespace DallaNo.Tests
 				Assert.Equal(321, await pc.queryLampHours());
 				Assert.True(pc.power(ePowerCommand.Off));
 			}
-			Assert.Equal(new[] { "~0000 1", "~0060 1", "~0021 2", "~00108 1", "~0000 0" }, projector.lines);
+			Assert.Equal(new[] { "~0000 1", "~0066 0", "~00110 1", "~00108 1", "~0000 0" }, projector.lines);
 		}
 
 		[Fact]

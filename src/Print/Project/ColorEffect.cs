@@ -20,9 +20,10 @@ namespace DallaNo.Print.Project {
 
 		public ColorEffect() {
 			// The name must match the embedded compiled shader resource's full namespace path.
-			// ColorEffect.cso is built by "fxc /T ps_2_0 /E main /Fo ColorEffect.cso" from:
-			// sampler2D Input : register(s0); float4 FillColor : register(c0); float4 main(float2 uv : TEXCOORD) : COLOR { return tex2D(Input, uv) * FillColor; }
-			// It leaves the gradient and pixel-size registers unused.
+			// ColorEffect.cso is ps_2_0 bytecode assembled by hand from its tokens (no fxc, no constant
+			// table): the texel times FillColor, its colour then times (1 - c1.z * k1) * (1 + c2.z * k2),
+			// where k = saturate(1 - distance / size) and the distance runs from the gradient's centre
+			// (xy) to the pixel, the texture coordinate times PixelSize.
 			var s = typeof(ColorEffect).Assembly.GetManifestResourceStream( "DallaNo.Print.Project.ColorEffect.cso" );
 			PixelShader = new PixelShader();
 			PixelShader.SetStreamSource( s );
