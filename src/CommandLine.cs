@@ -19,7 +19,13 @@ namespace DallaNo
 		/// <summary>
 		/// Null when no file was given.
 		/// </summary>
-		public static readonly string[] files = args.Where(a => !isOption(a)).ToArray() is var f && f.Length > 0 ? f : null;
+		public static readonly string[] files = filesIn(args);
+
+		/// <summary>
+		/// The names that are not options, a relative one taken from the current folder.
+		/// </summary>
+		internal static string[] filesIn(string[] names) =>
+			names.Where(a => !isOption(a)).Select(a => Path.Combine(Environment.CurrentDirectory, a)).ToArray() is var f && f.Length > 0 ? f : null;
 
 		public static readonly string profileDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DallaNo");
 	}

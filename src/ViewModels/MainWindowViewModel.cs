@@ -374,6 +374,8 @@ namespace DallaNo.ViewModels
 					}
 				else
 					{
+					// The old scene's kept support points describe none of the new one.
+					SupportsRestoreController.drop();
 					sliceVm.recalcBounds();
 					recentScenes.add(path);
 					menuEditClearEnabled = renderView.ModelsCount > 0;
@@ -654,6 +656,7 @@ namespace DallaNo.ViewModels
 			renderView.HideSlicePreview();
 			menuEditClearEnabled = false;
 			NotifyOfPropertyChange(() => menuEditClearEnabled);
+			SupportsRestoreController.drop();
 			IoC.Get<iRenderThread>().requestRender();
 			sliceVm.recalcBounds();
 			UndoStack.push();
@@ -666,7 +669,6 @@ namespace DallaNo.ViewModels
 			if (renderView.ModelsCount <= 1)
 				{
 				menuEditClear();
-				SupportsRestoreController.drop();
 				UndoStack.push();
 				return;
 				}
@@ -1049,6 +1051,8 @@ namespace DallaNo.ViewModels
 					view.loadSupportPoints(preservedPoints, eLoadSupportFlags.Append);
 
 				view.ShowSupports();
+				// Points kept of earlier supports, or saved as the models were raised, are not these.
+				SupportsRestoreController.drop();
 
 				sliceVm.recalcBounds();
 				UndoStack.push();

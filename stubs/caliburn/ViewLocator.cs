@@ -35,15 +35,27 @@ namespace Caliburn.Micro
 		/// <summary>
 		/// Each named element of the view's XAML meets the member of that name on its DataContext: a
 		/// Button or MenuItem calls the method, enabled by the Can… property if there is one; another
-		/// control binds its usual property, unless the XAML binds or sets it already.
+		/// control binds its usual property, unless the XAML binds or sets it already. An element
+		/// whose DataContext is yet to come (WPF attaches a binding to the model's members in a later
+		/// pass) is bound when it comes.
 		/// </summary>
-		static void bindNames(FrameworkElement view)
-		{
+		static void bindNames(FrameworkElement view) =>
 			// The XAML loader keeps a root's names in a name scope of its own type, a dictionary.
-			foreach (var kv in NameScope.GetNameScope(view) as IEnumerable<KeyValuePair<string, object>> ?? new NameScope())
+			bindNames(NameScope.GetNameScope(view) as IEnumerable<KeyValuePair<string, object>> ?? new NameScope());
+
+		static void bindNames(IEnumerable<KeyValuePair<string, object>> names)
+		{
+			foreach (var kv in names)
 			{
-				if (!(kv.Value is FrameworkElement el) || el.DataContext == null)
+				if (!(kv.Value is FrameworkElement el))
 					continue;
+				if (el.DataContext == null)
+				{
+					DependencyPropertyChangedEventHandler arrived = null;
+					arrived = (s, e) => { el.DataContextChanged -= arrived; bindNames(new[] { kv }); };
+					el.DataContextChanged += arrived;
+					continue;
+				}
 				var t = el.DataContext.GetType();
 				if ((el is ButtonBase || el is MenuItem) && t.GetMethod(kv.Key, Type.EmptyTypes) != null)
 				{

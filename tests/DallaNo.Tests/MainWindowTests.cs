@@ -135,6 +135,39 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
+		public void relativeNameOnTheCommandLineLoads()
+		{
+			var cwd = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = Path.GetDirectoryName(stl);
+			var files = CommandLine.filesIn(new[] { "-developer", "part.STL" });
+			Environment.CurrentDirectory = cwd;
+			// OnViewLoaded hands them to handleDroppedFiles, which pastes those getDroppedModels takes.
+			var cp = (CopyPasteVM)RuntimeHelpers.GetUninitializedObject(typeof(CopyPasteVM));
+			cp.setRenderView(renderView);
+			Assert.Equal(new[] { stl }, cp.getDroppedModels(files).Select(u => u.get2));
+		}
+
+		/// <summary>
+		/// MainWindowViewModel can't load here (it holds WPF's Visibility): the test takes the steps of a move,
+		/// Supports ▸ Generate and Edit ▸ Clear that meet the kept points, their drops among them.
+		/// </summary>
+		[Fact]
+		public void generateThenClearLeaveNoRestorePoints()
+		{
+			// The stand-in's points: a count, then 14 bytes each.
+			byte[] old = new byte[4], generated = new byte[18];
+			generated[0] = 1;
+			renderView.loadSupportPoints(new MemoryStream(old), eLoadSupportFlags.None);
+			SupportsRestoreController.instance.saveSupportPoints(255);	// a move
+			renderView.loadSupportPoints(new MemoryStream(generated), eLoadSupportFlags.None);
+			SupportsRestoreController.drop();	// Generate, its new supports shown
+			SupportsRestoreController.instance.saveSupportPoints(255);	// a move keeps those
+			Assert.Equal(generated, SupportsRestoreController.savedPoints);
+			SupportsRestoreController.drop();	// Clear
+			Assert.False(SupportsRestoreController.needRestore);
+		}
+
+		[Fact]
 		public void CameraResetGivesThePresetMatrices()
 		{
 			var view = (iRenderView)new EngineView(new Vector3D(100, 80, 120));
