@@ -1,6 +1,7 @@
 // Stands in for the native engine: the application object and its models.
 using Microsoft.Xna.Framework;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -141,10 +142,20 @@ namespace DallaNo.Interop.Engine
 
 		void iModel.GetInfo(out sModelInfo info) => throw new NotImplementedException();
 
-		void iModel.Preview() => throw new NotImplementedException();
+		/// <summary>
+		/// This model's unsupported points, found with the configured support parameters.
+		/// </summary>
+		List<SupportPoint> unsupported()
+		{
+			var task = new LongTask();
+			view.findUnsupported(new[] { this }, new sSupportParams(XmlConfig.instance.supports), null, task);
+			return ((EngineUnsupported)task.Task.GetAwaiter().GetResult())?.points ?? new List<SupportPoint>();
+		}
 
-		void iModel.GenerateSupports() => throw new NotImplementedException();
+		void iModel.Preview() => ((iRenderView)view).ShowUnsupported(new EngineUnsupported(unsupported()));
 
-		void iModel.RemoveSupports() => throw new NotImplementedException();
+		void iModel.GenerateSupports() => view.setSupports(stencil, unsupported());
+
+		void iModel.RemoveSupports() => view.setSupports(stencil, new SupportPoint[0]);
 	}
 }

@@ -46,17 +46,25 @@ namespace DallaNo.Interop.Engine
 		public static Mesh read(string path, IStreamForRead s, ProgressDelegate progress)
 		{
 			var head = readExactly(s, cbHeader);
-			var d = head.Concat(readExactly(s, cbRecord * (int)BitConverter.ToUInt32(head, 80))).ToArray();
+			var d = head.Concat(readExactly(s, cbRecord * (long)BitConverter.ToUInt32(head, 80))).ToArray();
 			return new Mesh(path, binary(d, progress));
 		}
 
-		internal static byte[] readExactly(IStreamForRead s, int count)
+		/// <summary>
+		/// Read in steps, so that a count past the stream's end fails there.
+		/// </summary>
+		internal static byte[] readExactly(IStreamForRead s, long count)
 		{
-			var b = new byte[count];
-			s.Read(b, (uint)count, out uint cb);
-			if(cb != count)
+			var ms = new MemoryStream();
+			var b = new byte[0x10000];
+			uint cb = 1;
+			while(ms.Length < count && cb > 0) {
+				s.Read(b, (uint)Math.Min(b.Length, count - ms.Length), out cb);
+				ms.Write(b, 0, (int)cb);
+			}
+			if(ms.Length != count)
 				throw new EndOfStreamException();
-			return b;
+			return ms.ToArray();
 		}
 
 		static Vector3[] binary(byte[] d, ProgressDelegate progress)

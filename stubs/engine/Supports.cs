@@ -27,7 +27,7 @@ namespace DallaNo.Interop.Engine
 		public static List<SupportPoint> read(IStreamForRead s)
 		{
 			var head = Mesh.readExactly(s, 4);
-			return read(head.Concat(Mesh.readExactly(s, BitConverter.ToInt32(head) * cbPoint)).ToArray());
+			return read(head.Concat(Mesh.readExactly(s, BitConverter.ToInt32(head) * (long)cbPoint)).ToArray());
 		}
 
 		public static byte[] toBytes(IEnumerable<SupportPoint> pts)

@@ -145,11 +145,12 @@ namespace DallaNo.Interop.Engine
 		void iRenderView.PickInitialize(PickerDelegate sink) => m_picker = sink;
 
 		/// <summary>
-		/// The model under the pixel, and the point on it in its file's coordinates.
+		/// The model under the pixel, and the point on it in its file's coordinates. The camera works
+		/// in scene units, half the work area's height each, as ShowSlice's heights.
 		/// </summary>
 		bool pick(CPoint pt, out EngineModel model, out Vector3 local)
 		{
-			var inv = Matrix.Invert(m_world * m_view * m_proj);
+			var inv = Matrix.Invert(Matrix.CreateScale(2 / (float)m_workArea.z) * m_world * m_view * m_proj);
 			float x = 2 * (pt.x + .5f) / m_size.x - 1, y = 1 - 2 * (pt.y + .5f) / m_size.y;
 			Func<float, Vector3> unproject = z => {
 				var v = Vector4.Transform(new Vector4(x, y, z, 1), inv);
@@ -228,12 +229,13 @@ namespace DallaNo.Interop.Engine
 		/// build plate. They get points about mmSupportedRadius apart, one at most in each cube of
 		/// side mmSupportMinDistance. No set when nothing needs support.
 		/// </summary>
-		void iRenderView.FindUnsupportedAsync(ref sSupportParams parameters, string dbgDumpFolder, ProgressDelegate progress, IAwaiter awaiter, out ITask ppNewTask)
+		void iRenderView.FindUnsupportedAsync(ref sSupportParams parameters, string dbgDumpFolder, ProgressDelegate progress, IAwaiter awaiter, out ITask ppNewTask) =>
+			ppNewTask = findUnsupported(models(), parameters, progress, awaiter);
+
+		internal ITask findUnsupported(EngineModel[] all, sSupportParams p, ProgressDelegate progress, IAwaiter awaiter)
 		{
-			var p = parameters;
-			var all = models();
 			tipLength = p.mmStemBallConeLength;
-			ppNewTask = EngineTask.run(awaiter, ct => {
+			return EngineTask.run(awaiter, ct => {
 				var pts = new List<SupportPoint>();
 				var cells = new HashSet<(int, int, int)>();
 				var cell = Math.Max(p.mmSupportMinDistance, .001f);
@@ -291,6 +293,18 @@ namespace DallaNo.Interop.Engine
 		{
 			lock(m_sync)
 				return m_supports ??= new EngineSupports(this, Enumerable.Empty<SupportPoint>());
+		}
+
+		/// <summary>
+		/// Model id's points become pts; the other models keep theirs.
+		/// </summary>
+		internal void setSupports(byte id, IEnumerable<SupportPoint> pts)
+		{
+			var s = supportsToEdit();
+			lock(m_sync) {
+				s.points.RemoveAll(q => q.model == id);
+				s.points.AddRange(pts);
+			}
 		}
 
 		/// <summary>

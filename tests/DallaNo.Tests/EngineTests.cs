@@ -23,7 +23,7 @@ namespace DallaNo.Tests
 		// Settings' types name WPF ones: PrintTests makes those loadable.
 		static EngineTests() => RuntimeHelpers.RunClassConstructor(typeof(PrintTests).TypeHandle);
 
-		static iWELLEVIOApp app()
+		internal static iWELLEVIOApp app()
 		{
 			var xml = "<config><model-config workArea=\"80 45 80\" slicing=\"1920 1080\" supports=\"960 540\"/></config>";
 			return api.createApplication(new StreamForRead(new MemoryStream(Encoding.UTF8.GetBytes(xml))));
@@ -32,7 +32,7 @@ namespace DallaNo.Tests
 		/// <summary>
 		/// An ASCII STL of a tetrahedron spanning (0, 0, z0) to (10, 20, z1).
 		/// </summary>
-		static string writeStl(float z0, float z1)
+		internal static string writeStl(float z0, float z1)
 		{
 			var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "part.stl");
 			var v = new[] { $"0 0 {z0}", $"10 0 {z0}", $"0 20 {z0}", $"0 0 {z1}" };
@@ -112,6 +112,28 @@ namespace DallaNo.Tests
 			var back = (Layers)await rv.loadSolusFile(file, _ => { });
 			Assert.Equal(layers.getLayersCount(), back.getLayersCount());
 			Assert.Equal(layers.umLayerThickness, back.umLayerThickness);
+		}
+
+		/// <summary>
+		/// The render thread's pick with the camera as ViewController.reset sets it, on a 160 × 120 view.
+		/// </summary>
+		[Fact]
+		public void defaultCameraPicksTheModelOnThePlate()
+		{
+			var a = app();
+			var view = a.createRenderView(IntPtr.Zero);
+			var model = api.loadModel(a, writeStl(-40, -28.5f), _ => { });
+			view.AddModel(model);
+			var rv = new RenderView(view);
+			rv.camera.setPixelSize(160, 120);
+			((iRenderViewThread)rv).setPixelSizeImpl(160, 120);
+			rv.camera.reset(eCameraPreset.Default);
+			var picked = new List<iModel>();
+			PickerDelegate sink = (ref CPoint pt, ePickResult res, iModel m) => picked.Add(res == ePickResult.PickedModel ? m : null);
+			rv.PickInitialize(sink);
+			foreach(var pt in new[] { new CPoint(75, 96), new CPoint(85, 96), new CPoint(75, 104) })
+				((iRenderViewThread)rv).PickSetPoint(pt);
+			Assert.Equal(new[] { model, null, null }, picked);
 		}
 
 		[Fact]
