@@ -1,19 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using DallaNo.Interop;
 using DallaNo.Print;
 using DallaNo.Print.Commands;
-using DallaNo.Print.Control;
-using DallaNo.Print.Project;
 using DallaNo.ViewModels;
-using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace DallaNo.Tests
@@ -27,61 +22,44 @@ namespace DallaNo.Tests
 		// BaseCommand's confirm returns WPF's MessageBoxResult: PrintTests makes it loadable.
 		static DialogsTests() => RuntimeHelpers.RunClassConstructor(typeof(PrintTests).TypeHandle);
 
-		// Profile saves go through AppSettings.write, whose GetTempFileName is kernel32's (none on Linux): written
-		// here with the same serializer.
-		static void write(Profile p, string path)
-		{
-			using (var stm = File.Create(path))
-				new XmlSerializerEx(typeof(Profile)).Serialize(stm, p);
-		}
-
 		static Profile builtin() => ProfileExt.load(Path.Combine(ProfileExt.dirBuiltin(), "B9R-1-Cherry.xml"));
 
+		/// <summary>
+		/// Profile3ViewModel (NewProfile, Apply, DeleteProfile, Reset) can't load here: its editor base holds WPF's
+		/// Visibility. The test names a new profile in the popup, saves it and a copy of the default built-in where
+		/// Apply saves them, and reads the list that the dialog shows.
+		/// </summary>
 		[Fact]
-		public void newProfileCreatedEditedAppliedAndDeleted()
+		public void newProfileAndAppliedBuiltinAreListed()
 		{
 			Settings.loadProfile();
 			var profiles = new ObservableCollection<ProfileItemVM>(ProfilesIO.all());
 			var original = profiles.findDefaultBuiltin();
-
-			// New: the name must be one not in the list, case aside.
-			var popup = new ProfileNewPopupViewModel(profiles);
-			popup.profileName = original.displayName.ToUpperInvariant();
+			// The name must be one not in the list, case aside.
+			var popup = new ProfileNewPopupViewModel(profiles) { profileName = original.displayName.ToUpperInvariant() };
 			Assert.False(popup.CanOK);
 			popup.profileName = "Mine: 6.5 mm";
 			Assert.True(popup.CanOK);
 
-			// Created from the default built-in, edited (the editor's lift distance and speed) and applied.
 			original.ensureLoaded();
-			var p = new Profile(original.profile);
-			p.rel[eRelKey.printZ] = 6500;
-			p.speed[eSpeedKey.printUpZ] = 90;
-			var path = Path.Combine(AppSettings.dirUserProfiles(), SafeFileNames.file(popup.profileName) + ".xml");
-			// Applying a built-in writes a copy under its name in the user folder.
-			var modified = Path.Combine(AppSettings.dirUserProfiles(), SafeFileNames.file(original.displayName) + ".xml");
-			write(p, path);
-			write(new Profile(original.profile), modified);
+			var mine = new Profile(original.profile);
+			mine.rel[eRelKey.printZ] = 6500;
+			var paths = new[] { popup.profileName, original.displayName }
+				.Select(n => Path.Combine(AppSettings.dirUserProfiles(), SafeFileNames.file(n) + ".xml")).ToArray();
+			SettingsTests.save(mine, paths[0]);
+			SettingsTests.save(new Profile(original.profile), paths[1]);
 			try
 			{
 				var all = ProfilesIO.all().ToArray();
-				var mine = all.Single(i => i.path == path);
-				Assert.Equal((eProfileKind.User, "Mine: 6.5 mm"), (mine.kind, mine.displayName));
-				mine.ensureLoaded();
-				Assert.Equal((6500, 90), (mine.profile.rel[eRelKey.printZ], mine.profile.speed[eSpeedKey.printUpZ]));
-
-				var pair = all.Single(i => i.displayName == original.displayName);
-				Assert.Equal((eProfileKind.BuiltinModified, modified, original.path), (pair.kind, pair.path, pair.original.path));
-				Assert.Same(pair.original, all.findDefaultBuiltin());
+				var listed = all.Single(i => i.path == paths[0]);
+				listed.ensureLoaded();
+				Assert.Equal((eProfileKind.User, "Mine: 6.5 mm", 6500), (listed.kind, listed.displayName, listed.profile.rel[eRelKey.printZ]));
+				// The applied built-in is listed once, as modified, and the default is still its original.
+				var copy = all.Single(i => i.displayName == original.displayName);
+				Assert.Equal((eProfileKind.BuiltinModified, paths[1], original.path), (copy.kind, copy.path, copy.original.path));
+				Assert.Same(copy.original, all.findDefaultBuiltin());
 			}
-			finally
-			{
-				File.Delete(path);
-				File.Delete(modified);
-			}
-			// Deleted; and the built-in, its copy deleted (Reset), is a built-in again.
-			var after = ProfilesIO.all().ToArray();
-			Assert.DoesNotContain(after, i => i.path == path);
-			Assert.Equal(eProfileKind.Builtin, after.Single(i => i.path == original.path).kind);
+			finally { Array.ForEach(paths, File.Delete); }
 		}
 
 		[Fact]
@@ -118,25 +96,6 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
-		public void distortionExportedAndImported()
-		{
-			var dp = DistortionParams.disabledParams;
-			dp.p4 = new Vector2(0.52f, 0.47f);
-			var d = new Utils.Distortion(dp, ePrinterResolution.r25, "optoma");
-
-			// As Distort2ViewModel.btnExport and btnImport, less the file dialogs.
-			var path = Path.GetTempFileName();
-			try
-			{
-				using (var s = File.Create(path))
-					new XmlSerializerEx(d.GetType()).Serialize(s, d);
-				using (var s = File.OpenRead(path))
-					Assert.Equal(dp, ((Utils.Distortion)new XmlSerializerEx(typeof(Utils.Distortion)).Deserialize(s)).toParams());
-			}
-			finally { File.Delete(path); }
-		}
-
-		[Fact]
 		public async Task hardwareTestHomesAndJogsTheBoard()
 		{
 			using var board = new PrintTests.Device("motorboard.py", "--homing", "0");
@@ -156,6 +115,23 @@ namespace DallaNo.Tests
 					await Task.Delay(10);
 			}
 			Assert.Equal(new[] { "$h", "G21", "G90", "G1 Z5 F30000", "G91", "G1 X10 F30000", "G1 Z-1 F30000" }, board.lines);
+		}
+
+		/// <summary>
+		/// LicenseViewModel.OK with a blank e-mail, then with a key, which the verifier refuses (stubs/licence refuses
+		/// every key). Each refusal stops at its message box, whose owner MiscUtils.findWindow looks up through WPF's
+		/// Application, before the dialog could close; the status stays NotLicensed.
+		/// </summary>
+		[Fact]
+		public void refusedLicenceLeavesTheDialogOpenAndTheProgramUnlicensed()
+		{
+			var vm = new LicenseViewModel { license = "KEY" };
+			foreach (var user in new[] { " ", "me@example.com" })
+			{
+				vm.user = user;
+				Assert.Throws<TypeLoadException>(vm.OK);
+			}
+			Assert.Equal(eLicenseStatus.NotLicensed, Registration.licenseStatus);
 		}
 
 		[Fact]

@@ -9,7 +9,7 @@ namespace DallaNo.Tests
 	public class FoundationTests
 	{
 		[Fact]
-		public void ConfigIsReadFromDataConfigXml()
+		public void configIsReadFromDataConfigXml()
 		{
 			XmlConfig.read();
 			var cfg = XmlConfig.instance;
@@ -20,7 +20,7 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
-		public void ConfigTextRules()
+		public void configTextRules()
 		{
 			Assert.Equal(eLogLevel.Warning, new XmlConfig.Logging { level = "Loud" }.eLevel);
 			Assert.Equal(new float[] { 1, 3 }, new XmlConfig.SliderRange { values = "1, x;3" }.valuesArray());
@@ -33,7 +33,7 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
-		public void PrintTimeStepFunctionGivesLayerTimes()
+		public void printTimeStepFunctionGivesLayerTimes()
 		{
 			// As PrintTimeEstimate builds it: 3 bottom layers of 10 s, then 5 s, plus 2 s on the
 			// support tip layers 4 and 5.
@@ -50,7 +50,7 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
-		public void LoggerWritesToItsFileAtItsLevel()
+		public void loggerWritesToItsFileAtItsLevel()
 		{
 			XmlConfig.read();
 			string mark = Guid.NewGuid().ToString();

@@ -9,6 +9,8 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
 using System.Threading.Tasks;
 using Caliburn.Micro;
+using DallaNo.Interop;
+using DallaNo.Interop.Engine;
 using DallaNo.Print;
 using DallaNo.Print.Commands;
 using DallaNo.Print.Control;
@@ -19,8 +21,8 @@ namespace DallaNo.Tests
 {
 	/// <summary>
 	/// The motor board and the projector as the print jobs drive them, each stand-in device behind a
-	/// real serial port. The projector window is WPF and stays out. In the Dialogs collection, as the
-	/// tests share IoC, Settings and ProjectorModels.
+	/// real serial port. The projector window is WPF: one that records what it is asked to show
+	/// stands in. In the Dialogs collection, as the tests share IoC, Settings and ProjectorModels.
 	/// </summary>
 	[Collection("Dialogs")]
 	public class PrintTests
@@ -60,7 +62,7 @@ namespace DallaNo.Tests
 		}
 
 		/// <summary>
-		/// The print client: it drops the messages, and its IPC never pauses.
+		/// The print client: it drops the messages and the progress, and serves its IPC.
 		/// </summary>
 		public class PrintClient : DispatchProxy
 		{
@@ -70,18 +72,37 @@ namespace DallaNo.Tests
 		}
 
 		/// <summary>
-		/// A PrintContext as its constructor makes it, but with the board's port handed in rather than
-		/// found through SetupAPI, and without the projector and the sleep blocker.
+		/// A PrintContext as PrintContext.create makes it, but with the board's port handed in rather
+		/// than found through SetupAPI, the projector window (WPF) replaced, and without the
+		/// projector's serial control and the sleep blocker.
 		/// </summary>
-		internal static PrintContext context(string port, iProfile profile)
+		internal static PrintContext context(string port, iProfile profile, iProjectWindow projector = null)
 		{
 			var ctx = (PrintContext)RuntimeHelpers.GetUninitializedObject(typeof(PrintContext));
 			var client = DispatchProxy.Create<iPrintClient, PrintClient>();
 			var fields = new Dictionary<string, object> { ["m_client"] = client, ["m_port"] = new SolusPort(client, new UsbComPort(port, port, null)),
-				["m_controller"] = new MotorsController(), ["m_profile"] = profile };
+				["m_controller"] = new MotorsController(), ["m_profile"] = profile, ["m_projector"] = projector };
 			foreach (var f in fields)
 				typeof(PrintContext).GetField(f.Key, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ctx, f.Value);
 			return ctx;
+		}
+
+		/// <summary>
+		/// The projector window as the print drives it: the job it was handed and what it showed.
+		/// </summary>
+		sealed class Projection : iProjectWindow
+		{
+			public Layers layers;
+			public readonly List<string> shown = new List<string>();
+
+			public void setLayers(Layers layers) => this.layers = layers;
+			public int totalSlices => layers.getLayersCount();
+			public void showBlack() => shown.Add("black");
+			public bool showSlice(int i, bool onlyTips)
+			{
+				shown.Add(onlyTips ? "tips " + i : i.ToString());
+				return true;
+			}
 		}
 
 		static readonly Dictionary<string, Assembly> wpf = new Dictionary<string, Assembly>();
@@ -90,7 +111,9 @@ namespace DallaNo.Tests
 		{
 			var types = new Dictionary<string, string[]> {
 				["PresentationFramework"] = new[] { "MessageBoxResult", "MessageBoxButton", "MessageBoxImage", "Window", "MessageBox" },
-				["WindowsBase"] = new[] { "DependencyObject", "Size" } };
+				["PresentationCore"] = new[] { "Visibility" },
+				["WindowsBase"] = new[] { "DependencyObject", "Size", "Threading.DispatcherPriority", "Threading.DispatcherOperation", "Threading.Dispatcher" } };
+			var enums = new[] { "MessageBoxResult", "MessageBoxButton", "MessageBoxImage", "Visibility", "Threading.DispatcherPriority" };
 			AssemblyLoadContext.Default.Resolving += (ctx, name) =>
 			{
 				lock (wpf)
@@ -100,36 +123,56 @@ namespace DallaNo.Tests
 					var ab = new PersistedAssemblyBuilder(new AssemblyName(name.Name), typeof(object).Assembly);
 					var mb = ab.DefineDynamicModule(name.Name);
 					var defined = new Dictionary<string, Type>();
+					ConstructorInfo operation = null;
 					foreach (var n in names)
-						if (n == "MessageBox")
+					{
+						var tb = enums.Contains(n) ? null : mb.DefineType("System.Windows." + n, TypeAttributes.Public | (n == "Size" ? TypeAttributes.Sealed : 0), n == "Size" ? typeof(ValueType) : null);
+						ILGenerator method(string mn, MethodAttributes attrs, Type ret, params Type[] args)
+						{
+							var m = tb.DefineMethod(mn, MethodAttributes.Public | attrs, ret, args);
+							if (attrs.HasFlag(MethodAttributes.SpecialName))
+								tb.DefineProperty(mn.Substring(4), PropertyAttributes.None, ret, null).SetGetMethod(m);
+							return m.GetILGenerator();
+						}
+						if (tb == null)
+							defined[n] = mb.DefineEnum("System.Windows." + n, TypeAttributes.Public, typeof(int)).CreateType();
+						else if (n == "MessageBox")
 						{
 							// The hardware test's error box: MessageBox.Show(owner, text, title, button, image).
-							var tb = mb.DefineType("System.Windows.MessageBox", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
-							var show = tb.DefineMethod("Show", MethodAttributes.Public | MethodAttributes.Static, defined["MessageBoxResult"],
-								new[] { defined["Window"], typeof(string), typeof(string), defined["MessageBoxButton"], defined["MessageBoxImage"] });
-							var il = show.GetILGenerator();
+							var il = method("Show", MethodAttributes.Static, defined["MessageBoxResult"], defined["Window"], typeof(string), typeof(string), defined["MessageBoxButton"], defined["MessageBoxImage"]);
 							il.Emit(OpCodes.Ldc_I4_0);
 							il.Emit(OpCodes.Ret);
-							tb.CreateType();
 						}
-						else if (n.StartsWith("MessageBox"))
-							defined[n] = mb.DefineEnum("System.Windows." + n, TypeAttributes.Public, typeof(int)).CreateType();
 						else if (n == "Size")
-						{
 							// Rez reads the projector's Width and Height.
-							var tb = mb.DefineType("System.Windows.Size", TypeAttributes.Public | TypeAttributes.Sealed, typeof(ValueType));
 							foreach (var prop in new[] { "Width", "Height" })
 							{
-								var get = tb.DefineMethod("get_" + prop, MethodAttributes.Public | MethodAttributes.SpecialName, typeof(double), Type.EmptyTypes);
-								var il = get.GetILGenerator();
+								var il = method("get_" + prop, MethodAttributes.SpecialName, typeof(double));
 								il.Emit(OpCodes.Ldc_R8, 0.0);
 								il.Emit(OpCodes.Ret);
-								tb.DefineProperty(prop, PropertyAttributes.None, typeof(double), null).SetGetMethod(get);
 							}
-							tb.CreateType();
+						else if (n == "Threading.DispatcherOperation")
+						{
+							// ProjectCommand yields to the dispatcher after showing black (MiscUtils.YieldEx): done at once.
+							operation = tb.DefineDefaultConstructor(MethodAttributes.Public);
+							var il = method("GetAwaiter", 0, typeof(TaskAwaiter));
+							il.Emit(OpCodes.Call, typeof(Task).GetProperty("CompletedTask").GetMethod);
+							il.Emit(OpCodes.Callvirt, typeof(Task).GetMethod("GetAwaiter"));
+							il.Emit(OpCodes.Ret);
 						}
-						else
-							defined[n] = mb.DefineType("System.Windows." + n, TypeAttributes.Public).CreateType();
+						else if (n == "Threading.Dispatcher")
+						{
+							var ctor = tb.DefineDefaultConstructor(MethodAttributes.Public);
+							var il = method("FromThread", MethodAttributes.Static, tb, typeof(System.Threading.Thread));
+							il.Emit(OpCodes.Newobj, ctor);
+							il.Emit(OpCodes.Ret);
+							il = method("InvokeAsync", 0, defined["Threading.DispatcherOperation"], typeof(Action), defined["Threading.DispatcherPriority"]);
+							il.Emit(OpCodes.Newobj, operation);
+							il.Emit(OpCodes.Ret);
+						}
+						if (tb != null)
+							defined[n] = tb.CreateType();
+					}
 					var ms = new MemoryStream();
 					ab.Save(ms);
 					ms.Position = 0;
@@ -141,19 +184,20 @@ namespace DallaNo.Tests
 		}
 
 		const string profileXml = @"<SliceProfile3>
-	<misc bottomLayers='2' layerMicrons='50' beforeExposureDelay='0.5' />
+	<misc bottomLayers='2' layerMicrons='50' beforeExposureDelay='0.1' />
 	<speed>
 		<item key='homeLift' value='30000' /><item key='headerX' value='60000' /><item key='headerZ' value='30000' />
 		<item key='printUpX' value='40000' /><item key='printUpZ' value='30000' /><item key='printUpZBottom' value='15000' />
 		<item key='printDownX' value='60000' /><item key='printDownXBottom' value='30000' /><item key='printDownZ' value='30000' />
-		<item key='manualUpZ' value='30000' /><item key='footerZ' value='30000' />
+		<item key='manualUpZ' value='30000' /><item key='manualRestoreX' value='60000' /><item key='manualRestoreZ' value='30000' />
+		<item key='footerZ' value='30000' />
 	</speed>
 	<absolute>
 		<item key='homeLift' value='5000' /><item key='headerX' value='10000' /><item key='headerZ' value='200' />
 		<item key='manualUpZ' value='40000' /><item key='footerZ' value='60000' />
 	</absolute>
 	<relative><item key='printX' value='20000' /><item key='printZ' value='3000' /></relative>
-	<exposure><e xyRes='25' zRes='50' exposure='2' exposureBottom='10' /><e xyRes='42' zRes='50' exposure='2' exposureBottom='10' /></exposure>
+	<exposure><e xyRes='25' zRes='50' exposure='0.2' exposureBottom='0.5' /><e xyRes='42' zRes='50' exposure='0.2' exposureBottom='0.5' /></exposure>
 </SliceProfile3>";
 
 		/// <summary>
@@ -184,37 +228,28 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
-		public async Task printMovesReachTheBoard()
+		public async Task printHomesMovesAndProjectsOnlyItsLayers()
 		{
+			// Printer.printAsync runs printImpl on the projector window's thread, which is WPF.
 			using var board = new Device("motorboard.py", "--homing", "0");
-			iProfile profile = loadProfile();
-			using var ctx = context(board.port, profile);
-			Assert.True(await ctx.run(Controller.home(profile)));
+			var projection = new Projection();
+			using var ctx = context(board.port, loadProfile(), projection);
+			var print = typeof(Printer).GetMethod("printImpl", BindingFlags.NonPublic | BindingFlags.Static, new[] { typeof(Layers), typeof(PrintContext) });
+			Layers job(int count) => new Layers(new EngineLayers(new sLayersMetadata { totalLayers = count, nominalLayerMicrons = 50 }));
 
-			// The moves of Printer.printCommands, without the projection: 2 bottom layers and 1 more.
-			var moves = new List<iPrintCommand> { new CommandBatch(Controller.header(profile)) };
-			for (int i = 0; i < 3; i++)
-				moves.Add(new CommandBatch(Controller.liftSequence(profile, 50, i < profile.bottomLayers)));
-			moves.Add(Controller.footer(profile));
-			Assert.True(await ctx.run(moves));
+			// Under a profile of 2 bottom layers: a job of 3 layers, homed first, then one of 1 layer.
+			var three = job(3);
+			Assert.True(await (Task<bool>)print.Invoke(null, new object[] { three, ctx }));
+			Assert.Same(three, projection.layers);
+			Assert.True(await (Task<bool>)print.Invoke(null, new object[] { job(1), ctx }));
 
+			string[] header = { "G1 X10 F60000", "G1 Z0.2 F30000", "G91" }, footer = { "G90", "G1 Z60 F30000" };
 			string[] bottom = { "G1 X20 F30000", "G1 Z3 F15000", "G1 X-20 F40000", "G1 Z-2.95 F30000" };
 			string[] regular = { "G1 X20 F60000", "G1 Z3 F30000", "G1 X-20 F40000", "G1 Z-2.95 F30000" };
-			var expected = new[] { "G1 X10 F60000", "G1 Z0.2 F30000", "G91" }.Concat(bottom).Concat(bottom).Concat(regular)
-				.Concat(new[] { "G90", "G1 Z60 F30000" });
-			Assert.Equal(expected, board.lines.Skip(4));
-		}
-
-		[Fact]
-		public void shortJobProjectsOnlyItsLayers()
-		{
-			// What the print run runs for a job of one layer under a profile of two bottom layers: the
-			// header, that one layer, and the footer.
-			using var board = new Device("motorboard.py");
-			using var ctx = context(board.port, loadProfile());
-			var commands = (IEnumerable<iPrintCommand>)typeof(Printer).GetMethod("printCommands", BindingFlags.NonPublic | BindingFlags.Static)
-				.Invoke(null, new object[] { ctx, 1, 50 });
-			Assert.Equal(3, commands.Count());
+			var expected = new[] { "$h", "G21", "G90", "G1 Z5 F30000" }.Concat(header).Concat(bottom).Concat(bottom).Concat(regular).Concat(footer)
+				.Concat(header).Concat(bottom).Concat(footer);
+			Assert.Equal(expected, board.lines);
+			Assert.Equal(new[] { "0", "black", "1", "black", "2", "black", "0", "black" }, projection.shown);
 		}
 
 		[Fact]
@@ -266,10 +301,10 @@ namespace DallaNo.Tests
 			var perLayer = ProjectCommand.postExposureDelay.TotalSeconds + XmlConfig.instance.hardware.printTimeEstimate.msExtraLayerTime / 1000.0;
 
 			// 0.99 mm is 19.8 layers of 50 µm, counted as 20: 2 bottom and 18 regular. A layer is its
-			// exposure, the 0.5 s delay before it and its four lift moves, each 0.1 s over its
+			// exposure, the 0.1 s delay before it and its four lift moves, each 0.1 s over its
 			// travel time.
 			var ts = PrintTimeEstimate.estimate(0.99f, loadProfile());
-			Assert.Equal(2 * (10 + 0.5 + 0.4879) + 18 * (2 + 0.5 + 0.4619) + 20 * perLayer, ts.TotalSeconds, 2);
+			Assert.Equal(2 * (0.5 + 0.1 + 0.4879) + 18 * (0.2 + 0.1 + 0.4619) + 20 * perLayer, ts.TotalSeconds, 2);
 		}
 	}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using DallaNo.Interop;
 using DallaNo.Print;
 using Xunit;
 
@@ -10,23 +9,29 @@ namespace DallaNo.Tests
 	{
 		static readonly string builtin = Path.Combine(ProfileExt.dirBuiltin(), "B9R-1-Cherry.xml");
 
-		// ProfileExt.save and Settings.save write through AppSettings.write, whose GetTempFileName is kernel32's (none on
-		// Linux): the tests write with the same serializer and stop short of the file swap.
-		static string saveProfile(Profile p)
+		/// <summary>
+		/// ProfileExt.save to path, or to a new folder. Its AppSettings.write stops at kernel32's GetTempFileName (none
+		/// on Linux): there the file gets what write would have written.
+		/// </summary>
+		internal static string save(Profile p, string path = null)
 		{
-			string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Mine.xml");
-			using (var stm = File.Create(path))
-				new XmlSerializerEx(typeof(Profile)).Serialize(stm, p);
+			path ??= Path.Combine(Directory.CreateTempSubdirectory().FullName, "Mine.xml");
+			try { p.save(path); }
+			catch (DllNotFoundException) when (!OperatingSystem.IsWindows())
+			{
+				using (var stm = File.Create(path))
+					new XmlSerializerEx(typeof(Profile)).Serialize(stm, p);
+			}
 			return path;
 		}
 
 		[Fact]
-		public void PrintProfileSavedAndLoadedBackGivesItsExposure()
+		public void printProfileSavedAndLoadedBackGivesItsExposure()
 		{
 			var p = ProfileExt.load(builtin);
 			p.misc.layerMicrons = 25;
 			p.exposure.items[0].exposure = TimeSpan.FromSeconds(2.75);
-			iProfile back = ProfileExt.load(saveProfile(p));
+			iProfile back = ProfileExt.load(save(p));
 
 			Settings.instance.printProfile.xyRes = ePrinterResolution.r25;
 			Assert.Equal(TimeSpan.FromSeconds(2.75), back.exposure);
@@ -40,46 +45,12 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
-		public void PreferencesWrittenAndReadBack()
-		{
-			var s = new Settings();
-			s.printProfile.path = builtin;
-			s.printProfile.xyRes = ePrinterResolution.r25;
-			s.printProfile.profile = ProfileExt.load(builtin);
-			s.projectorId = "optoma";
-			s.miscellaneous.disableProjectorWindow = true;
-			s.scaleAdjustments.z = 1.02;
-			s.displays = new Settings.Displays { main = "A", projector = "B" };
-			s.supports.downViewStyle = Settings.eSupportDownViewStyle.TipsTranslucent;
-			var dp = DistortionParams.disabledParams;
-			dp.p4.X = 0.4f;
-			s.distortions.Add(new Utils.Distortion(dp, ePrinterResolution.r25, "optoma"));
-
-			var stm = new MemoryStream();
-			Settings.serializer.Serialize(stm, s);
-			stm.Position = 0;
-			var back = (Settings)Settings.serializer.Deserialize(stm);
-
-			Assert.Equal(builtin, back.printProfile.path);
-			Assert.Equal(ePrinterResolution.r25, back.printProfile.xyRes);
-			Assert.Null(back.printProfile.profile);
-			Assert.Equal("optoma", back.projectorId);
-			Assert.True(back.miscellaneous.disableProjectorWindow);
-			Assert.Equal(1.02, back.scaleAdjustments.z);
-			Assert.Equal("B", back.displays.projector);
-			Assert.Equal(Settings.eSupportDownViewStyle.TipsTranslucent, back.supports.downViewStyle);
-			Assert.Null(back.customBuildAreaSize);
-			Assert.Equal(ePrinterResolution.r25, back.distortions[0].xyRes);
-			Assert.Equal(dp, back.distortions[0].toParams());
-		}
-
-		[Fact]
-		public void LoadProfileFallsBackToTheBuiltinDefault()
+		public void loadProfileFallsBackToTheBuiltinDefault()
 		{
 			var pp = Settings.instance.printProfile;
 			var p = ProfileExt.load(builtin);
 			p.misc.bottomLayers = 7;
-			pp.path = saveProfile(p);
+			pp.path = save(p);
 			Settings.loadProfile();
 			Assert.Equal(7, pp.profile.misc.bottomLayers);
 

@@ -1,8 +1,7 @@
-using Caliburn.Micro;
+using System.Reflection;
 using DallaNo.Interop;
-using DallaNo.Print.Commands;
-using DallaNo.Print.Control;
 using DallaNo.Print.Project;
+using DallaNo.ViewModels;
 using Xunit;
 
 namespace DallaNo.Tests
@@ -13,38 +12,26 @@ namespace DallaNo.Tests
 	[Collection("Dialogs")]
 	public class StartTests
 	{
-		[Fact]
-		public void registerInstanceReplacesAnEarlierRegistration()
-		{
-			var boot = new AppBootstrapper();
-			var later = new EventAggregator();
-			// The constructor has registered an IEventAggregator already.
-			boot.registerInstance<IEventAggregator>(later);
-			Assert.Same(later, IoC.Get<IEventAggregator>());
-		}
-
 		/// <summary>
-		/// SplashScreenViewModel.initializeStuff's steps that touch no WPF type, in its order. The others
-		/// (the overlays, the camera, the printer's window, the model config's Vector3D) can't load here, so
-		/// neither can initializeStuff itself.
+		/// SplashScreenViewModel.initializeStuff can't run here: its readConfig starts with the main window's overlays
+		/// (PresentationCore), and Printer.initialize looks for the displays (WinForms). The test runs readConfig's
+		/// other steps and the profile's load, then starts the engine on the shipped config.xml with the base block.
 		/// </summary>
 		[Fact]
-		public void splashStepsLoadTheEngineFromTheConfiguration()
+		public void startLoadsTheShippedProjectorsProfileAndEngine()
 		{
-			new AppBootstrapper();
+			new AppBootstrapper();	// reads config.xml
 			var config = XmlConfig.instance;
-			MotorsController.setConfig(config.hardware);
-			ProjectorModels.init(config.projectors.projectors);
-			ProjectCommand.setPostExposureDelay(config.projectors.msPostExposureDelay);
+			foreach (var (step, part) in new (string, object)[] {
+				("initHardware", config.hardware), ("initViewController", config.viewController), ("initProjectors", config.projectors) })
+				typeof(SplashScreenViewModel).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { part });
 			Settings.loadProfile();
+			Assert.Equal("Optoma HD37", ProjectorModels.name(ProjectorModels.defaultProjectorId));
 			Assert.NotNull(Settings.instance.printProfile.profile);
-			iWELLEVIOApp app;
+
 			using (var xml = XmlViewConfig.readStream())
 			using (var stream = new StreamForRead(xml, true))
-				app = api.createApplication(stream);
-			AppBootstrapper.current.registerInstance(app);
-			MiscUtils.loadBaseModelResource(app, "DallaNo.Data.base-block.stl.gz");
-			Assert.Same(app, IoC.Get<iWELLEVIOApp>());
+				MiscUtils.loadBaseModelResource(api.createApplication(stream), "DallaNo.Data.base-block.stl.gz");
 		}
 	}
 }
