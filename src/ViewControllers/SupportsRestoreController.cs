@@ -24,10 +24,15 @@ namespace DallaNo.ViewControllers
 
 		public static bool needRestore => savedPoints != null;
 
+		/// <summary>
+		/// The view hears only a change, so that a restore button holds one click handler.
+		/// </summary>
 		public static void reset(byte[] points)
 		{
+			bool had = needRestore;
 			savedPoints = points;
-			instance.canRestoreChanged?.Invoke(needRestore);
+			if(had != needRestore)
+				instance.canRestoreChanged?.Invoke(needRestore);
 		}
 
 		public static void drop() => reset(null);
