@@ -28,18 +28,28 @@ namespace DallaNo.Tests
 			public void loadAsset(IntPtr u8name, out IStreamForRead ppStream) => ppStream = null;
 		}
 
+		/// <summary>
+		/// The constructor ends in WinForms' Application.DoEvents, which Linux lacks: the wrapper is
+		/// made without it and given the runner and the message receiver the constructor would create.
+		/// </summary>
+		static RunnerWrapper wrapperOf(iRunnerBegin runner)
+		{
+			var wrapper = (RunnerWrapper)RuntimeHelpers.GetUninitializedObject(typeof(RunnerWrapper));
+			var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+			typeof(RunnerWrapper).GetField("i", flags).SetValue(wrapper, runner);
+			typeof(RunnerWrapper).GetField("m_messageReceiver", flags).SetValue(wrapper, new MessageReceiver());
+			return wrapper;
+		}
+
 		[Fact]
 		public async Task runnerWrapperLoadsAndSavesAModelFile()
 		{
-			// The constructor ends in WinForms' Application.DoEvents, which Linux lacks: the wrapper is
-			// made without it and given the runner the constructor would create and configure.
 			Settings.loadProfile();
 			var app = EngineTests.app();
 			app.getModelConfig(out ModelConfig cfg);
 			var runner = Runner.create(isc => null);
-			runner.setCfg(cfg.asInterface());
-			var wrapper = (RunnerWrapper)RuntimeHelpers.GetUninitializedObject(typeof(RunnerWrapper));
-			typeof(RunnerWrapper).GetField("i", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(wrapper, runner);
+			runner.setCfg(cfg.asInterface());	// as the constructor configures it
+			var wrapper = wrapperOf(runner);
 			var log = new Log();
 			wrapper.loadLog(log);
 			// Both float above the build plate, at -40 mm.
@@ -114,11 +124,7 @@ namespace DallaNo.Tests
 		[Fact]
 		public void jobMessagesReachTheirHandlersWithTheirData()
 		{
-			// The constructor ends in WinForms' Application.DoEvents: the wrapper gets what it would create.
-			var wrapper = (RunnerWrapper)RuntimeHelpers.GetUninitializedObject(typeof(RunnerWrapper));
-			var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-			typeof(RunnerWrapper).GetField("i", flags).SetValue(wrapper, Runner.create(isc => null));
-			typeof(RunnerWrapper).GetField("m_messageReceiver", flags).SetValue(wrapper, new MessageReceiver());
+			var wrapper = wrapperOf(Runner.create(isc => null));
 			wrapper.setLicenseState(2);
 			Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid();
 			var history = HistoryJobs.instance;
