@@ -83,7 +83,9 @@ namespace DallaNo.Interop.Engine
 		public void saveProject(string path) => run(() => write(path, m_mesh.toBinary().Concat(SupportPoint.toBytes(m_supports)).ToArray()));
 
 		public eLoadSupportsResult LoadSupports(string path, eLoadSupportFlags flags) => run(() => {
-			var pts = SupportPoint.read(new StreamForRead(new MemoryStream(File.ReadAllBytes(path))));
+			List<SupportPoint> pts;
+			using(var s = new StreamForRead(File.OpenRead(path), true))
+				pts = SupportPoint.read(s);
 			if(flags.HasFlag(eLoadSupportFlags.Append))
 				m_supports.AddRange(pts);
 			else
