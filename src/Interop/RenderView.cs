@@ -814,6 +814,8 @@ namespace DallaNo.Interop
 				kvp.Value.state = ms;
 			}
 
+			// The moves above kept the points of the supports shown; the entry's own replace them.
+			SupportsRestoreController.drop();
 			flushSupports();
 			if(s.supportPoints.notEmpty()) {
 				using(var stm = MiscUtils.readStream(s.supportPoints))

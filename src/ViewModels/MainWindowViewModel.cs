@@ -669,7 +669,6 @@ namespace DallaNo.ViewModels
 			if (renderView.ModelsCount <= 1)
 				{
 				menuEditClear();
-				UndoStack.push();
 				return;
 				}
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
@@ -25,6 +26,8 @@ namespace DallaNo.Tests
 		iWELLEVIOApp app;
 		RenderView renderView;
 		string stl;
+
+		static MainWindowTests() => RuntimeHelpers.RunClassConstructor(typeof(PrintTests).TypeHandle);
 
 		/// <summary>
 		/// The engine stand-in with a 100 x 80 x 120 mm work area, its view, and an STL file.
@@ -146,23 +149,38 @@ namespace DallaNo.Tests
 		}
 
 		/// <summary>
-		/// MainWindowViewModel can't load here (it holds WPF's Visibility): the test takes the steps of a move,
-		/// Supports ▸ Generate and Edit ▸ Clear that meet the kept points, their drops among them.
+		/// Edit ▸ Undo (UndoRedoVM) runs RenderView.restoreState: the points a move kept are not left to restore.
+		/// The model stays out of the scene (RenderView.AddModel keys it by its COM pointer, which Linux lacks),
+		/// so the entry restored holds no model and no supports.
 		/// </summary>
 		[Fact]
-		public void generateThenClearLeaveNoRestorePoints()
+		public async Task undoLeavesNoRestorePending()
 		{
+			var c = load().controller;
+			var before = renderView.getState();
 			// The stand-in's points: a count, then 14 bytes each.
-			byte[] old = new byte[4], generated = new byte[18];
-			generated[0] = 1;
-			renderView.loadSupportPoints(new MemoryStream(old), eLoadSupportFlags.None);
-			SupportsRestoreController.instance.saveSupportPoints(255);	// a move
-			renderView.loadSupportPoints(new MemoryStream(generated), eLoadSupportFlags.None);
-			SupportsRestoreController.drop();	// Generate, its new supports shown
-			SupportsRestoreController.instance.saveSupportPoints(255);	// a move keeps those
-			Assert.Equal(generated, SupportsRestoreController.savedPoints);
-			SupportsRestoreController.drop();	// Clear
+			var points = new byte[18];
+			points[0] = 1;
+			renderView.loadSupportPoints(new MemoryStream(points), eLoadSupportFlags.None);
+			transform(() => c.translate = new Vector3(3, 0, 0));
+			Assert.True(SupportsRestoreController.needRestore);
+
+			// What the undo meets besides the engine: the selection, a render thread that drops its work, events, the support panel.
+			var toolbar = (LeftToolbarVM)RuntimeHelpers.GetUninitializedObject(typeof(LeftToolbarVM));
+			var panel = (LeftPanelController)RuntimeHelpers.GetUninitializedObject(typeof(LeftPanelController));
+			typeof(LeftToolbarVM).GetProperty("controller").SetValue(toolbar, panel);
+			typeof(LeftPanelController).GetProperty("supports").SetValue(panel, RuntimeHelpers.GetUninitializedObject(typeof(SupportPanelVM)));
+			var objects = new object[] { new SelectionController(), DispatchProxy.Create(typeof(iRenderThread), typeof(Ignore)), new EventAggregator(), toolbar };
+			var fallback = IoC.GetInstance;
+			IoC.GetInstance = (t, key) => objects.FirstOrDefault(t.IsInstanceOfType) ?? fallback(t, key);
+			await renderView.restoreState(before);
 			Assert.False(SupportsRestoreController.needRestore);
+			Assert.Null(renderView.saveSupportPoints(255));
+		}
+
+		public class Ignore : DispatchProxy
+		{
+			protected override object Invoke(MethodInfo method, object[] args) => null;
 		}
 
 		/// <summary>

@@ -112,8 +112,8 @@ namespace DallaNo.Tests
 			var types = new Dictionary<string, string[]> {
 				["PresentationFramework"] = new[] { "MessageBoxResult", "MessageBoxButton", "MessageBoxImage", "Window", "MessageBox" },
 				["PresentationCore"] = new[] { "Visibility" },
-				["WindowsBase"] = new[] { "DependencyObject", "Size", "Threading.DispatcherPriority", "Threading.DispatcherOperation", "Threading.Dispatcher" } };
-			var enums = new[] { "MessageBoxResult", "MessageBoxButton", "MessageBoxImage", "Visibility", "Threading.DispatcherPriority" };
+				["WindowsBase"] = new[] { "DependencyObject", "Size", "Point", "Media.Matrix", "Input.Key", "Threading.DispatcherPriority", "Threading.DispatcherOperation", "Threading.Dispatcher" } };
+			var enums = new[] { "MessageBoxResult", "MessageBoxButton", "MessageBoxImage", "Visibility", "Threading.DispatcherPriority", "Input.Key" };
 			AssemblyLoadContext.Default.Resolving += (ctx, name) =>
 			{
 				lock (wpf)
@@ -126,7 +126,8 @@ namespace DallaNo.Tests
 					ConstructorInfo operation = null;
 					foreach (var n in names)
 					{
-						var tb = enums.Contains(n) ? null : mb.DefineType("System.Windows." + n, TypeAttributes.Public | (n == "Size" ? TypeAttributes.Sealed : 0), n == "Size" ? typeof(ValueType) : null);
+						var value = n == "Size" || n == "Point" || n == "Media.Matrix";
+						var tb = enums.Contains(n) ? null : mb.DefineType("System.Windows." + n, TypeAttributes.Public | (value ? TypeAttributes.Sealed : 0), value ? typeof(ValueType) : null);
 						ILGenerator method(string mn, MethodAttributes attrs, Type ret, params Type[] args)
 						{
 							var m = tb.DefineMethod(mn, MethodAttributes.Public | attrs, ret, args);
