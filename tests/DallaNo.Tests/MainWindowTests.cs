@@ -184,8 +184,8 @@ namespace DallaNo.Tests
 		}
 
 		/// <summary>
-		/// Supports ▸ Generate (MainWindowViewModel.menuGenerateSupports) runs RenderView.FindUnsupportedAsync, which with
-		/// models loaded stops at the support panel's parameters (SupportPanelVM.instance: LeftToolbarVM holds WPF's Key).
+		/// Supports ▸ Generate (MainWindowViewModel.menuGenerateSupports) runs RenderView.FindUnsupportedAsync, which needs
+		/// models in the scene (RenderView.AddModel keys them by their COM pointer, which Linux lacks).
 		/// What runs here is its refusal of an empty scene, which menuGenerateSupports reports.
 		/// </summary>
 		[Fact]
