@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 
@@ -18,6 +19,10 @@ namespace DallaNo.Print
     {
         private TaskCompletionSource<bool> m_tcsPause = null;
         private TaskCompletionSource<bool> m_tcsUnpause = null;
+        // The tasks of the latest request, kept after the print loop takes it and after resume()
+        // or stop() clears m_tcsUnpause.
+        private Task<bool> m_taskPause = null;
+        private Task<bool> m_taskUnpause = null;
 
         private readonly object syncRoot = new object();
         private readonly BufferBlock<ManualCommand> m_manualCommands = new BufferBlock<ManualCommand>();
@@ -37,7 +42,7 @@ namespace DallaNo.Print
                 if (m_tcsPause == null)
                     return trueTask;
 
-                taskUnpause = m_tcsUnpause.Task;
+                taskUnpause = m_taskUnpause;
                 tcsPause = m_tcsPause;
                 // Cleared under the lock so one pause request is handled only once, even if
                 // processPause runs again before resume.
@@ -54,12 +59,19 @@ namespace DallaNo.Print
             // pausing.
             iPrintCommand cmdRestoreState = context.controller.getCurrentStateCommand();
 
-            bool ok = await Controller.pausedLiftCommand(context.profile).exec(context);
+            bool ok = false;
+            try
+            {
+                ok = await Controller.pausedLiftCommand(context.profile).exec(context);
+            }
+            finally
+            {
+                // The caller of pause() is released only after the lift has ended, never before,
+                // and also when it failed.
+                tcsPause.SetResult(ok);
+            }
             if (!ok)
                 return ok;
-
-            // The caller of pause() is released only after the arm is lifted, never before.
-            tcsPause.SetResult(true);
 
             context.client.Info("The arm has been lifted.");
 
@@ -67,11 +79,14 @@ namespace DallaNo.Print
             {
                 // A new receive is started each pass, so commands queued while waiting are handled
                 // one at a time, in order.
-                Task<ManualCommand> taskManualCommand = m_manualCommands.ReceiveAsync();
+                var cancelReceive = new CancellationTokenSource();
+                Task<ManualCommand> taskManualCommand = m_manualCommands.ReceiveAsync(cancelReceive.Token);
 
                 if (await Task.WhenAny(taskUnpause, taskManualCommand) == taskUnpause)
                 {
-                    // The pending receive is abandoned; any fault it later raises is not observed.
+                    // The pending receive is cancelled, so it takes no command sent during a later
+                    // pause; its cancellation is not observed.
+                    cancelReceive.Cancel();
                     taskManualCommand.IgnoreExceptions();
 
                     // flush any manual commands remaining in the queue
@@ -112,11 +127,16 @@ namespace DallaNo.Print
         {
             lock (syncRoot)
             {
-                // A second call to pause() replaces both sources, so the earlier task returned by
-                // pause() can be left incomplete.
-                m_tcsPause = new TaskCompletionSource<bool>();
-                m_tcsUnpause = new TaskCompletionSource<bool>();
-                return m_tcsPause.Task;
+                // A second call while pausing or paused keeps the sources that the print loop
+                // waits on, and returns the task of the same lift.
+                if (m_tcsUnpause == null)
+                {
+                    m_tcsPause = new TaskCompletionSource<bool>();
+                    m_tcsUnpause = new TaskCompletionSource<bool>();
+                    m_taskPause = m_tcsPause.Task;
+                    m_taskUnpause = m_tcsUnpause.Task;
+                }
+                return m_taskPause;
             }
         }
 
@@ -157,7 +177,8 @@ namespace DallaNo.Print
                 m_tcsPause = new TaskCompletionSource<bool>();
                 m_tcsUnpause = new TaskCompletionSource<bool>();
                 m_tcsUnpause.SetResult(false);
-                taskUnpause = m_tcsPause.Task;
+                taskUnpause = m_taskPause = m_tcsPause.Task;
+                m_taskUnpause = m_tcsUnpause.Task;
             }
 
             await taskUnpause;

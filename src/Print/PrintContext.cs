@@ -49,7 +49,10 @@ namespace DallaNo.Print
                 {
                     Logger.logWarning(ex, "Unable to open the projector COM port");
                 }
+            }
 
+            try
+            {
                 if (projController != null)
                 {
                     Logger.Debug("Using projector serial interface {0} \"{1}\"", projectorSerialPort.portName, projectorSerialPort.name);
@@ -59,10 +62,7 @@ namespace DallaNo.Print
                     // projector boots.
                     justPoweredOn = true;
                 }
-            }
 
-            try
-            {
                 m_awake = new DisableSleep();
                 m_client = client;
                 m_port = new SolusPort(client, DeviceSelector.getPort(client));
@@ -112,7 +112,16 @@ namespace DallaNo.Print
         public static async Task<PrintContext> create(iPrintClient client)
         {
             var context = new PrintContext(client);
-            await context.initAsync();
+            try
+            {
+                await context.initAsync();
+            }
+            catch
+            {
+                // A projector that fails to start leaves nothing open.
+                context.Dispose();
+                throw;
+            }
             return context;
         }
 

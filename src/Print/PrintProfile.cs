@@ -252,6 +252,7 @@ namespace DallaNo.Print
                     projectColors = that.misc.projectColors;
                     extraParams = that.misc.extraParams;
                     colorTopOnly = that.misc.colorTopOnly;
+                    extraExposureAppliesToBodies = that.misc.extraExposureAppliesToBodies;
                     edges = that.misc.edges;
                     beforeExposureDelay = that.misc.beforeExposureDelay;
                     extraBottomExposure = that.misc.extraBottomExposure;
@@ -377,10 +378,10 @@ namespace DallaNo.Print
             }
 
             /// <summary>
-            /// Multipliers of 1 or less mean no extra support exposure, so they are left out of the
-            /// file.
+            /// Multipliers below 0.99 mean "use the element's multiplier", so they are left out of
+            /// the file; an item's 1 is kept, as it overrides the element with no extra exposure.
             /// </summary>
-            public bool ShouldSerializeexposureSupportsMultiplier() => exposureSupportsMultiplier > 1;
+            public bool ShouldSerializeexposureSupportsMultiplier() => exposureSupportsMultiplier >= 0.99;
         }
 
         public class ExposureElement

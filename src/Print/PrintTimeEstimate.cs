@@ -225,8 +225,10 @@ namespace DallaNo.Print
 
         public void pause()
         {
-            // Written without the lock that mainLoop uses for this field.
-            estimatedCompletion = null;
+            lock (syncRoot)
+            {
+                estimatedCompletion = null;
+            }
             remainingTime = default(string);
             NotifyOfPropertyChange(() => remainingTime);
         }

@@ -42,6 +42,7 @@ namespace DallaNo.Tests
 			Assert.True(popup.CanOK);
 
 			original.ensureLoaded();
+			original.profile.misc.extraExposureAppliesToBodies = true;
 			var mine = new Profile(original.profile);
 			mine.rel[eRelKey.printZ] = 6500;
 			var paths = new[] { popup.profileName, original.displayName }
@@ -53,7 +54,8 @@ namespace DallaNo.Tests
 				var all = ProfilesIO.all().ToArray();
 				var listed = all.Single(i => i.path == paths[0]);
 				listed.ensureLoaded();
-				Assert.Equal((eProfileKind.User, "Mine: 6.5 mm", 6500), (listed.kind, listed.displayName, listed.profile.rel[eRelKey.printZ]));
+				Assert.Equal((eProfileKind.User, "Mine: 6.5 mm", 6500, true),
+					(listed.kind, listed.displayName, listed.profile.rel[eRelKey.printZ], listed.profile.misc.extraExposureAppliesToBodies));
 				// The applied built-in is listed once, as modified, and the default is still its original.
 				var copy = all.Single(i => i.displayName == original.displayName);
 				Assert.Equal((eProfileKind.BuiltinModified, paths[1], original.path), (copy.kind, copy.path, copy.original.path));

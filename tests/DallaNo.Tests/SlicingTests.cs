@@ -3,6 +3,8 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using DallaNo.Print;
+using DallaNo.Print.Commands;
 using DallaNo.Print.Control;
 using DallaNo.ViewModels;
 using Xunit;
@@ -71,6 +73,46 @@ namespace DallaNo.Tests
 				"G1 X10 F60000", "G1 Z40 F30000" }, board.lines.Skip(4));
 			Assert.Equal("Pause", vm.pauseResumeLabel);
 			Assert.False(vm.pauseResumeEnabled);
+		}
+
+		[Fact]
+		public async Task pauseEndsInAResumeOrAStopWhateverItMeets()
+		{
+			using var board = new PrintTests.Device("motorboard.py", "--homing", "0");
+			var profile = PrintTests.loadProfile();
+			using var context = PrintTests.context(board.port, profile);
+			Assert.True(await context.run(Controller.home(profile)));
+			var ipc = (IPC)context.client.ipc;
+			var move = new[] { new MoveAbsCommand(eMoveAxis.X, 10000, eSpeedKey.headerX) };
+			var limit = TimeSpan.FromSeconds(5);
+
+			// Stopped before the print reaches its pause: the arm goes up and the print ends there.
+			var lifted = ipc.pause();
+			await ipc.stop();
+			Assert.False(await context.run(move));
+			Assert.True(lifted.IsCompleted);
+
+			// Resumed with no move, then paused again, twice: the raise sent then is made, and resume goes on.
+			lifted = ipc.pause();
+			var print = context.run(move);
+			await lifted;
+			ipc.resume();
+			Assert.True(await print);
+			lifted = ipc.pause();
+			print = context.run(move);
+			await lifted;
+			Assert.Same(lifted, ipc.pause());
+			await Task.Delay(100);	// the raise comes while the pause waits for one, as a click would
+			Assert.True(await ipc.manualCommand(new MoveAbsCommand(eMoveAxis.Z, 60000, eSpeedKey.manualUpZ)).WaitAsync(limit));
+			ipc.resume();
+			Assert.True(await print.WaitAsync(limit));
+			Assert.Contains("G1 Z60 F30000", board.lines);
+
+			// A lift that fails ends the print with its error, and the stop waiting for it.
+			profile.abs[eAbsKey.manualUpZ] = 95000;
+			var stop = ipc.stop();
+			await Assert.ThrowsAsync<WouldOobException>(() => context.run(move));
+			await stop.WaitAsync(limit);
 		}
 	}
 }

@@ -69,8 +69,7 @@ namespace DallaNo.Print.Control
 
         string sendCommand( string cmd )
         {
-            // The lock covers only the null check and reopen; the command itself runs outside it,
-            // racing with portRemoved.
+            // The lock covers the command too, so portRemoved cannot close the port while it runs.
             lock( syncRoot )
             {
                 if( m_port == null )
@@ -83,10 +82,10 @@ namespace DallaNo.Print.Control
                     m_port = api.openSerialPort( portName );
                     Logger.Info("The {0} port has been reopenned",portName);
                 }
+                lastCommand=cmd;
+                m_port.Command( cmd, out string reply );
+                return reply;
             }
-            lastCommand=cmd;
-            m_port.Command( cmd, out string reply );
-            return reply;
         }
 
         void iPortDeviceEvents.portArrived()

@@ -71,11 +71,12 @@ namespace DallaNo.Print.Project {
             catch (Exception exn) {
                 // resolve promise with error indicating that the thread has failed to start
                 m_tcsThreadStarted.SetException(exn);
+                // With no window there is nothing to pump or close, so the thread ends here.
+                return;
             }
 
             // Pumps messages for the window until the dispatcher shuts down, which Dispose
-            // triggers via ReallyClose; it is also reached after a failed start, and then blocks
-            // with nothing to pump.
+            // triggers via ReallyClose.
             Dispatcher.Run();
 
             Logger.Info("Projector thread is shutting down");

@@ -43,7 +43,7 @@ namespace DallaNo.Print.Control.Locate
             var buff = new StringBuilder(32);
             buff.AppendFormat( "VID_{0:X4}&PID_{1:X4}", vid, pid );
             if( rev!=null )
-                buff.AppendFormat( "&REV={0:X4}", rev.Value );
+                buff.AppendFormat( "&REV_{0:X4}", rev.Value );
             return buff.ToString();
         }
 

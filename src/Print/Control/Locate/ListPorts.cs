@@ -71,7 +71,8 @@ namespace DallaNo.Print.Control.Locate
             var gClass        = new Guid(GUID_CLASS_PORTS);
             // DIGCF_PRESENT limits the set to devices currently attached.
             IntPtr pDevInfoSet= SetupDiGetClassDevs( ref gClass, 0, IntPtr.Zero, DIGCF_PRESENT );
-            if( pDevInfoSet==IntPtr.Zero )
+            // Failure is INVALID_HANDLE_VALUE (-1).
+            if( pDevInfoSet==IntPtr.Zero || pDevInfoSet==new IntPtr(-1) )
                 throw new Exception( "Failed to get device information set for the COM ports" );
 
             var  list = new List<UsbComPort>(8);
