@@ -79,7 +79,7 @@ namespace DallaNo
 			// The plane passes through rel perpendicular to the ray, so the result is the point on
 			// the ray level with rel along the view direction.
 			var dp = Microsoft.Xna.Framework.Vector3.Dot(normal, rel);
-			var plane = new Microsoft.Xna.Framework.Plane(normal, dp);
+			var plane = new Microsoft.Xna.Framework.Plane(normal, -dp);
 			var measure = ray.Intersects(plane);
 			// A ray parallel to the plane has no hit, so rel itself is returned.
 			if( measure == null )

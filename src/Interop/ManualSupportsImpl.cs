@@ -12,6 +12,8 @@ namespace DallaNo.Interop
 
 		private eManualSupportAction? manualSupportAction;
 		private CPoint manualSupportPoint;
+		// Set while the render thread shows a preview that no cancel or confirm has taken back.
+		private bool previewShown;
 
 		/// <summary>
 		/// Checks for pressed added ctrl key
@@ -85,8 +87,9 @@ namespace DallaNo.Interop
 					return false;
 				}
 
-				// With nothing pending there is nothing to cancel, so no cancel request is queued.
-				if (!manualSupportAction.HasValue)
+				// With nothing pending and no preview shown there is nothing to cancel, so no cancel
+				// request is queued.
+				if (!manualSupportAction.HasValue && !previewShown)
 				{
 					return false;
 				}
@@ -132,6 +135,7 @@ namespace DallaNo.Interop
 				pt = manualSupportPoint;
 
 				manualSupportAction = null;
+				previewShown = action.HasFlag(eManualSupportAction.Preview);
 			}
 
 			var ret = view.manualSupport(pt, action);

@@ -71,6 +71,11 @@ namespace DallaNo.Interop
 				[DataMember]
 				public bool generateSupports = true;
 
+				// Data contracts skip field initializers: a file written before generateSupports
+				// existed still reads it as true.
+				[OnDeserializing]
+				void setDefaults(StreamingContext context) => generateSupports = true;
+
 				public static ModelState fromModel(Model l)
 				{
 					var m = new ModelState();
@@ -912,9 +917,9 @@ namespace DallaNo.Interop
 
 				// Model ids are stored in one byte. The limit of 254 keeps room for the value 255,
 				// which saveSupportPoints and savePoints use as the "skip no model" id. For
-				// example, 200 existing models plus 60 paths gives 260, so the merge is refused
-				// before any mesh is read.
-				if(ss.paths.Length + originalModels > 254)
+				// example, 200 existing models plus 60 in the file gives 260, so the merge is
+				// refused before any mesh is read.
+				if(ss.models.Length + originalModels > 254)
 					throw new ApplicationException("Unable to merge scene: maximum models count exceeded.");
 
 				var pathToNativeObject = new Dictionary<string, iModel>(StringComparer.OrdinalIgnoreCase);

@@ -233,6 +233,8 @@ namespace DallaNo.Interop
 		public delegate void NativeUnhandledExceptionHandler(ExceptionExpectedCallback cb);
 		[System.Runtime.InteropServices.DllImport(InternalDllName)]
 		private static extern void SetExceptionExpectationCallback(NativeUnhandledExceptionHandler pfn);
+		// Held for the process's life, so the native side never calls a collected delegate.
+		private static readonly NativeUnhandledExceptionHandler s_expectationHandler = ExceptionExpectedHandler;
 
 		/// <summary>
 		/// Exceptions from cb are logged and not rethrown, so they never propagate back into the
@@ -256,7 +258,7 @@ namespace DallaNo.Interop
 			// The handler is read before the new callback is installed, so the previous one can be
 			// returned.
 			var prev = NativeExceptionRepack.CurrentNativeExceptionHandler;
-			SetExceptionExpectationCallback(ExceptionExpectedHandler);
+			SetExceptionExpectationCallback(s_expectationHandler);
 
 			Logger.Debug("Installed exception filter (expectation callback), previous = {0}", prev);
 

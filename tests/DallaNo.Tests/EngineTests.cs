@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
+using Caliburn.Micro;
 using DallaNo.Interop;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -14,8 +19,7 @@ namespace DallaNo.Tests
 {
 	/// <summary>
 	/// The engine boundary with the stand-in engine behind it. RenderView.AddModel keys models by
-	/// Marshal.GetIUnknownForObject, and loadScene starts with iRenderThread, whose interface holds WPF's
-	/// Point: neither runs on Linux, so the tests stop short of them.
+	/// Marshal.GetIUnknownForObject, which Linux lacks, so the tests stop short of it.
 	/// </summary>
 	[Collection("Dialogs")]
 	public class EngineTests
@@ -53,7 +57,7 @@ namespace DallaNo.Tests
 		}
 
 		[Fact]
-		public void sceneIsSavedAndOpenedBack()
+		public async Task sceneIsSavedAndOpenedBack()
 		{
 			var a = app();
 			var view = a.createRenderView(IntPtr.Zero);
@@ -74,6 +78,29 @@ namespace DallaNo.Tests
 			var back = new Model(api.loadRawModel(a, gz, paths[0], _ => { }));
 			Assert.Equal(model.RawBounds, back.RawBounds);
 			Assert.Equal(-1, gz.ReadByte());
+
+			// A scene written before its models had generateSupports opens with supports for each.
+			var serializer = (DataContractSerializer)typeof(RenderView).GetField("s_serializer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			var xml = new StringBuilder();
+			using(var w = XmlWriter.Create(xml))
+				serializer.WriteObject(w, ss);
+			var old = XDocument.Parse(xml.ToString());
+			old.Descendants().Where(e => e.Name.LocalName == "generateSupports").Remove();
+			var read = serializer.ReadObject(old.CreateReader());
+			var state = ((Array)read.GetType().GetField("models").GetValue(read)).GetValue(0);
+			Assert.True((bool)state.GetType().GetField("generateSupports").GetValue(state));
+
+			// 255 models of one file are more than the ids allow: the scene is refused before its meshes are read.
+			var models = (Dictionary<IntPtr, Model>)typeof(RenderView).GetField("m_dict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rv);
+			for(int id = 2; id <= 255; id++)
+				models.Add(id, new Model(native));
+			var crowded = file + ".255";
+			rv.saveScene(crowded, _ => { });
+			models.Clear();
+			var thread = DispatchProxy.Create(typeof(iRenderThread), typeof(MainWindowTests.Ignore));
+			IoC.GetInstance = (t, key) => t == typeof(iRenderThread) ? thread : null;
+			var ex = await Assert.ThrowsAsync<ApplicationException>(() => rv.loadScene(File.OpenRead(crowded), _ => { }, true));
+			Assert.Equal("Unable to merge scene: maximum models count exceeded.", ex.Message);
 		}
 
 		/// <summary>
