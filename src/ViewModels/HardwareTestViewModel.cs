@@ -93,6 +93,14 @@ namespace DallaNo.ViewModels
 				return true;
 			});
 
+			// Switched off or closed while connecting: the connection just made is released.
+			if (cr && (!m_connected || !IsActive))
+			{
+				m_context?.Dispose();
+				m_context = null;
+				return;
+			}
+
 			if (cr)
 				NotifyOfPropertyChange(() => visProjectorSetup);
 			else

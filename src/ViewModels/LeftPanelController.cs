@@ -243,10 +243,12 @@ namespace DallaNo.ViewModels
         }
 
         /// <summary>
-        /// Throws when there is no model or the key is not one of the four arrows.
+        /// Does nothing without a model; throws when the key is not one of the four arrows.
         /// </summary>
         public void cursorMove(Key k)
         {
+            if (model == null)
+                return;
             var t = this.translationVector;
             t += vecs[k];
             this.translationVector = t;

@@ -253,7 +253,7 @@ namespace DallaNo.ViewModels
             pf.exposure.items = m_exposure.Values.ToArray();
 
             if (visRgbSlider == Visibility.Visible)
-                ProjectColor.save(pf, Settings.instance.printProfile.xyRes, valRgbSlider.roundToInt());
+                ProjectColor.save(pf, xyValues.profileValue.value, valRgbSlider.roundToInt());
         }
 
         public double valRgbSlider

@@ -216,6 +216,7 @@ namespace DallaNo.ViewModels
 			// A new profile counts as dirty until Apply saves it, even when no value differs from
 			// the built-in it was copied from.
 			m_bNewProfile = true;
+			setCanReset(false);
 			setCanDelete(true);
 			updateOkEnabled();
 		}

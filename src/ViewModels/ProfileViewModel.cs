@@ -246,8 +246,8 @@ namespace DallaNo.ViewModels
         {
             public readonly ePrinterResolution resolution;
             /// <summary>
-            /// Set from an existing profile entry; null for cells added in the editor, whose key is
-            /// built on OK from the row thickness.
+            /// Set from an existing profile entry; null for cells added in the editor. On OK every
+            /// cell is keyed by its row's thickness.
             /// </summary>
             public readonly Tuple<int, ePrinterResolution> itemKey;
 
@@ -415,9 +415,9 @@ namespace DallaNo.ViewModels
                 {
                     if (item == null)
                         continue;
-                    // A cell loaded from the profile keeps its loaded key even if the row
-                    // thickness was edited since.
-                    var key = item.itemKey ?? Tuple.Create (row.layerThickness, item.resolution);
+                    // Keyed by the row's thickness as edited, also for a cell loaded from the
+                    // profile.
+                    var key = Tuple.Create (row.layerThickness, item.resolution);
                     source[key] = new Profile.ExposureItem()
                                   {
                                       zRes = key.Item1,

@@ -170,6 +170,7 @@ namespace DallaNo.ViewModels {
             if (message.kind == eManipulationKind.ScaleDialog) {
                 // after the scale dialog, move the slicer to the top
                 m_value = sliderMax;
+                NotifyOfPropertyChange(() => sliderValue);
             }
             startSliderProc();
         }

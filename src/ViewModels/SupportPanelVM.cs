@@ -76,10 +76,12 @@ namespace DallaNo.ViewModels
 
         /// <summary>
         /// Only one manual action is active at a time; passing false always turns manual mode off,
-        /// whatever act was given.
+        /// whatever act was given. A mode picked here is no longer one that Shift swapped; the
+        /// Shift handler sets the flag again after its own call.
         /// </summary>
         private void setManualAction(bool value, eManualSupportAction act)
         {
+            m_switchedBecauseShift = false;
             if (!value)
                 act = eManualSupportAction.None;
 

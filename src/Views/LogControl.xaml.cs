@@ -35,6 +35,8 @@ namespace DallaNo.Views
             scrollViewer = control.visualChildren<ScrollViewer>().First();
 
             var dpd = TypeDescriptor.GetProperties(control)["ItemsSource"];
+            // Loaded comes again each time the control is shown: the handler is added once.
+            dpd.RemoveValueChanged(control, control_ItemsSourceChanged);
             dpd.AddValueChanged(control, control_ItemsSourceChanged);
             control_ItemsSourceChanged(control, null);
         }

@@ -371,8 +371,8 @@ namespace DallaNo.Views
 				// ABM_GETTASKBARPOS fills abd.rc with the taskbar rectangle.
 				SHAppBarMessage((int)ABMsg.ABM_GETTASKBARPOS, ref abd);
 				int uEdge = GetEdge(abd.rc);
-				// Any nonzero state result is treated as auto-hide.
-				bool autohide = Convert.ToBoolean(SHAppBarMessage((int)ABMsg.ABM_GETSTATE, ref abd));
+				// Only the ABS_AUTOHIDE bit (1) counts; ABS_ALWAYSONTOP (2) says nothing of hiding.
+				bool autohide = Convert.ToBoolean(SHAppBarMessage((int)ABMsg.ABM_GETSTATE, ref abd) & 1);
 				if(!autohide)
 					return mmi;
 

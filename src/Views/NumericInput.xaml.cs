@@ -61,9 +61,10 @@ namespace DallaNo.Views
         private NumericInputVM viewModel => (NumericInputVM)DataContext;
 
         /// <summary>
-        /// Read once from the UI culture: the first non-blank character of the decimal separator.
+        /// Read once from the culture that TryParse uses: the first non-blank character of the
+        /// decimal separator.
         /// </summary>
-        private static readonly char decimalSeparator = System.Globalization.CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator.Trim()[0];
+        private static readonly char decimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator.Trim()[0];
 
         /// <summary>
         /// Whitespace may be typed or pasted here, but filterText strips it before parsing. Group
@@ -153,7 +154,15 @@ namespace DallaNo.Views
                 val = limit(val);
                 if (!setValue(val))
                 {
-                    textBox.Text = print(Value);
+                    m_bResetting = true;
+                    try
+                    {
+                        textBox.Text = print(Value);
+                    }
+                    finally
+                    {
+                        m_bResetting = false;
+                    }
                 }
             }
         }
@@ -246,8 +255,10 @@ namespace DallaNo.Views
 
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var vm = (NumericInputVM)e.NewValue;
-            vm.evtReset += vm_Reset;
+            if (e.OldValue is NumericInputVM old)
+                old.evtReset -= vm_Reset;
+            if (e.NewValue is NumericInputVM vm)
+                vm.evtReset += vm_Reset;
         }
 
         /// <summary>

@@ -7,8 +7,7 @@ namespace DallaNo.Views
     {
         private RoundVectorIcon resetButton;
         /// <summary>
-        /// Holds handlers added before the template is applied; OnApplyTemplate moves them onto the
-        /// button.
+        /// Holds every handler added, so OnApplyTemplate attaches them to each new button.
         /// </summary>
         private RoutedEventHandler m_ResetClick;
 
@@ -29,7 +28,6 @@ namespace DallaNo.Views
             if(m_ResetClick != null)
             {
                 resetButton.Click += m_ResetClick;
-                m_ResetClick = null;
             }
         }
 
@@ -37,17 +35,15 @@ namespace DallaNo.Views
         {
             add
             {
-                // Before the button exists, handlers are queued instead of attached.
-                if(resetButton == null)
-                    m_ResetClick += value;
-                else
+                // Before the button exists, handlers are only kept.
+                m_ResetClick += value;
+                if(resetButton != null)
                     resetButton.Click += value;
             }
             remove
             {
-                if(resetButton == null)
-                    m_ResetClick -= value;
-                else
+                m_ResetClick -= value;
+                if(resetButton != null)
                     resetButton.Click -= value;
             }
         }

@@ -73,8 +73,11 @@ namespace DallaNo.Tests
 			var editor = new ExposureViewModel(exposure);
 			editor.Add();
 			editor.rows.Last().layerThickness = 35;
+			editor.rows.Single(r => r.layerThickness == 25).layerThickness = 30;
 			editor.OK();
 			profile.exposure.items = exposure.Values.ToArray();
+			// The edited row's cells move to its new thickness.
+			Assert.Equal(new[] { 30, 35, 50 }, exposure.Keys.Select(k => k.Item1).Distinct().OrderBy(z => z));
 
 			// The new row's defaults, looked up for its thickness at the selected resolution.
 			profile.misc.layerMicrons = 35;

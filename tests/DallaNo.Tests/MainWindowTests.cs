@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -8,6 +9,7 @@ using System.Threading.Tasks;
 using Caliburn.Micro;
 using DallaNo.Interop;
 using DallaNo.Interop.Engine;
+using DallaNo.LeftPanel.ViewModels.Supports;
 using DallaNo.ViewControllers;
 using DallaNo.ViewModels;
 using Microsoft.Xna.Framework;
@@ -193,6 +195,24 @@ namespace DallaNo.Tests
 		{
 			var ex = await Assert.ThrowsAsync<ApplicationException>(() => renderView.FindUnsupportedAsync(_ => { }, true));
 			Assert.Equal("Unable to generate the supports: no models are loaded", ex.Message);
+		}
+
+		/// <summary>
+		/// The left panel: Reset on the supports tab shows normal touch points again, and a cursor key with no model
+		/// selected moves nothing.
+		/// </summary>
+		[Fact]
+		public void leftPanelResetAndCursorKeyWithoutAModel()
+		{
+			var tab = new SupportPanelTabVM(new EntryBase[0]) { touchPointBalls = true };
+			var told = new List<string>();
+			tab.PropertyChanged += (s, e) => told.Add(e.PropertyName);
+			tab.actReset();
+			Assert.Equal(("Normal Touch Points", true), (tab.touchPointLabel, told.Contains("touchPointLabel")));
+
+			var panel = (LeftPanelController)RuntimeHelpers.GetUninitializedObject(typeof(LeftPanelController));
+			var cursorMove = typeof(LeftPanelController).GetMethod("cursorMove");	// takes WPF's Key
+			cursorMove.Invoke(panel, new[] { Enum.ToObject(cursorMove.GetParameters()[0].ParameterType, 23) });	// Key.Left
 		}
 
 		[Fact]

@@ -10,10 +10,9 @@ namespace DallaNo.LeftPanel.ViewModels.Supports
         {
             foreach (var e in parameters)
                 e.reset();
-            // The touch-point label is not notified here, so it can show the old text until the
-            // next toggle.
             touchPointBalls = false;
             NotifyOfPropertyChange(() => touchPointBalls);
+            NotifyOfPropertyChange(() => touchPointLabel);
         }
 
         public IList<EntryBase> parameters { get; private set; }
