@@ -134,14 +134,23 @@ namespace DallaNo
 					Directory.CreateDirectory(dir);
 
 				string temp = GetTempFileName("tmp", 0, dir); // note: this creates the file on disk, so we have to overwrite it below
-				// Create truncates the empty file GetTempFileName made.
-				using (var stm = new FileStream(temp, FileMode.Create, FileAccess.Write)) {
-					actWrite(stm);
-					stm.Flush();
-					stm.Close();
-				}
+				try
+				{
+					// Create truncates the empty file GetTempFileName made.
+					using (var stm = new FileStream(temp, FileMode.Create, FileAccess.Write)) {
+						actWrite(stm);
+						stm.Flush();
+						stm.Close();
+					}
 
-				replaceWithRetry(temp, p);
+					replaceWithRetry(temp, p);
+				}
+				catch
+				{
+					// A failed write or replace leaves no temp file behind.
+					File.Delete(temp);
+					throw;
+				}
 			}
 			finally { s_mutex.ReleaseMutex(); }
 		}

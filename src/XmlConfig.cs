@@ -265,9 +265,9 @@ namespace DallaNo
 				foreach( var s in svalues )
 				{
 					float f;
-					// Uses the current culture, unlike tryParseFloat below, so "0.5" can fail on
-					// systems with a comma decimal separator.
-					if( !float.TryParse(s, out f) )
+					// The invariant culture of tryParseFloat, so "0.5" reads the same whatever the
+					// system's decimal separator.
+					if( !tryParseFloat(s, out f) )
 					{
 						Logger.logWarning("Error in the config.xml: value \"{0}\" isn't a number", s);
 						continue;
@@ -535,8 +535,10 @@ namespace DallaNo
 			using( var s = readStream() )
 			{
 				// Only the supports section is replaced; all other settings keep their startup
-				// values. If the element is missing, supports becomes null.
+				// values. If the element is missing, the loaded section stays.
 				var supports = readElement<Supports>(XDocument.Load(s), "/config/supports");
+				if( supports == null )
+					return false;
 				instance.supports = supports;
 				return true;
 			}

@@ -44,6 +44,11 @@ namespace DallaNo {
 
         void IXmlSerializable.ReadXml(System.Xml.XmlReader reader) {
             reader.MoveToContent();
+            // An empty dictionary is written as a self-closing element, with no end tag to read.
+            if(reader.IsEmptyElement) {
+                reader.Read();
+                return;
+            }
             reader.ReadStartElement();
             while(reader.NodeType != XmlNodeType.EndElement) {
                 readItem(reader);

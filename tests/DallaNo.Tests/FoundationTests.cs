@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using DallaNo.Interop;
@@ -24,6 +25,11 @@ namespace DallaNo.Tests
 		{
 			Assert.Equal(eLogLevel.Warning, new XmlConfig.Logging { level = "Loud" }.eLevel);
 			Assert.Equal(new float[] { 1, 3 }, new XmlConfig.SliderRange { values = "1, x;3" }.valuesArray());
+			// Written with dots, read the same under a comma-decimal culture.
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try { Assert.Equal(new float[] { 0.5f, 1.5f }, new XmlConfig.SliderRange { values = "0.5 1.5" }.valuesArray()); }
+			finally { CultureInfo.CurrentCulture = culture; }
 			var r = XmlConfig.parseFloatRange("8-2");
 			Assert.Equal((2f, 8f), (r.from, r.to));
 			r = XmlConfig.parseFloatRange("x-8");

@@ -31,7 +31,9 @@ namespace DallaNo.Tests
 			var p = ProfileExt.load(builtin);
 			p.misc.layerMicrons = 25;
 			p.exposure.items[0].exposure = TimeSpan.FromSeconds(2.75);
+			p.rel.Clear();	// saved as an empty element, the exposure after it still reads back
 			iProfile back = ProfileExt.load(save(p));
+			Assert.Empty(((Profile)back).rel);
 
 			Settings.instance.printProfile.xyRes = ePrinterResolution.r25;
 			Assert.Equal(TimeSpan.FromSeconds(2.75), back.exposure);
