@@ -116,8 +116,12 @@ namespace DallaNo.LeftPanel.ViewModels.Supports
         void IXmlSerializable.ReadXml(XmlReader reader)
         {
             reader.MoveToContent();
-            // An empty element such as <values/> has no end tag, so ReadStartElement followed by
-            // this loop does not fit that form.
+            // An empty element such as <values/> has no end tag to read.
+            if (reader.IsEmptyElement)
+            {
+                reader.Read();
+                return;
+            }
             reader.ReadStartElement();
             while (reader.NodeType != XmlNodeType.EndElement)
             {
