@@ -66,7 +66,8 @@ namespace DallaNo.Tests
 			view.AddModel(native);
 			var model = new Model(native);
 			// Linux has no GetIUnknownForObject for RenderView.AddModel: the model goes in its table here.
-			((Dictionary<IntPtr, Model>)typeof(RenderView).GetField("m_dict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rv)).Add(1, model);
+			var models = (Dictionary<IntPtr, Model>)typeof(RenderView).GetField("m_dict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rv);
+			models.Add(1, model);
 			var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "scene.solus");
 			rv.saveScene(file, _ => { });
 
@@ -91,7 +92,6 @@ namespace DallaNo.Tests
 			Assert.True((bool)state.GetType().GetField("generateSupports").GetValue(state));
 
 			// 255 models of one file are more than the ids allow: the scene is refused before its meshes are read.
-			var models = (Dictionary<IntPtr, Model>)typeof(RenderView).GetField("m_dict", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rv);
 			for(int id = 2; id <= 255; id++)
 				models.Add(id, new Model(native));
 			var crowded = file + ".255";
