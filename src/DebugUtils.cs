@@ -19,9 +19,9 @@ namespace DallaNo
 		static DebugUtils()
 		{
 			var workArea = IoC.Get<iModelConfig>().workAreaSizeAsFloat;
-			var yMod = workArea.X / workArea.Z;
-			var yHeight = workArea.Y / workArea.Z;
-			bbBuildArea = new BoundingBox(new Vector3(-yMod, -yHeight, -1), new Vector3(yMod, yHeight, 1));
+			var xn = workArea.X / workArea.Z;
+			var yn = workArea.Y / workArea.Z;
+			bbBuildArea = new BoundingBox(new Vector3(-xn, -yn, -1), new Vector3(xn, yn, 1));
 		}
 	}
 }
