@@ -51,18 +51,18 @@ namespace DallaNo {
         }
 
         public static async Task<NewVersion> check(bool silent) {
-            bool retryWhenNotSilent = true;
+            bool fetchIndex = true;
             var key = Registry.write(eRegKey.HKCU);
             if(silent) {
                 var lastChecked = key.GetValue(valChecked);
                 if(lastChecked != null
                         && DateTime.FromFileTimeUtc((long)lastChecked) 
                                 + updateFrequency > DateTime.UtcNow) {
-                    retryWhenNotSilent = false;
+                    fetchIndex = false;
                 }
             }
             NewVersion nv;
-            if(retryWhenNotSilent) {
+            if(fetchIndex) {
                 string firstLine;
                 string fileIndex = source + index;
                 try {
