@@ -33,13 +33,13 @@ namespace DallaNo {
             }
 
             public static NewVersion parse(string line) {
-                var lines = line.Split(new [] { '\t' }, 4);
-                if(lines.Length < 3) { return null; }
+                var fields = line.Split(new [] { '\t' }, 4);
+                if(fields.Length < 3) { return null; }
                 Version version;
-                if(!Version.TryParse(lines[0], out version)) { return null; }
+                if(!Version.TryParse(fields[0], out version)) { return null; }
                 DateTime dt;
-                if(!TryParseDateTime(lines[1], out dt)) { return null; }
-                return new NewVersion(version, dt, lines[2]);
+                if(!TryParseDateTime(fields[1], out dt)) { return null; }
+                return new NewVersion(version, dt, fields[2]);
             }
 
             public string updateUrl { get { return source + fileName; } }
