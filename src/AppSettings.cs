@@ -15,8 +15,7 @@ namespace DallaNo
 		/// </summary>
 		static readonly Mutex s_mutex = CreateMutex();
 		static Mutex CreateMutex( ) {
-			var mtx = new Mutex(false, @"{5f21d2f8-f888-4903-9b78-88dafddf0df2}");
-			return mtx;
+			return new Mutex(false, @"{5f21d2f8-f888-4903-9b78-88dafddf0df2}");
 		}
 
 		[DllImport("kernel32.dll", SetLastError = true)]
