@@ -35,7 +35,7 @@ namespace DallaNo
 		}
 		public void addStep( int key, double left, double right )
 		{
-			if (left<0 || left<0 || right<0)
+			if (left<0 || right<0)
 				throw new ArgumentOutOfRangeException();
 			addStepImpl(key, left, right);
 		}
