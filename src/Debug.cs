@@ -9,10 +9,8 @@ namespace DallaNo
 	/// </summary>
 	static class Debug
 	{
-		private static readonly DateTime dsConstructed = DateTime.UtcNow;
 		public static void WriteLine( string fmt, params object[] args )
 		{
-			var timeSecond = (DateTime.UtcNow - dsConstructed).TotalSeconds;
 		}
 		public static object Assert
 		{
