@@ -50,15 +50,15 @@ namespace DallaNo
 		}
 		public double valueAt( int x )
 		{
-			var a = 0.0;
+			var sum = 0.0;
 			foreach (var kvp in func)
 			{
 				if (x < kvp.Key)
-					a += kvp.Value.left;
+					sum += kvp.Value.left;
 				else
-					a += kvp.Value.right;
+					sum += kvp.Value.right;
 			}
-			return a;
+			return sum;
 		}
 		/// <summary>
 		/// Yields (run length, value) pairs covering 0..nValues-1. Keys at or below 0 fold into the
