@@ -84,13 +84,13 @@ namespace DallaNo {
         public StepFunctionIntegral(
                 IEnumerable<Tuple<int, double>> ranges) {
             var lstSegments = new List<SegmentInfo>();
-            double lt = 0;
+            double left = 0;
             foreach(var r in ranges) {
                 int width = r.Item1;
                 double val = r.Item2;
-                var area = new SegmentInfo(lt, width, val);
-                lstSegments.Add(area);
-                lt = area.right;
+                var segment = new SegmentInfo(left, width, val);
+                lstSegments.Add(segment);
+                left = segment.right;
             }
             this.segments = lstSegments.ToArray();
             this.total = segments.Select(si => si.area).Sum();
