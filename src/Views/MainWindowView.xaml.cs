@@ -467,8 +467,6 @@ namespace DallaNo.Views
 
 				// Adjust the maximized size and position to fit the work area of the correct monitor
 
-				int MONITOR_DEFAULTTONEAREST = 0x00000002;
-
 				IntPtr hwndMonitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
 
 				if(hwndMonitor != IntPtr.Zero)
