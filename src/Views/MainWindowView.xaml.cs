@@ -339,7 +339,7 @@ namespace DallaNo.Views
 			/// <summary>
 			/// Set by the first WindowInitialized call; a second call throws.
 			/// </summary>
-			private static Window tempwindow = null;
+			private static Window hookedWindow = null;
 
 			[DllImport("shell32", CallingConvention = CallingConvention.StdCall)]
 			private static extern int SHAppBarMessage(int dwMessage, ref APPBARDATA pData);
@@ -430,10 +430,10 @@ namespace DallaNo.Views
 			public static void WindowInitialized(Window window)
 			{
 				// Single window support
-				if(tempwindow != null)
+				if(hookedWindow != null)
 					throw new ApplicationException("WindowSizing class only supports a single window");
 
-				tempwindow = window;
+				hookedWindow = window;
 				// The window's handle must already exist for an HwndSource to be found.
 				System.Windows.Interop.HwndSource source = System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(window).Handle);
 				source.AddHook(WindowProc);
@@ -485,16 +485,16 @@ namespace DallaNo.Views
 					// Keeps drag-resizing from going beyond the work area.
 					mmi.ptMaxTrackSize.x = mmi.ptMaxSize.x;
 					mmi.ptMaxTrackSize.y = mmi.ptMaxSize.y;
-					if(tempwindow != null) //http://stackoverflow.com/questions/19865118/dpi-scaling-issue-with-setting-minheight-and-minwidth-in-wpf
+					if(hookedWindow != null) //http://stackoverflow.com/questions/19865118/dpi-scaling-issue-with-setting-minheight-and-minwidth-in-wpf
 					{
 						// This is necessary to ensure that content resizes to the proper
 						// bounds, but it's not quite perfect.  There's a noticeable jump
 						// as it snaps to the proper size.
-						var vector = new System.Windows.Vector(tempwindow.MinWidth, tempwindow.MinHeight);
+						var vector = new System.Windows.Vector(hookedWindow.MinWidth, hookedWindow.MinHeight);
 						// MinWidth and MinHeight are in device-independent units;
 						// TransformToDevice turns them into pixels. At 150% scaling, 800 becomes
 						// 1200.
-						var matrix = PresentationSource.FromVisual((System.Windows.Media.Visual)tempwindow.Content).CompositionTarget.TransformToDevice;
+						var matrix = PresentationSource.FromVisual((System.Windows.Media.Visual)hookedWindow.Content).CompositionTarget.TransformToDevice;
 						Vector deviceRelativeVector = matrix.Transform(vector);
 
 						mmi.ptMinTrackSize.x = MiscUtils.roundToInt(deviceRelativeVector.X);
