@@ -91,9 +91,7 @@ namespace DallaNo.Views
                 if (cc >= '0' && cc <= '9') { sb.Append(cc); continue; }
                 if (cc == '-' || cc == decimalSeparator) { sb.Append(cc); continue; }
             }
-            string ret = sb.ToString();
-            if (ret == text) return text;
-            return ret;
+            return sb.ToString();
         }
 
         private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
