@@ -106,7 +106,7 @@ namespace DallaNo.ViewModels
     {
       this.layers = layers;
       layersView = layers.createView(software: false);
-      sliceVm = new SliderVM((int)layers.getLayersCount());
+      sliceVm = new SliderVM(layers.getLayersCount());
       sliceVm.evtValueChanged += sliceVm_valueChanged;
       visSave = Visibility.Hidden;
       // Compression is skipped for jobs loaded from disk or when the configuration disables it;

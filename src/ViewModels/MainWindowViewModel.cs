@@ -200,7 +200,7 @@ namespace DallaNo.ViewModels
 
 					// Potentially show the rescaling dialog
 					var m_modelSize = model.RawBounds.Size;  // Bounds taken prior to any explicit or implict scale-down.
-					var config = (ModelConfig)IoC.Get<iModelConfig>().getConfig();
+					var config = IoC.Get<iModelConfig>().getConfig();
 					var m_workArea = config.workAreaSize.asFloat();
 					// The dialog opens when Shift was held at the start of loading or is held now,
 					// or when the raw size exceeds the work area in any axis; the shift state is
@@ -506,7 +506,7 @@ namespace DallaNo.ViewModels
 				// the support preprocessing config.
 				var copy = api.cloneModelsSupportPoints(SupportsRestoreController.savedPoints, orig.stencilValue, model.stencilValue, out var wasTranslated);
 				if (wasTranslated)
-					model.controller.translateToZ((float)XmlConfig.instance.supports.preprocess.mmBaseClearance);
+					model.controller.translateToZ(XmlConfig.instance.supports.preprocess.mmBaseClearance);
 				SupportsRestoreController.reset(copy);
 				}
 

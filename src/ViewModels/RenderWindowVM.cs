@@ -28,7 +28,7 @@ namespace DallaNo.ViewModels
             base.OnViewLoaded(objView);
 
             var view = getRenderWindow(objView);
-            var ihelp = new WindowInteropHelper(Window.GetWindow((System.Windows.Media.Visual)(view.renderElement)));
+            var ihelp = new WindowInteropHelper(Window.GetWindow(view.renderElement));
             // A failed graphics setup is fatal: the user has already seen the error, and the
             // process exits with code 1.
             if (!createRenderView(ihelp.Handle))

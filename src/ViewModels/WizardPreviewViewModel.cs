@@ -19,7 +19,7 @@ namespace DallaNo.ViewModels
         {
             // Takes a fraction from 0 to 1 and stores a percentage; it can be called from a worker
             // thread.
-            this.progress = (double)val * 100.0;
+            this.progress = val * 100.0;
             Execute.BeginOnUIThread( () =>
             {
                 NotifyOfPropertyChange(() => progress);
@@ -67,7 +67,7 @@ namespace DallaNo.ViewModels
                     base.sliderValue = value;
 
                     if (evtValueChanged != null)
-                        evtValueChanged((double)value);
+                        evtValueChanged(value);
                 }
             }
             public event Action<double> evtValueChanged;

@@ -22,7 +22,7 @@ namespace DallaNo.ViewModels
         public double progress { get; private set; }
         void iWizzardPageWithProgress.setProgress(double val)
         {
-            this.progress = (double)val * 100.0;
+            this.progress = val * 100.0;
             NotifyOfPropertyChange(() => progress);
             // One-based layer number; for example, val 0.5 with 1800 layers gives 901.
             iProgress = (int)Math.Round(val * iTotal) + 1; //iLayer is first. Progress shows complete

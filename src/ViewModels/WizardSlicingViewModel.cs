@@ -43,7 +43,7 @@ namespace DallaNo.ViewModels
         public double progress { get; private set; }
         void iWizzardPageWithProgress.setProgress(double val)
         {
-            this.progress = (double)val * 100.0;
+            this.progress = val * 100.0;
             NotifyOfPropertyChange(() => progress);
         }
     }

@@ -92,7 +92,7 @@ namespace DallaNo.ViewModels
             }
             Execute.BeginOnUIThread(() =>
             {
-                p.setProgress((double)f);
+                p.setProgress(f);
             });                         
         }
         #region implement iPrintContext
