@@ -50,8 +50,7 @@ namespace DallaNo.ViewModels
             m_selection = new SelectionController();
             // Registered under the interface type, so consumers resolving iSelectionController get
             // this instance.
-            var isel = m_selection as iSelectionController;
-            AppBootstrapper.current.registerInstance(isel);
+            AppBootstrapper.current.registerInstance<iSelectionController>(m_selection);
 
             m_viewController = new ViewController(view.renderElement, m_renderView);
 

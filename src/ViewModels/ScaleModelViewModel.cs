@@ -25,8 +25,7 @@ namespace DallaNo.ViewModels {
             var rv = IoC.Get<RenderView>();
             rv.HideSlicePreview();
             this.model = mod;
-            var bbox = model.RawBounds;
-            m_bbox = bbox;
+            m_bbox = model.RawBounds;
             var config = IoC.Get<iModelConfig>();
             workAreaSize = config.getConfig().workAreaSize;
             DisplayName = "Scale a model";

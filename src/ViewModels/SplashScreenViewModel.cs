@@ -34,8 +34,6 @@ namespace DallaNo.ViewModels
         /// </summary>
         protected override async Task OnActivateAsync(CancellationToken ct)
         {
-            var swElapsed = Stopwatch.StartNew();
-
             try
             {
                 await Task.Run(() => initializeStuff());
@@ -54,7 +52,6 @@ namespace DallaNo.ViewModels
                 return;
             }
 
-            var elapsed = swElapsed.Elapsed;
             // The completion callback runs only after a successful start.
             m_complete();
             TryCloseAsync(true);

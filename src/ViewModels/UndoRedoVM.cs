@@ -21,8 +21,7 @@ namespace DallaNo.ViewModels
 		public UndoRedoVM(MainWindowViewModel owner)
 		{
 			this.owner = owner;
-			var ie = (iUndoStack)this;
-			AppBootstrapper.current.registerInstance(ie);
+			AppBootstrapper.current.registerInstance<iUndoStack>(this);
 		}
 
 		private static Interop.RenderView renderView => IoC.Get<Interop.RenderView>();
