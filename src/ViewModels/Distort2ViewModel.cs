@@ -160,12 +160,12 @@ namespace DallaNo.ViewModels
 			m_selectedNodeIndex = n.index;
 		}
 
-		private static void clamp(ref float f, float i, float ax)
+		private static void clamp(ref float f, float min, float max)
 		{
-			if (f < i)
-				f = i;
-			else if (f > ax)
-				f = ax;
+			if (f < min)
+				f = min;
+			else if (f > max)
+				f = max;
 		}
 
 		private void clamp(ref Vector2 p)

@@ -41,9 +41,9 @@ namespace DallaNo.ViewModels
             return new NumericInputVM(trySet, false) { m_value = 100, minimum = 5, maximum = 5000, smallChange = 5 };
         }
 
-        public static NumericInputVM distort(double i, double a, Func<bool> trySet)
+        public static NumericInputVM distort(double min, double max, Func<bool> trySet)
         {
-            return new NumericInputVM(trySet, false) { minimum = i, maximum = a, smallChange = 0.01 };
+            return new NumericInputVM(trySet, false) { minimum = min, maximum = max, smallChange = 0.01 };
         }
 
         public event Action<NumericInputVM> evtReset;

@@ -358,11 +358,11 @@ namespace DallaNo.ViewModels
             TryCloseAsync (false);
         }
 
-        private static string validateRange (double v, double i, double a, string what)
+        private static string validateRange (double v, double min, double max, string what)
         {
-            if (v < i)
+            if (v < min)
                 return $"{v} is not valid {what}, too small";
-            if (v > a)
+            if (v > max)
                 return $"{v} is not valid {what}, too large";
             return null;
         }
