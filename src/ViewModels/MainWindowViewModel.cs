@@ -532,10 +532,10 @@ namespace DallaNo.ViewModels
 			}
 		#endregion
 
-		async Task<IntPtr> iMainWindowVM.loadModel(string ppp)
+		async Task<IntPtr> iMainWindowVM.loadModel(string file)
 			{
 			// A single path yields a single entry, so First never runs on an empty result.
-			var tuple = copyPaste.getDroppedModels(new string[] { ppp }).First();
+			var tuple = copyPaste.getDroppedModels(new string[] { file }).First();
 			if (tuple.is1)
 				{
 				// The model id is returned as an IntPtr; a load failure returns IntPtr.Zero, but

@@ -199,9 +199,9 @@ namespace DallaNo.ViewModels
 
         public tItem[] items { get; private set; }
 
-        public void resetItems (IEnumerable<tItem> i2)
+        public void resetItems (IEnumerable<tItem> newItems)
         {
-            items = i2.ToArray();
+            items = newItems.ToArray();
             NotifyOfPropertyChange (() => items);
         }
     }

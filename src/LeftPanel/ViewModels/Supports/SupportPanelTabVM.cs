@@ -27,9 +27,9 @@ namespace DallaNo.LeftPanel.ViewModels.Supports
             this.parameters = parameters.ToList().AsReadOnly();
         }
 
-        public void recreate(IEnumerable<EntryBase> ppp)
+        public void recreate(IEnumerable<EntryBase> entries)
         {
-            parameters = ppp.ToList().AsReadOnly();
+            parameters = entries.ToList().AsReadOnly();
             NotifyOfPropertyChange(() => parameters);
         }
 
