@@ -199,13 +199,13 @@ namespace DallaNo.ViewModels
 					renderWindow.renderElement.Focus();
 
 					// Potentially show the rescaling dialog
-					var m_modelSize = model.RawBounds.Size;  // Bounds taken prior to any explicit or implict scale-down.
+					var modelSize = model.RawBounds.Size;  // Bounds taken prior to any explicit or implict scale-down.
 					var config = IoC.Get<iModelConfig>().getConfig();
-					var m_workArea = config.workAreaSize.asFloat();
+					var workArea = config.workAreaSize.asFloat();
 					// The dialog opens when Shift was held at the start of loading or is held now,
 					// or when the raw size exceeds the work area in any axis; the shift state is
 					// sampled before the slow load so a key released during loading still counts.
-					if (shiftWasDown || MiscUtils.isShiftDown() || m_workArea.lessThan(m_modelSize))
+					if (shiftWasDown || MiscUtils.isShiftDown() || workArea.lessThan(modelSize))
 						{
 						// the original a bit smaller than the printable area: let the user check the scaling
 						var dlg = new ScaleModelViewModel(model);

@@ -17,13 +17,13 @@ namespace DallaNo.ViewModels
     /// </summary>
     internal class ProfileNewPopupViewModel : Screen
     {
-        readonly HashSet<string> s_hsNames;
+        readonly HashSet<string> m_hsNames;
 
         public ProfileNewPopupViewModel (ObservableCollection<ProfileItemVM> profiles)
         {
             DisplayName = "New Profile  ";
             // Names compare ignoring case, so "Draft" and "draft" count as the same profile.
-            s_hsNames = new HashSet<string> (from p in profiles select p.displayName,
+            m_hsNames = new HashSet<string> (from p in profiles select p.displayName,
                                              StringComparer.OrdinalIgnoreCase);
         }
 
@@ -49,7 +49,7 @@ namespace DallaNo.ViewModels
 
         private bool isNameGood()
         {
-            return m_name.notEmpty() && !s_hsNames.Contains (m_name);
+            return m_name.notEmpty() && !m_hsNames.Contains (m_name);
         }
 
         public bool CanOK { get; private set; }

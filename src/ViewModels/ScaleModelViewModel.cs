@@ -124,9 +124,9 @@ namespace DallaNo.ViewModels {
             IoC.Get<iRenderThread>().requestRender();
         }
 
-        internal static Matrix defaultTransform(BoundingBox m_bbox, double scale, Vector3D workAreaSize) {
-            Vector3 offset = (m_bbox.Max + m_bbox.Min) * -0.5f;
-            offset.Z = -m_bbox.Min.Z;
+        internal static Matrix defaultTransform(BoundingBox bbox, double scale, Vector3D workAreaSize) {
+            Vector3 offset = (bbox.Max + bbox.Min) * -0.5f;
+            offset.Z = -bbox.Min.Z;
             Matrix Offset = Matrix.CreateTranslation(offset);
             
             var workSize = workAreaSize.asFloat();
