@@ -85,7 +85,7 @@ namespace DallaNo.ViewModels
 
 			var pc = new PrintClientImpl(this);
 
-			var cr = await doSomething(async () =>
+			var connected = await doSomething(async () =>
 			{
 				// Raises logging to Debug for this screen's diagnostic output.
 				Logger.instance.level = eLogLevel.Debug;
@@ -94,14 +94,14 @@ namespace DallaNo.ViewModels
 			});
 
 			// Switched off or closed while connecting: the connection just made is released.
-			if (cr && (!m_connected || !IsActive))
+			if (connected && (!m_connected || !IsActive))
 			{
 				m_context?.Dispose();
 				m_context = null;
 				return;
 			}
 
-			if (cr)
+			if (connected)
 				NotifyOfPropertyChange(() => visProjectorSetup);
 			else
 			{

@@ -177,9 +177,9 @@ namespace DallaNo.ViewModels
 
             // A slider selected before any model existed stays collapsed until a model is
             // selected.
-            var selectedPromo = Array.Find(sliders, v => v.selected);
-            if (selectedPromo != null && model.model != null)
-                selectedPromo.expand();
+            var selectedSlider = Array.Find(sliders, v => v.selected);
+            if (selectedSlider != null && model.model != null)
+                selectedSlider.expand();
         }
 
         public MainWindowViewModel mainWindowVm => IoC.Get<MainWindowViewModel>();

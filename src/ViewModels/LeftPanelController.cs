@@ -18,11 +18,11 @@ namespace DallaNo.ViewModels
         public SupportPanelVM supports { get; private set; } = new SupportPanelVM();
         public LeftPanelController()
         {
-            var translationSizes = IoC.Get<iModelConfig>().translationMin;
+            var translationMins = IoC.Get<iModelConfig>().translationMin;
             var translationMaxes = IoC.Get<iModelConfig>().translationMax;
-            posX = NumericInputVM.translation(tryPosition, translationSizes.X, translationMaxes.X);
-            posY = NumericInputVM.translation(tryPosition, translationSizes.Y, translationMaxes.Y);
-            posZ = NumericInputVM.translation(tryPosition, translationSizes.Z, translationMaxes.Z);
+            posX = NumericInputVM.translation(tryPosition, translationMins.X, translationMaxes.X);
+            posY = NumericInputVM.translation(tryPosition, translationMins.Y, translationMaxes.Y);
+            posZ = NumericInputVM.translation(tryPosition, translationMins.Z, translationMaxes.Z);
             rotX = NumericInputVM.degrees(tryRotate);
             rotY = NumericInputVM.degrees(tryRotate);
             rotZ = NumericInputVM.degrees(tryRotate);

@@ -597,12 +597,12 @@ namespace DallaNo.ViewModels
 				{
 				// The slice at the current slider height is rendered into memory first, so
 				// cancelling the save dialog discards it.
-				double zero = this.sliceVm.sliderValue;
+				double sliceZ = this.sliceVm.sliderValue;
 				// Fill memory stream
 				using (var ms = new StreamForWrite())
 					{
 					var view = IoC.Get<RenderView>();
-					view.ShowSlice((float)zero, false, ms);
+					view.ShowSlice((float)sliceZ, false, ms);
 					// Show dialog!
 					var sfd = new SaveFileDialog();
 					sfd.Filter = "Scalable Vector Graphics files (*.svg)|*.svg";

@@ -170,9 +170,9 @@ namespace DallaNo.ViewModels
 			// The settings file is written only when the profile path or the XY resolution
 			// changed. The in-memory profile and the change message are still updated every time,
 			// because layer values can change without either of those changing.
-			bool keepInfill = MiscUtils.isEqual(m_selectedProfile.path, Settings.instance.printProfile.path);
+			bool keepPath = MiscUtils.isEqual(m_selectedProfile.path, Settings.instance.printProfile.path);
 			bool keepXy = xyValues.profileValue.value == Settings.instance.printProfile.xyRes;
-			bool keep = keepInfill && keepXy;
+			bool keep = keepPath && keepXy;
 
 			if (!keep)
 			{
@@ -417,8 +417,8 @@ namespace DallaNo.ViewModels
 		{
 			m_updateTimer.Stop();
 
-			var app = IoC.Get<Interop.RenderView>();
-			var est = PrintTimeEstimate.estimate(app.GetHeightFromBuildPlate(), Settings.instance.printProfile.profile);
+			var view = IoC.Get<Interop.RenderView>();
+			var est = PrintTimeEstimate.estimate(view.GetHeightFromBuildPlate(), Settings.instance.printProfile.profile);
 
 			// Under one hour the minutes are rounded up, so 59.2 minutes shows as "60 minutes".
 			// From one hour up the hours are truncated and the remaining whole minutes added, so

@@ -85,9 +85,9 @@ namespace DallaNo.ViewModels {
         /// oldest.
         /// </summary>
         public void add(string path) {
-            // Holds isEnabled before the change, so despite its name it is true when the list was
-            // not empty; notification fires only on empty to non-empty.
-            bool wasEmpty = isEnabled;
+            // Holds isEnabled before the change, so it is true when the list was not empty;
+            // notification fires only on empty to non-empty.
+            bool wasEnabled = isEnabled;
             int idx = findIndex(path);
             if (idx >= 0) {
                 var item = items[idx];
@@ -100,7 +100,7 @@ namespace DallaNo.ViewModels {
                 }
             }
             write();
-            if (!wasEmpty)
+            if (!wasEnabled)
                 NotifyOfPropertyChange(() => isEnabled);
         }
 

@@ -183,9 +183,9 @@ namespace DallaNo.ViewModels {
         /// </summary>
         private void recalcIntLayers(Settings settings) {
             var config = IoC.Get<iModelConfig>().getConfig();
-            double layerHeightMicrons = config.workAreaSize.z * 1000 / settings.layerMicrons;
+            double heightInLayers = config.workAreaSize.z * 1000 / settings.layerMicrons;
             double totalWidth = sliderMax - sliderMin;
-            m_nTotalLayers = layerHeightMicrons * totalWidth / 2;
+            m_nTotalLayers = heightInLayers * totalWidth / 2;
             sliderSmallChange = totalWidth / m_nTotalLayers;
             sliderLargeChange = totalWidth * 10 / m_nTotalLayers;
         }

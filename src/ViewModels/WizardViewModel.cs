@@ -137,9 +137,9 @@ namespace DallaNo.ViewModels
                 yield return new WizardSlicingViewModel(taskSlicing.Task);
             }
             var layers = taskSlicing.Task.Result as iLayers;
-            var dims = new Layers(layers);
-            yield return new WizardPreviewViewModel(dims);
-            yield return new WizardPrintingViewModel(this.m_ipc, this.m_context, dims);
+            var slicedLayers = new Layers(layers);
+            yield return new WizardPreviewViewModel(slicedLayers);
+            yield return new WizardPrintingViewModel(this.m_ipc, this.m_context, slicedLayers);
         }
 
         /// <summary>
