@@ -13,7 +13,7 @@ namespace DallaNo.ViewModels {
         private Unit m_selectedUnit;
         private double m_scale = 1.0;
         private static readonly double sizeTolerance = 0.0001;
-        private static readonly Brush fgOk = MiscUtils.brush(12303291);
+        private static readonly Brush fgOk = MiscUtils.brush(0xBBBBBB);
         private static readonly Brush fgInvalid = Brushes.Red;
         private bool isWithinBounds;
 
