@@ -95,7 +95,7 @@ namespace DallaNo.ViewModels
                 p.setProgress(f);
             });                         
         }
-        #region implement iPrintContext
+        #region implement iPrintClient
         void iPrintClient.logMessage(eLogLevel level, string message)
         {
             Logger.instance.logMessage(level, eSourceComponent.Printer, eSourceFilter.Default, message);
