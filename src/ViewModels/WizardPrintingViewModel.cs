@@ -87,10 +87,10 @@ namespace DallaNo.ViewModels
             {
                 NotifyOfPropertyChange(() => timeEstimate);
                 PrintTimeProfiler.start();
-                bool result1 = await Printer.printAsync(layers, context);
+                bool printed = await Printer.printAsync(layers, context);
                 PrintTimeProfiler.finish();
 
-                if (!result1)
+                if (!printed)
                 {
                     // A failed or stopped print ends the wizard with false.
                     return false;

@@ -21,15 +21,15 @@ namespace DallaNo.ViewModels
             var tUser = base.PageTask;
             // Whichever finishes first decides the result: slicing done gives true, a user cancel
             // gives false.
-            Task tAnother = await Task.WhenAny(tSlicing, tUser);
-            if (tAnother == tUser)
+            Task tFirst = await Task.WhenAny(tSlicing, tUser);
+            if (tFirst == tUser)
             {
                 if (!tUser.Result)
                 {
                     return false;
                 }
             }
-            if (tAnother == tSlicing)
+            if (tFirst == tSlicing)
             {
                 return true;
             }
