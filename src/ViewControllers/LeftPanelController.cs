@@ -1,7 +1,0 @@
-using Caliburn.Micro;
-using DallaNo.Print;
-using System.Windows;
-
-namespace DallaNo.ViewControllers
-{
-}
