@@ -19,9 +19,9 @@ namespace DallaNo.Interop
 		/// </summary>
 		private static IntPtr getUnknownPointerImpl(object obj)
 		{
-			var hr = Marshal.GetIUnknownForObject(obj);
-			Marshal.Release(hr);
-			return hr;
+			var ptr = Marshal.GetIUnknownForObject(obj);
+			Marshal.Release(ptr);
+			return ptr;
 		}
 
 		/// <summary>
