@@ -725,11 +725,10 @@ namespace DallaNo.Interop
 			var profile = Settings.instance.printProfile.profile;
 			// Edge colouring is disabled when the profile has no edge settings.
 			p.edges = profile.misc.edges != null ? (sEdgeColors)profile.misc.edges : sEdgeColors.disabled;
-			var scheme = Settings.instance.printProfile.profile;
-			if(scheme.misc.colorTopOnly)
-				p.edges.nBottomLayers = scheme.misc.bottomLayers;
+			if(profile.misc.colorTopOnly)
+				p.edges.nBottomLayers = profile.misc.bottomLayers;
 
-			p.supportTipSlicing = (scheme.misc.extraExposureAppliesToBodies)
+			p.supportTipSlicing = (profile.misc.extraExposureAppliesToBodies)
 				? eSupportTipSlicing.IncludeBodies
 				: eSupportTipSlicing.OnlyTips;
 
