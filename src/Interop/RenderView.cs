@@ -724,7 +724,7 @@ namespace DallaNo.Interop
 
 			var profile = Settings.instance.printProfile.profile;
 			// Edge colouring is disabled when the profile has no edge settings.
-			p.edges = profile.misc.edges != null ? (sEdgeColors)profile.misc.edges : sEdgeColors.disabled;
+			p.edges = profile.misc.edges != null ? profile.misc.edges : sEdgeColors.disabled;
 			if(profile.misc.colorTopOnly)
 				p.edges.nBottomLayers = profile.misc.bottomLayers;
 
