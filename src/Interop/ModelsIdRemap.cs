@@ -9,7 +9,7 @@ namespace DallaNo.Interop
 		/// <summary>
 		/// New id goes in the high byte, old id in the low byte. Old 3 and new 5 give 0x0503.
 		/// </summary>
-		private static ushort remapValue(byte idOld, byte idNew) { return (ushort)((ushort)(idNew << 8) | idOld); }
+		private static ushort remapValue(byte idOld, byte idNew) { return (ushort)((idNew << 8) | idOld); }
 		public void Add(byte id) { this.dict[id] = id; }
 		/// <summary>
 		/// Keyed by new id, so a later Add with the same new id replaces the earlier mapping.
