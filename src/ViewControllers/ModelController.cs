@@ -284,19 +284,19 @@ namespace DallaNo.ViewControllers
         {
             // The handler is copied so the check and the later call use the same object even if
             // events is replaced meanwhile.
-            var tmp = events;
-            if (tmp is null)
+            var listener = events;
+            if (listener is null)
                 return;
             MiscUtils.onMainThread(() =>
             {
                 if (e.HasFlag(eEvent.translation))
-                    tmp.translationChanged(this);
+                    listener.translationChanged(this);
                 if (e.HasFlag(eEvent.rotation))
-                    tmp.rotationChanged(this);
+                    listener.rotationChanged(this);
                 if (e.HasFlag(eEvent.scaleComponents))
-                    tmp.scaleComponentsChanged(this);
+                    listener.scaleComponentsChanged(this);
                 if (e.HasFlag(eEvent.scaleUniv))
-                    tmp.scaleUniversalChanged(this);
+                    listener.scaleUniversalChanged(this);
             });
         }
 
