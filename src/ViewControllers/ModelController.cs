@@ -194,11 +194,11 @@ namespace DallaNo.ViewControllers
         public void mouseMove(Vector3 worldTranslation)
         {
             Vector3 desired = translate + worldTranslation;
-            var worlds = IoC.Get<iModelConfig>();
+            var config = IoC.Get<iModelConfig>();
             // The target is clamped to the configured translation range before it is compared with
             // the current value.
-            desired = Vector3.Min(worlds.translationMax, desired);
-            desired = Vector3.Max(worlds.translationMin, desired);
+            desired = Vector3.Min(config.translationMax, desired);
+            desired = Vector3.Max(config.translationMin, desired);
             if (translate == desired)
                 return;
             // The setter already updates; this update runs a second time.
