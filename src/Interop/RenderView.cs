@@ -562,8 +562,8 @@ namespace DallaNo.Interop
 			if(ModelsCount <= 1)
 				return;
 
-			var prts = XmlConfig.instance.automaticLayout;
-			var clearance = prts.mmClearance;
+			var layout = XmlConfig.instance.automaticLayout;
+			var clearance = layout.mmClearance;
 			var hr = i.AutoPositionModel(m.nativeObject, out Matrix transform, clearance);
 			api.throwHr(hr);
 			// A success code other than S_OK means the native side kept the position, so the
