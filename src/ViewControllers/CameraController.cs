@@ -94,7 +94,7 @@ namespace DallaNo.ViewControllers
             axisX = Vector3.TransformNormal(Vector3.UnitX, iview);
         }
 
-        private void calcFovAngles(float degreeFovY, out float fovAngleY, out float aspectHByW)
+        private void calcFovAngles(float degreeFovY, out float fovAngleY, out float aspectWByH)
         {
             float screenWidth = renderWidth, screenHeight = renderHeight;
 
@@ -114,7 +114,7 @@ namespace DallaNo.ViewControllers
             }
 
             fovAngleY = MathHelper.ToRadians(degreeFovY);
-            aspectHByW = screenWidth / screenHeight;
+            aspectWByH = screenWidth / screenHeight;
         }
 
         private Vector2 orthoViewSize(float degreeFovY)
@@ -143,9 +143,9 @@ namespace DallaNo.ViewControllers
                 return orthoProjection(degreeFovY);
 
             float fovAngleY;
-            float aspectHByW;
-            calcFovAngles(degreeFovY, out fovAngleY, out aspectHByW);
-            return api.matrixPerspectiveFovLH(fovAngleY, aspectHByW, zNear, zFar);
+            float aspectWByH;
+            calcFovAngles(degreeFovY, out fovAngleY, out aspectWByH);
+            return api.matrixPerspectiveFovLH(fovAngleY, aspectWByH, zNear, zFar);
         }
 
         public void reset(eCameraPreset preset)
@@ -220,14 +220,14 @@ namespace DallaNo.ViewControllers
             }
 
             float degreeFovY = defaultFovDegrees / m_scale;
-            float aspectHByW;
+            float aspectWByH;
 
-            calcFovAngles(degreeFovY, out float fovAngleY, out aspectHByW);
+            calcFovAngles(degreeFovY, out float fovAngleY, out aspectWByH);
 
             dy *= degreeFovY;
             // Horizontal motion is scaled by the aspect ratio so the same pixel distance turns the
             // same angle on both axes.
-            dx = dx * degreeFovY * aspectHByW;
+            dx = dx * degreeFovY * aspectWByH;
 
             float multiplier = 1f;
 
