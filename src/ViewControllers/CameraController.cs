@@ -252,10 +252,10 @@ namespace DallaNo.ViewControllers
             // result is a screen direction, not a position.
             var neutral = -Vector3.UnitZ;        // behind the camera but projects to dead center of viewport
             var clipOrigin = Vector3.Transform(neutral, mvp);
-            var v2 = neutral + v;       // relative vector
-            var clipRelative = Vector3.Transform(v2, mvp);
-            var v3 = clipRelative - clipOrigin;  // had clip space been defined with origin instead of zfar plane
-            return new Vector2(v3.X * renderWidth, v3.Y * renderHeight);
+            var tip = neutral + v;       // relative vector
+            var clipRelative = Vector3.Transform(tip, mvp);
+            var clipVector = clipRelative - clipOrigin;  // had clip space been defined with origin instead of zfar plane
+            return new Vector2(clipVector.X * renderWidth, clipVector.Y * renderHeight);
         }
 
         public Vector2[] projectUnitVectors ()
