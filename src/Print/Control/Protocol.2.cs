@@ -1,6 +1,0 @@
-using DallaNo.Print.Commands;
-using xmlconf=DallaNo.XmlConfig;
-
-namespace DallaNo.Print.Control
-{
-}
