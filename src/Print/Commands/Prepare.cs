@@ -1,5 +1,0 @@
-using DallaNo.Print.Control;
-
-namespace DallaNo.Print.Commands
-{
-}
