@@ -159,7 +159,7 @@ namespace DallaNo.Print
 
         public async Task stop()
         {
-            Task taskUnpause;
+            Task taskPause;
 
             lock (syncRoot)
             {
@@ -177,11 +177,11 @@ namespace DallaNo.Print
                 m_tcsPause = new TaskCompletionSource<bool>();
                 m_tcsUnpause = new TaskCompletionSource<bool>();
                 m_tcsUnpause.SetResult(false);
-                taskUnpause = m_taskPause = m_tcsPause.Task;
+                taskPause = m_taskPause = m_tcsPause.Task;
                 m_taskUnpause = m_tcsUnpause.Task;
             }
 
-            await taskUnpause;
+            await taskPause;
         }
 
         public Task<bool> manualCommand(iPrintCommand cmd)
