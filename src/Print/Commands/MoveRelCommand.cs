@@ -20,9 +20,9 @@ namespace DallaNo.Print.Commands
 
         public TimeSpan getMoveDuration(iProfile profile)
         {
-            var speedUmPerS = profile.speed(this.speed);
+            var mmmSpeed = profile.speed(this.speed);
             // The duration comes from this offset and the profile speed for this key.
-            return AxisController.calcDelay(umCoordinate, speedUmPerS);
+            return AxisController.calcDelay(umCoordinate, mmmSpeed);
         }
     }
 }
