@@ -65,7 +65,7 @@ namespace DallaNo.Print.Control
         iSerialPort m_port;
         readonly IDisposable m_deviceListener;
         string m_string;
-        readonly System.Text.StringBuilder m_buff = new System.Text.StringBuilder(80);
+        readonly System.Text.StringBuilder m_buff = new System.Text.StringBuilder(Params.maxLineLength);
 
         string sendCommand( string cmd )
         {
