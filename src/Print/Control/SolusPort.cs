@@ -74,7 +74,7 @@ namespace DallaNo.Print.Control
             {
                 if( m_port == null )
                 {
-                    // m_reconnected is never set in the shown code, so a removed port always
+                    // m_reconnected is never set, so a removed port always
                     // throws here.
                     if( !m_reconnected )
                         throw new ApplicationException( "The {0} port has been disconnected".formatWith(portName));
