@@ -52,7 +52,7 @@ namespace DallaNo.Print
         private static TimeSpan frameConstantTime(iProfile profile, bool bottom)
         {
             return TimeSpan.FromTicks(
-                    ((CmdList)Controller.liftSequence(profile, profile.layerMicrons, bottom))
+                    Controller.liftSequence(profile, profile.layerMicrons, bottom)
                     .Cast<MoveRelCommand>()
                     .Sum(mrc => mrc.getMoveDuration(profile).Ticks))
                 + ProjectCommand.postExposureDelay
