@@ -124,7 +124,7 @@ namespace DallaNo.Print
             // them are emitted even when the debug layer limit is lower.
             for (; iLayer < context.profile.bottomLayers && iLayer < layersCount; ++iLayer)
             {
-                context.client.progress((double)iLayer * progressMultiply);
+                context.client.progress(iLayer * progressMultiply);
 
                 yield return new CommandBatch(
                                     new ProjectCommand(iLayer,
@@ -146,7 +146,7 @@ namespace DallaNo.Print
             // bottom ones stopped.
             for (; iLayer < layersCount; ++iLayer)
             {
-                context.client.progress((double)iLayer * progressMultiply);
+                context.client.progress(iLayer * progressMultiply);
 
                 yield return new CommandBatch(
                                    new ProjectCommand(iLayer,
