@@ -103,7 +103,7 @@ namespace DallaNo.Print
                 throw new ProjectorInitializeException();
 
             // Read only after the projector init succeeded, so the window instance exists.
-            m_projector = global::DallaNo.Print.Project.Projector.instance.window;
+            m_projector = Projector.instance.window;
         }
 
         /// <summary>
