@@ -200,7 +200,6 @@ namespace DallaNo.Print
 
         TimeSpan iProfile.beforeExposureDelay(int layerThickness, int layer)
         {
-            TimeSpan delay = TimeSpan.Zero;
             if (misc.extraBottomExposure != null)
             {
                 // The layer thickness is in microns, so 50 becomes 0.05 mm, and layer 20 then ends
@@ -210,9 +209,9 @@ namespace DallaNo.Print
                 // While the layer top is still below mmHeight, the bottom delay replaces the
                 // normal delay instead of adding to it.
                 if (height_end < misc.extraBottomExposure.mmHeight)
-                    return delay + misc.extraBottomExposure.beforeExposureDelay;
+                    return misc.extraBottomExposure.beforeExposureDelay;
             }
-            return delay + misc.beforeExposureDelay;
+            return misc.beforeExposureDelay;
         }
 
         public class MiscParams
