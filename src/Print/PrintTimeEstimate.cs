@@ -70,19 +70,19 @@ namespace DallaNo.Print
 
             Profile prof = (Profile)profile;
 
-            double p = prof.misc.beforeExposureDelay.TotalSeconds;
+            double delayNormal = prof.misc.beforeExposureDelay.TotalSeconds;
 
             if (prof.misc.extraBottomExposure == null)
             {
-                sf.addStep(profile.bottomLayers, p, p);
+                sf.addStep(profile.bottomLayers, delayNormal, delayNormal);
             }
             else
             {
-                double q = prof.misc.extraBottomExposure.beforeExposureDelay.TotalSeconds;
+                double delayBottom = prof.misc.extraBottomExposure.beforeExposureDelay.TotalSeconds;
                 // Layers covered by the extra bottom delay. Example: 0.5 mm at 50 µm gives
                 // floor(10) = 10 layers.
                 int layers = (int)Math.Floor(1000 * prof.misc.extraBottomExposure.mmHeight / zMicrons);
-                sf.addStep(layers, q, p);
+                sf.addStep(layers, delayBottom, delayNormal);
             }
 
             if (supports != null)
@@ -90,12 +90,12 @@ namespace DallaNo.Print
                 TimeSpan ts = profile.extraSupportsExposure;
                 if (ts > TimeSpan.Zero)
                 {
-                    double q = ts.TotalSeconds;
+                    double tipsExtra = ts.TotalSeconds;
                     supports.getSupportTipsLayers(out int nRanges, out IntPtr pRanges);
                     sLayersRange[] lrs = Enumerable.Range(0, nRanges).Select(i => Marshal.PtrToStructure<sLayersRange>(pRanges + i * Marshal.SizeOf<sLayersRange>())).ToArray();
                     // Extra time is added only on layers with support tips.
                     foreach (sLayersRange lr in lrs)
-                        sf.addSquare(lr, q);
+                        sf.addSquare(lr, tipsExtra);
 
                     if (Logger.instance.level >= eLogLevel.Debug)
                     {
@@ -103,7 +103,7 @@ namespace DallaNo.Print
                         Logger.Debug("Print time estimate: added extra {0} in {1}, {2} total exposure",
                                       MiscUtils.pluralString(iTotalLayers, "support tip layer"),
                                       MiscUtils.pluralString(lrs.Length, "segment"),
-                                      TimeSpan.FromSeconds(iTotalLayers * q));
+                                      TimeSpan.FromSeconds(iTotalLayers * tipsExtra));
                     }
                 }
             }
