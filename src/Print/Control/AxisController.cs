@@ -33,10 +33,10 @@ namespace DallaNo.Print.Control
 			umRel = Math.Abs(umRel);
 
 			// Speed is in mm per minute; a zero speed divides by zero.
-			var a = TimeSpan.FromTicks(TimeSpan.TicksPerSecond * umRel * 60 / (1000L * mmmSpeed));
-			var b = TimeSpan.FromTicks(a.Ticks * waitExtraMultiplyMul / waitExtraMultiplyDiv);
-			var c = a + minExtra;
-			return c > b ? c : b;
+			var travel = TimeSpan.FromTicks(TimeSpan.TicksPerSecond * umRel * 60 / (1000L * mmmSpeed));
+			var withPercent = TimeSpan.FromTicks(travel.Ticks * waitExtraMultiplyMul / waitExtraMultiplyDiv);
+			var withMinExtra = travel + minExtra;
+			return withMinExtra > withPercent ? withMinExtra : withPercent;
 		}
 
 
