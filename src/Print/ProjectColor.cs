@@ -93,12 +93,12 @@ namespace DallaNo.Print
             int oldInd = MiscUtils.findIndex(colors, c => parse(c.projectColor) == selectedColor.Value);
             if (oldInd >= 0) // found!
                 return oldInd;
-            int col = brightness(selectedColor.Value);
+            int selectedBrightness = brightness(selectedColor.Value);
             int found = -1;
             int min = int.MaxValue;
             for (int i = 0; i < colors.Length; i++)
             {
-                var br = Math.Abs(brightness(parse(colors[i].projectColor)) - col);
+                var br = Math.Abs(brightness(parse(colors[i].projectColor)) - selectedBrightness);
                 if (br < min)
                 {
                     min = br;
