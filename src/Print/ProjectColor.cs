@@ -118,16 +118,16 @@ namespace DallaNo.Print
             var projColor = colors[ind].projectColor;
             // The array is copied to a list because arrays cannot grow. It is written back only
             // when an entry is added, since an existing entry is changed in place.
-            var l1 = new List<ProjectorExtraParam>(2);
+            var extraParams = new List<ProjectorExtraParam>(2);
             if (profile.misc.extraParams != null)
-                l1.AddRange(profile.misc.extraParams);
-            var pep = l1.FirstOrDefault(pep1 => pep1.xyRes == xyRes);
+                extraParams.AddRange(profile.misc.extraParams);
+            var pep = extraParams.FirstOrDefault(pep1 => pep1.xyRes == xyRes);
             if (pep == null)
             {
                 pep = new ProjectorExtraParam();
                 pep.xyRes = xyRes;
-                l1.Add(pep);
-                profile.misc.extraParams = l1.ToArray();
+                extraParams.Add(pep);
+                profile.misc.extraParams = extraParams.ToArray();
             }
             pep.projectColor = projColor;
         }
