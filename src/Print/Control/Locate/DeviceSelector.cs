@@ -130,9 +130,9 @@ namespace DallaNo.Print.Control.Locate
             if( PowerModes.Suspend!=e.Mode )
                 return;
 
-            var o = motorsController;
-            if(o!=null)
-                o.clearHome();
+            var controller = motorsController;
+            if(controller!=null)
+                controller.clearHome();
         }
 
     }
