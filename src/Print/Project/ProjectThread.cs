@@ -210,11 +210,11 @@ namespace DallaNo.Print.Project {
             // to resolve; thus, we detect the situation when the thread has quit on 
             // its own, rather than by a call to showSomething() etc.
             // Then, the exception is thrown from the thread quitting, rather than from fn() 
-            var tcsResult = tcs.Task;
-            var tcsQuit = m_tcsThreadQuit.Task;
+            var taskResult = tcs.Task;
+            var taskQuit = m_tcsThreadQuit.Task;
             // Result of the first finished task: if it is the quit task, accessing Result throws
             // its exception wrapped in an AggregateException.
-            return (await Task.WhenAny(tcsResult, tcsQuit)).Result;
+            return (await Task.WhenAny(taskResult, taskQuit)).Result;
         }
 
         //---
