@@ -45,11 +45,11 @@ namespace DallaNo.ViewModels
         private double calcUnivScale()
         {
             var scale = transform.DecomposeScale();
-            var straight = scale.X * scale.Y * scale.Z;
-            var cube = Math.Pow(straight, 1.0 / 3.0);
+            var product = scale.X * scale.Y * scale.Z;
+            var cubeRoot = Math.Pow(product, 1.0 / 3.0);
             // Geometric mean of the three axis scales as a percentage, e.g. scales 1, 2, 4 give
             // cube root 8 = 2, so 200.
-            return cube * 100;
+            return cubeRoot * 100;
         }
 
         private void updateView()
