@@ -85,7 +85,7 @@ namespace DallaNo.ViewModels
 
 			var pc = new PrintClientImpl(this);
 
-			var connected = await doSomething(async () =>
+			var connected = await runBusy(async () =>
 			{
 				// Raises logging to Debug for this screen's diagnostic output.
 				Logger.instance.level = eLogLevel.Debug;
@@ -113,7 +113,7 @@ namespace DallaNo.ViewModels
 		}
 
 		public void actHome() => MiscUtils.IgnoreExceptions(
-			doSomething(() => m_context.controlHome(m_context.client)));
+			runBusy(() => m_context.controlHome(m_context.client)));
 
 		private static string errorTitle(Exception ex)
 		{
@@ -126,7 +126,7 @@ namespace DallaNo.ViewModels
 		/// Runs act on the thread pool while showing the busy state; returns false on cancel or on
 		/// failure after showing the error.
 		/// </summary>
-		private async Task<bool> doSomething(Func<Task<bool>> act)
+		private async Task<bool> runBusy(Func<Task<bool>> act)
 		{
 			visualState = eVisualState.Busy;
 			NotifyOfPropertyChange(() => visualState);
@@ -264,9 +264,9 @@ namespace DallaNo.ViewModels
 
 			private async void move(int mm)
 			{
-				// Exceptions are handled and shown inside doSomething, so this async void does not
+				// Exceptions are handled and shown inside runBusy, so this async void does not
 				// throw.
-				await owner.doSomething(() => moveImpl(mm));
+				await owner.runBusy(() => moveImpl(mm));
 			}
 
 			public void minus10()

@@ -163,7 +163,7 @@ namespace DallaNo.ViewModels
             UndoStack.push();
         }
 
-        private void resetSomething(eManipulationMode what)
+        private void publishReset(eManipulationMode what)
         {
             IoC.Get<iRenderThread>().requestRender();
             publishManipulated(what);
@@ -176,21 +176,21 @@ namespace DallaNo.ViewModels
             if (model == null)
                 return;
             model.controller.resetTranslation();
-            resetSomething(eManipulationMode.Move);
+            publishReset(eManipulationMode.Move);
         }
         public void actTranslateToBase()
         {
             if (model == null)
                 return;
             model.controller.translateToZ(0);
-            resetSomething(eManipulationMode.Move);
+            publishReset(eManipulationMode.Move);
         }
         public void actResetRotation()
         {
             if (model == null)
                 return;
             model.controller.resetRotation();
-            resetSomething(eManipulationMode.Rotate);
+            publishReset(eManipulationMode.Rotate);
         }
         public void actAutoRotation()
         {
@@ -208,7 +208,7 @@ namespace DallaNo.ViewModels
                 MessageBox.Show(Application.Current.MainWindow, "Auto rotation failed:\n" + ExceptionHandler.errorMessage(ex));
                 return;
             }
-            resetSomething(eManipulationMode.Rotate);
+            publishReset(eManipulationMode.Rotate);
         }
 
 
@@ -217,7 +217,7 @@ namespace DallaNo.ViewModels
             if (model == null)
                 return;
             model.controller.resetScale();
-            resetSomething(eManipulationMode.Scale);
+            publishReset(eManipulationMode.Scale);
         }
 
         void iModelManipulatedEvents.translationChanged(ModelController controller)
