@@ -39,9 +39,9 @@ namespace DallaNo.Print.Control
         {
             m_buff.Clear();
             m_buff.AppendFormat( CultureInfo.InvariantCulture, fmt, args );
-            m_string = m_buff.ToString();
+            m_lastLine = m_buff.ToString();
 
-            return sendCommand( m_string );
+            return sendCommand( m_lastLine );
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace DallaNo.Print.Control
         /// </summary>
         public string resend()
         {
-            return sendCommand( m_string );
+            return sendCommand( m_lastLine );
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace DallaNo.Print.Control
         bool m_reconnected;
         iSerialPort m_port;
         readonly IDisposable m_deviceListener;
-        string m_string;
+        string m_lastLine;
         readonly System.Text.StringBuilder m_buff = new System.Text.StringBuilder(Params.maxLineLength);
 
         string sendCommand( string cmd )
