@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using Caliburn.Micro;
 
-using CmdList = System.Collections.Generic.IEnumerable<DallaNo.Print.Commands.iPrintCommand>;
 
 using DallaNo.Interop;
 using DallaNo.Print.Commands;
